@@ -73,6 +73,7 @@ namespace Caldalin
                 SettingsEscapePatches.ApplyPatches();
                 BugDlcPatches.ApplyPatches();
                 TeamSyncSystem.ApplyPatches();
+                FriendOnlyRoomPatches.ApplyPatches();
                 RegionFixPatches.ApplyPatches();
                 RoomPasswordSystem.ApplyPatches();
                 RoomPasswordJoinPatches.ApplyPatches();

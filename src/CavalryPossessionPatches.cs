@@ -17,6 +17,8 @@ namespace Caldalin
         internal const int MountLookForceWeapon = 123;
         // 坐骑下马事件
         internal const int MountDismountForceWeapon = 131;
+        internal const int ForceMountCommand = MountLookForceWeapon;
+        internal const int ForceDismountCommand = MountDismountForceWeapon;
 
         private static Harmony _harmony;
         private static bool _applyingHostDismount;

@@ -58,8 +58,7 @@ namespace Caldalin {
                     prefix: new HarmonyMethod(typeof(ChatSystem), "OnPlayerInfoEventPrefix"),
                     postfix: null,
                     transpiler: null,
-                    finalizer: null,
-                    ilmanipulator: null);
+                    finalizer: null);
                 Debug.Log("[Caldalin] ChatSystem: 已 Patch OnEvent(PlayerInfoEvent) 处理聊天消息");
             }
             
@@ -79,8 +78,7 @@ namespace Caldalin {
                     prefix: null,
                     postfix: null,
                     transpiler: new HarmonyMethod(typeof(ChatSystem), "ChatAllowServerPostTranspiler"),
-                    finalizer: null,
-                    ilmanipulator: null);
+                    finalizer: null);
                 Debug.Log("[Caldalin] ChatSystem: 已 Patch PlayerInfoEvent.Create 允许主机创建事件");
             }
         }
@@ -494,7 +492,10 @@ namespace Caldalin {
                 }
                 else if (packetType == 0xCAFE000Bu)
                 {
-                    if (!BoltNetwork.IsServer)
+                    // 战役状态与预算共用此标记，按事件名区分
+                    if (!BoltNetwork.IsServer && evnt.PlayerName == CampaignModeSystem.EVENT_NAME)
+                        CampaignModeSystem.TryApplyPacket(evnt.BinaryData);
+                    else if (!BoltNetwork.IsServer)
                         PlacementHostUIPatches.ApplyFromPacket(evnt.BinaryData);
                     return false;
                 }

@@ -15,6 +15,7 @@ namespace Caldalin
     {
         // ForceWeapon value that marks a UnitAttackEvent as a linked-part transform rather than an attack.
         internal const int LinkedTransformForceWeapon = 128;
+        internal const int ForceTransform = LinkedTransformForceWeapon;
         /// <summary>
         /// At most one send per part every 0.05 s, so about 20 transform events per second per
         /// part.

@@ -340,6 +340,19 @@ namespace Caldalin
         }
 
         /// <summary>
+        /// 玩家断开时调用：主机已确认开战而战斗未开始时，等一帧后重新检查开战
+        /// </summary>
+        internal static void OnPlayerDisconnected(uint connectionId)
+        {
+            if (!BoltNetwork.IsServer || !hostHasConfirmedStart) return;
+            var nbc = ServiceLocator.GetService<NetworkBattleController>();
+            var serverStartBattle = typeof(NetworkBattleController).GetMethod("ServerStartBattle",
+                BindingFlags.NonPublic | BindingFlags.Instance);
+            if (nbc != null && serverStartBattle != null)
+                MainThreadDispatch.StartCoroutine(DelayedCallServerStartBattle(nbc, serverStartBattle));
+        }
+
+        /// <summary>
         /// 【联机修复】PlacementUI.StartBattle 前缀补丁
         /// 
         /// 原版 bug：PlacementUI.StartBattle 把"准备状态"当作"主机开战"按钮。

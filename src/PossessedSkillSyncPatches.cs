@@ -29,6 +29,9 @@ namespace Caldalin
         // 客机把技能按键打包成 UnitAttackEvent 发给主机（ForceWeapon 作为标记），
         // 主机重新判断冷却、目标和现在是否应该施法。
         internal const int PlayerSkillQueryForceWeapon = 130;
+        internal const int ForceSkillRequest = PlayerSkillQueryForceWeapon;
+        // 主机广播的投射物闪避标记（与 DodgeMovePatches 相同）
+        internal const int ForceDodgeProjectile = DodgeMovePatches.ProjectileDodgeForceWeapon;
         private static readonly Dictionary<int, int> LastSkillQueryFrame = new Dictionary<int, int>();
         private static readonly Dictionary<int, bool> LastSkillQueryFail = new Dictionary<int, bool>();
         private static readonly Dictionary<int, float> LastSkillQueryPressTime = new Dictionary<int, float>();

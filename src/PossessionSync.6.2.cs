@@ -216,14 +216,14 @@ namespace Caldalin
         /// The seen set drops duplicate ids, so only the first name for an id is kept. An empty or
         /// reserved name is replaced by a generated label, with id 0 getting the host label.
         /// </summary>
-        private static void AddPlayerEntry(uint id, string name, ref PlayerInfo snapshot)
+        private static void AddRosterEntry(uint id, string name, List<(uint, string, byte)> entries, HashSet<uint> seen)
         {
-            if (!snapshot.seen.Add(id))
+            if (!seen.Add(id))
                 return;
             if (string.IsNullOrEmpty(name) || IsReservedPlayerName(name))
                 name = id == 0u ? "主机" : $"玩家{id}";
             byte team = (byte)PlayerTeamMapping.GetPlayerTeam(id);
-            snapshot.entries.Add((id, name, team));
+            entries.Add((id, name, team));
         }
 
         private static IEnumerator ProcessHostPossession(int unitInstanceId)

@@ -351,7 +351,7 @@ namespace Caldalin
             int myConnectionId = BoltNetwork.IsServer ? 0 : (int)PossessionSync.GetMyServerConnectionId();
             
             // 遍历已知玩家的连接ID（主机为 ID 0）
-            uint[] playersSnapshot = PossessionSync.GetKnownPlayerConnectionIds();
+            uint[] playersSnapshot = PossessionSync.GetKnownPlayerConnectionIds().ToArray();
             // The loop runs over an array of known connection ids, not over the live connection
             // list.
             foreach (uint boltEntityId in playersSnapshot)

@@ -341,7 +341,7 @@ namespace Caldalin
                         if (getValueMethod != null)
                         {
                             var genericGetValue = getValueMethod.MakeGenericMethod(typeof(string));
-                            object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.PASSWORD_KEY });
+                            object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.ROOM_PASSWORD_KEY });
                             hasPassword = passwordValue != null && !string.IsNullOrEmpty(passwordValue.ToString());
                         }
                     }
@@ -442,7 +442,7 @@ namespace Caldalin
                     if (getValueMethod != null)
                     {
                         var genericGetValue = getValueMethod.MakeGenericMethod(typeof(string));
-                        object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.PASSWORD_KEY });
+                        object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.ROOM_PASSWORD_KEY });
                         hasPassword = passwordValue != null && !string.IsNullOrEmpty(passwordValue.ToString());
                     }
                 }
@@ -532,7 +532,7 @@ namespace Caldalin
                     if (getValueMethod != null)
                     {
                         var genericGetValue = getValueMethod.MakeGenericMethod(typeof(string));
-                        object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.PASSWORD_KEY });
+                        object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.ROOM_PASSWORD_KEY });
                         hasPassword = passwordValue != null && !string.IsNullOrEmpty(passwordValue.ToString());
                     }
                 }
@@ -720,7 +720,7 @@ namespace Caldalin
                     if (getValueMethod != null)
                     {
                         var genericGetValue = getValueMethod.MakeGenericMethod(typeof(string));
-                        object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.PASSWORD_KEY });
+                        object passwordValue = genericGetValue.Invoke(protocolToken, new object[] { RoomPasswordSystem.ROOM_PASSWORD_KEY });
                         hasPassword = passwordValue != null && !string.IsNullOrEmpty(passwordValue.ToString());
                     }
                 }

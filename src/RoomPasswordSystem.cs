@@ -16,7 +16,7 @@ namespace Caldalin
 {
     internal static class RoomPasswordSystem
     {
-        private const string ROOM_PASSWORD_KEY = "MP16_Password";
+        internal const string ROOM_PASSWORD_KEY = "MP16_Password";
         internal const string ROOM_MOD_KEY = "MP16_Mod";
         internal const string ROOM_STARTED_KEY = "MP16_Started";
 

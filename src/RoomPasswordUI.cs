@@ -239,7 +239,7 @@ namespace Caldalin
                             {
                                 // 显示地图选择UI
                                 MapSelectionUIManager.ShowMapSelection(
-                                    onMapSelected: (mapType, mapIndex, mapName) =>
+                                    onSelected: (mapType, mapIndex, mapName) =>
                                     {
                                         // 地图选择完成后创建房间
                                         RoomPasswordSystem.CreateRoomWithPasswordAndMap(passwordInput, mapType, mapIndex);

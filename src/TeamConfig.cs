@@ -23,7 +23,7 @@ namespace Caldalin
         /// <summary>
         /// 标准/经典模式允许4队；战役不允许任何队伍数量改变。
         /// </summary>
-        public static bool ModeAllowsFour => GameRoomModeState.Current == GameRoomMode.Standard || GameRoomModeState.Current == GameRoomMode.Classic;
+        public static bool ModeAllowsFour => GameRoomModeState.Current == GameRoomMode.Sandbox || GameRoomModeState.Current == GameRoomMode.Classic;
         /// <summary>
         /// Count alone is not enough: outside Standard and Classic rooms a stored 4 still behaves
         /// as two teams.
