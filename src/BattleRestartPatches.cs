@@ -119,7 +119,7 @@ namespace Caldalin
         /// as returning false also lets later prefixes see that the original is skipped. When
         /// neither client nor server, the original runs.
         /// </summary>
-        private static bool RequestEndBattlePrefix(OnlineMultiplayerGameMode __instance, ref bool __runOriginal)
+        private static bool RequestEndBattlePrefix(OnlineMultiplayerGameMode __instance, bool __runOriginal)
         {
             // --- 客机逻辑：完全拦截战斗放弃 ---
             if (BoltNetwork.IsClient && !BoltNetwork.IsServer)
@@ -255,7 +255,7 @@ namespace Caldalin
         /// Online, the end of the countdown does nothing; placement is reached through the host's
         /// restart instead. Offline the original runs.
         /// </summary>
-        private static bool OnCountDownTimerEndedPrefix(ref bool __runOriginal)
+        private static bool OnCountDownTimerEndedPrefix(bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning)
             {
@@ -270,7 +270,7 @@ namespace Caldalin
         /// Online, the built-in automatic return to placement is suppressed; HostReturnToPlacement
         /// does it instead.
         /// </summary>
-        private static bool SetReadyForPlacementPrefix(ref bool __runOriginal)
+        private static bool SetReadyForPlacementPrefix(bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning)
             {
@@ -285,7 +285,7 @@ namespace Caldalin
         /// When already in placement the server broadcast is skipped, so a delayed duplicate cannot
         /// start placement a second time.
         /// </summary>
-        private static bool ServerStartPlacementPrefix(ref bool __runOriginal)
+        private static bool ServerStartPlacementPrefix(bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning)
             {
@@ -499,7 +499,7 @@ namespace Caldalin
         /// 客机从战斗返回放置时，跳过会播放计时/轨道镜头的 TaskSequencer 路径。
         /// 战斗保留原版完整流程；回放置改为即时收尾。
         /// </summary>
-        private static bool OnEnterPlacementStatePrefix(BaseGameMode __instance, ref bool __runOriginal)
+        private static bool OnEnterPlacementStatePrefix(BaseGameMode __instance, bool __runOriginal)
         {
             // The host, and a client not coming from battle, keep the full original path.
             if (!ShouldFastReturnFromBattle())
@@ -571,7 +571,7 @@ namespace Caldalin
             }
         }
 
-        private static bool OnLocalOrRemotePrematurelyEndedBattlePrefix(NetworkBattleController __instance, ref bool __runOriginal)
+        private static bool OnLocalOrRemotePrematurelyEndedBattlePrefix(NetworkBattleController __instance, bool __runOriginal)
         {
             return true;
         }

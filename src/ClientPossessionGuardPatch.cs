@@ -25,7 +25,7 @@ namespace Caldalin
         /// <summary>
         /// Setting __runOriginal and returning false both stop the original EnterUnit.
         /// </summary>
-        private static bool EnterUnitPrefix(Unit unitAPI, ref bool __runOriginal)
+        private static bool EnterUnitPrefix(Unit unitAPI, bool __runOriginal)
         {
             if (unitAPI == null) return true;
             // The team check applies only while Bolt is running. The nameplate check below applies

@@ -231,7 +231,7 @@ namespace Caldalin
         /// 
         /// 注意：原始方法始终执行，自定义派系在Postfix中处理
         /// </summary>
-        private static bool ExpandedFactionUIPopulatePrefix(Landfall.TABS.ExpandedFactionUI __instance, ref bool __runOriginal)
+        private static bool ExpandedFactionUIPopulatePrefix(Landfall.TABS.ExpandedFactionUI __instance, bool __runOriginal)
         {
             // Every branch returns true, so the original always runs; custom and mod factions are
             // added in the postfix.
@@ -364,7 +364,7 @@ namespace Caldalin
         /// <summary>
         /// BattleRadialMenu.PopulateFactionsMenu Prefix：允许所有派系显示在战斗径向菜单中
         /// </summary>
-        private static bool BattleRadialMenuPopulatePrefix(TFBGames.BattleRadialMenu __instance, List<IDatabaseEntity> factionCache, ref bool __runOriginal)
+        private static bool BattleRadialMenuPopulatePrefix(TFBGames.BattleRadialMenu __instance, List<IDatabaseEntity> factionCache, bool __runOriginal)
         {
             if (GameRoomModeState.IsCampaign) return true; // 联机/战役房间：由房间模式按联机单机流程修正
 

@@ -831,7 +831,7 @@ namespace Caldalin
         /// 原版 PostLobbyState.Pulse 每帧无条件调用 EnterPlacementState，
         /// 我们在此拦截已在 PlacementState 的重复调用
         /// </summary>
-        private static bool EnterPlacementStatePrefix(GameStateManager __instance, ref bool __runOriginal)
+        private static bool EnterPlacementStatePrefix(GameStateManager __instance, bool __runOriginal)
         {
             if (__instance == null)
             {
@@ -953,7 +953,7 @@ namespace Caldalin
         /// 前缀补丁：EnterNoneState - 防止重复调用
         /// 当已经在 NoneState 时跳过
         /// </summary>
-        private static bool EnterNoneStatePrefix(GameStateManager __instance, ref bool __runOriginal)
+        private static bool EnterNoneStatePrefix(GameStateManager __instance, bool __runOriginal)
         {
             if (__instance == null)
             {
@@ -976,7 +976,7 @@ namespace Caldalin
         /// 主机从 PlacementState 进入 BattleState 但战斗尚未开始时，
         /// 发送 StartBattleEvent 给所有客户端并标记战斗已开始
         /// </summary>
-        private static bool EnterBattleStatePrefix(GameStateManager __instance, ref bool __runOriginal)
+        private static bool EnterBattleStatePrefix(GameStateManager __instance, bool __runOriginal)
         {
             // Repeated entry is skipped on every machine, online or not.
             if (__instance != null && __instance.GameState == GameState.BattleState)

@@ -123,7 +123,7 @@ namespace Caldalin
         private static bool DisconnectedPrefix(
             NetworkQuitController __instance,
             BoltConnection connection,
-            ref bool __runOriginal)
+            bool __runOriginal)
         {
             // 忽略主机自身超时断开（连接类型未知）
             if (connection != null && 
@@ -168,7 +168,7 @@ namespace Caldalin
         /// units are destroyed and the network stays up. With none left, the original shutdown
         /// runs.
         /// </summary>
-        private static bool OpponentHasQuitPrefix(NetworkQuitController __instance, ref bool __runOriginal)
+        private static bool OpponentHasQuitPrefix(NetworkQuitController __instance, bool __runOriginal)
         {
             // 主机端：只有当所有客户端都断开时才关闭网络
             if (BoltNetwork.IsServer && BoltNetwork.IsRunning)
@@ -203,7 +203,7 @@ namespace Caldalin
         private static bool HandlePlayerQuitPrefix(
             NetworkQuitController __instance,
             bool loadMainMenu,
-            ref bool __runOriginal)
+            bool __runOriginal)
         {
             // 主机端：只有最后一个客户端退出（连接数=0）或主机按Esc（IsManuallyClosed=true）才真正关闭网络
             if (BoltNetwork.IsServer && BoltNetwork.IsRunning)

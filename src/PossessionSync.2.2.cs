@@ -19,7 +19,7 @@ namespace Caldalin
         /// and a pure host clears it and handles its own exit instead of the original logic.
         /// When m_possessedUnit is null the original logic runs.
         /// </summary>
-        private static bool OnExitPossessionPrefix(PossessedNetworkUnitController __instance, ref bool __runOriginal)
+        private static bool OnExitPossessionPrefix(PossessedNetworkUnitController __instance, bool __runOriginal)
         {
             // An exception falls through to return true, so the original exit logic still runs.
             try
@@ -101,7 +101,7 @@ namespace Caldalin
             return unit.InstanceId;
         }
 
-        private static bool SendEnterPossessionPrefix(Unit unit, ref bool __runOriginal)
+        private static bool SendEnterPossessionPrefix(Unit unit, bool __runOriginal)
         {
             // The original send never runs, even on null input or an exception; this prefix does
             // all the sending itself.
@@ -172,7 +172,7 @@ namespace Caldalin
             return false;
         }
 
-        private static bool SendExitPossessionPrefix(Unit unit, ref bool __runOriginal)
+        private static bool SendExitPossessionPrefix(Unit unit, bool __runOriginal)
         {
             __runOriginal = false;
             if (unit == null) return false;

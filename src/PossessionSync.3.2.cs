@@ -15,7 +15,7 @@ namespace Caldalin
 {
     internal static partial class PossessionSync
     {
-        private static bool OnUnitEnterPossessionPrefix(PossessedNetworkUnitController __instance, UnitEnterPossessionEvent enterEvent, ref bool __runOriginal)
+        private static bool OnUnitEnterPossessionPrefix(PossessedNetworkUnitController __instance, UnitEnterPossessionEvent enterEvent, bool __runOriginal)
         {
             // Harmony skips the game's own handler because of this flag, and every path below also
             // returns false, so this prefix fully replaces the original, including when an

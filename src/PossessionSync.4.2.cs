@@ -18,7 +18,7 @@ namespace Caldalin
         private static bool OnUnitExitPossessionPrefix(
             PossessedNetworkUnitController __instance,
             UnitExitPossessionEvent exitEvent,
-            ref bool __runOriginal)
+            bool __runOriginal)
         {
             // Harmony skips the game's own exit handler in every path, including when an exception
             // is caught, so everything the original would do must happen in this prefix.
@@ -522,7 +522,7 @@ namespace Caldalin
 
         private static bool GuardOnEnterPossession(
             PossessedNetworkUnitController __instance,
-            ref bool __runOriginal)
+            bool __runOriginal)
         {
             Unit target = __instance?.m_cameraPossess?.currentUnit;
             if (target == null)

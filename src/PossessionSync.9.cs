@@ -443,7 +443,7 @@ namespace Caldalin
         // ---------------------------------------------------------------
         // CameraAbilityPossess.ExitUnit — 拦截误退出
         // ---------------------------------------------------------------
-        private static bool ExitUnitPrefix(object __instance, ref bool __runOriginal)
+        private static bool ExitUnitPrefix(object __instance, bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning || __instance == null) return true;
 
@@ -663,7 +663,7 @@ namespace Caldalin
         /// <summary>
         /// Prefix：主机端直接调用 HandleHostSelfPossession 并跳过原版 OnEnterPossession。
         /// </summary>
-        private static bool OnEnterPossessionPrefix(PossessedNetworkUnitController __instance, ref bool __runOriginal)
+        private static bool OnEnterPossessionPrefix(PossessedNetworkUnitController __instance, bool __runOriginal)
         {
             // On a pure host with a camera unit, this prefix takes over: it records the unit on
             // the controller, sends the possession itself, and skips the original. In every other

@@ -129,7 +129,7 @@ namespace Caldalin
         /// Host-side gate for remote delete requests. Returning false and clearing __runOriginal
         /// stops the original handler. Any exception lets it run unchanged.
         /// </summary>
-        private static bool OnRemoveUnitEventPrefix(NetworkUnitsManager __instance, RemoveUnitEvent removeEvent, ref bool __runOriginal)
+        private static bool OnRemoveUnitEventPrefix(NetworkUnitsManager __instance, RemoveUnitEvent removeEvent, bool __runOriginal)
         {
             if (!BoltNetwork.IsServer || !BoltNetwork.IsRunning)
                 return true;
@@ -287,7 +287,7 @@ namespace Caldalin
             BrushBehaviourOnlineMultiplayer __instance,
             ref Unit unit,
             bool forRemotePlayer,
-            ref bool __runOriginal)
+            bool __runOriginal)
         {
             if (unit != null)
             {

@@ -385,7 +385,7 @@ namespace Caldalin
         /// Any other mode: clients never place, and the server may place for a team until that team
         /// is ready.
         /// </summary>
-        private static bool CanPlayerPlaceUnitsPrefix(BrushBehaviourOnlineMultiplayer __instance, Team team, bool forRemotePlayer, ref bool __result, ref bool __runOriginal)
+        private static bool CanPlayerPlaceUnitsPrefix(BrushBehaviourOnlineMultiplayer __instance, Team team, bool forRemotePlayer, ref bool __result, bool __runOriginal)
         {
             if (GameRoomModeState.IsClassic || GameRoomModeState.IsCampaign)
             {
@@ -450,7 +450,7 @@ namespace Caldalin
             }
         }
 
-        private static bool PlaceUnitPrefix(BrushBehaviourOnlineMultiplayer __instance, UnitBlueprint blueprint, Team team, Vector3 worldPosition, Quaternion rotation, bool isCampaignUnit, bool forRemotePlayer, int martianInstanceId, ref bool __runOriginal)
+        private static bool PlaceUnitPrefix(BrushBehaviourOnlineMultiplayer __instance, UnitBlueprint blueprint, Team team, Vector3 worldPosition, Quaternion rotation, bool isCampaignUnit, bool forRemotePlayer, int martianInstanceId, bool __runOriginal)
         {
             // Plunder skips this path entirely, so placement goes only through UnitPlacementBrush
             // and its own checks.
@@ -508,7 +508,7 @@ namespace Caldalin
             return true;
         }
 
-        private static bool RemoveUnitPrefix(BrushBehaviourOnlineMultiplayer __instance, ref Unit unit, bool forRemotePlayer, ref bool __runOriginal)
+        private static bool RemoveUnitPrefix(BrushBehaviourOnlineMultiplayer __instance, ref Unit unit, bool forRemotePlayer, bool __runOriginal)
         {
             // The unit is replaced by its root placement unit before any mode check. Every branch
             // below, including the original method, acts on that root.
@@ -556,7 +556,7 @@ namespace Caldalin
         /// <summary>
         /// Without a running Bolt session, or in classic, every argument passes through unchanged.
         /// </summary>
-        private static bool PlaceUnitInternalPrefix(UnitPlacementBrush __instance, UnitBlueprint blueprint, Team team, Vector3 position, Quaternion rotation, bool addToLayout, object runtimeReference, ref bool costsBudget, bool campaignUnit, ref bool checkUserPlacementMaxUnits, int martianInstanceId, ref bool __runOriginal)
+        private static bool PlaceUnitInternalPrefix(UnitPlacementBrush __instance, UnitBlueprint blueprint, Team team, Vector3 position, Quaternion rotation, bool addToLayout, object runtimeReference, ref bool costsBudget, bool campaignUnit, ref bool checkUserPlacementMaxUnits, int martianInstanceId, bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning || GameRoomModeState.IsClassic)
                 return true;
@@ -611,7 +611,7 @@ namespace Caldalin
             return true;
         }
 
-        private static bool IsCorrectTeamToEditPrefix(Team team, bool forRemotePlayer, Team serverTeam, Team clientTeam, ref bool __result, ref bool __runOriginal)
+        private static bool IsCorrectTeamToEditPrefix(Team team, bool forRemotePlayer, Team serverTeam, Team clientTeam, ref bool __result, bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning)
                 return true;
@@ -711,7 +711,7 @@ namespace Caldalin
         /// 阻止NetworkUnitsManager.OnNetworkUnitDetached删除单位
         /// 在放置状态下，不应该删除任何单位
         /// </summary>
-        private static bool OnNetworkUnitDetachedPrefix(NetworkUnitsManager __instance, NetworkUnit networkUnit, ref bool __runOriginal)
+        private static bool OnNetworkUnitDetachedPrefix(NetworkUnitsManager __instance, NetworkUnit networkUnit, bool __runOriginal)
         {
             // 在客户端，其他玩家拥有的单位照常删除
             if (BoltNetwork.IsClient)
@@ -769,7 +769,7 @@ namespace Caldalin
         /// 阻止NetworkUnitsManager.OnEvent(ReplyPlaceUnitEvent)删除单位
         /// 在放置状态下，不应该删除单位，即使服务器发送了ReplyPlaceUnitEvent
         /// </summary>
-        private static bool OnReplyPlaceUnitEventPrefix(NetworkUnitsManager __instance, Photon.Bolt.ReplyPlaceUnitEvent replyEvent, ref bool __runOriginal)
+        private static bool OnReplyPlaceUnitEventPrefix(NetworkUnitsManager __instance, Photon.Bolt.ReplyPlaceUnitEvent replyEvent, bool __runOriginal)
         {
             if (GameRoomModeState.UsesClassicClientPlace)
                 return true;
@@ -784,7 +784,7 @@ namespace Caldalin
         /// 阻止NetworkUnitsManager.OnEvent(FailedToSpawnUnitEvent)删除单位
         /// 在放置状态下，不应该删除单位，即使服务器发送了FailedToSpawnUnitEvent
         /// </summary>
-        private static bool OnFailedToSpawnUnitEventPrefix(NetworkUnitsManager __instance, Photon.Bolt.FailedToSpawnUnitEvent failedEvent, ref bool __runOriginal)
+        private static bool OnFailedToSpawnUnitEventPrefix(NetworkUnitsManager __instance, Photon.Bolt.FailedToSpawnUnitEvent failedEvent, bool __runOriginal)
         {
             if (GameRoomModeState.UsesClassicClientPlace)
                 return true;
@@ -851,7 +851,7 @@ namespace Caldalin
         /// 阻止NetworkUnitsManager.OnEvent(FailedToLinkUnitEvent)删除单位
         /// 在放置状态下，不应该删除单位，即使服务器发送了FailedToLinkUnitEvent
         /// </summary>
-        private static bool OnFailedToLinkUnitEventPrefix(NetworkUnitsManager __instance, Photon.Bolt.FailedToLinkUnitEvent failedEvent, ref bool __runOriginal)
+        private static bool OnFailedToLinkUnitEventPrefix(NetworkUnitsManager __instance, Photon.Bolt.FailedToLinkUnitEvent failedEvent, bool __runOriginal)
         {
             if (GameRoomModeState.UsesClassicClientPlace)
                 return true;
@@ -973,7 +973,7 @@ namespace Caldalin
         /// 阻止NetworkBattleController.OnEvent(RemoveAllUnitsEvent)删除单位（服务器端）
         /// 在联机模式下，服务器不应该响应客户端的删除蓝方单位请求
         /// </summary>
-        private static bool OnRemoveAllUnitsEventPrefix(NetworkBattleController __instance, Photon.Bolt.RemoveAllUnitsEvent removeAllUnitsEvent, ref bool __runOriginal)
+        private static bool OnRemoveAllUnitsEventPrefix(NetworkBattleController __instance, Photon.Bolt.RemoveAllUnitsEvent removeAllUnitsEvent, bool __runOriginal)
         {
             // 只在服务器端处理
             if (!BoltNetwork.IsServer)
@@ -1017,7 +1017,7 @@ namespace Caldalin
         /// 阻止NetworkBattleController.OnEvent(ReplyToRemoveAllUnitsEvent)删除单位（客户端）
         /// 在联机模式下，客户端不应该处理删除蓝方单位的响应
         /// </summary>
-        private static bool OnReplyToRemoveAllUnitsEventPrefix(NetworkBattleController __instance, Photon.Bolt.ReplyToRemoveAllUnitsEvent respondEvent, ref bool __runOriginal)
+        private static bool OnReplyToRemoveAllUnitsEventPrefix(NetworkBattleController __instance, Photon.Bolt.ReplyToRemoveAllUnitsEvent respondEvent, bool __runOriginal)
         {
             // 只在客户端处理
             if (!BoltNetwork.IsClient || BoltNetwork.IsServer)

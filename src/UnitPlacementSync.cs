@@ -337,7 +337,7 @@ namespace Caldalin
         /// 根据客户端连接实际使用的队伍决定恢复 ConnectionId
         /// </summary>
         private static bool OnPlaceUnitEventPrefix(
-            NetworkUnitsManager __instance, PlaceUnitEvent placeEvent, ref bool __runOriginal)
+            NetworkUnitsManager __instance, PlaceUnitEvent placeEvent, bool __runOriginal)
         {
             // 只在服务端处理
             if (!BoltNetwork.IsServer)
@@ -625,7 +625,7 @@ namespace Caldalin
         /// 根据客户端连接实际使用的队伍，而不是依赖KnownUnitHelper
         /// </summary>
         private static bool OnSpawnUnitEventPrefix(
-            NetworkUnitsManager __instance, SpawnUnitEvent spawnEvent, ref bool __runOriginal)
+            NetworkUnitsManager __instance, SpawnUnitEvent spawnEvent, bool __runOriginal)
         {
             // 只在服务端处理
             if (!BoltNetwork.IsServer)

@@ -429,7 +429,7 @@ internal static class UnitSpawnerPatches
     /// <summary>
     /// Sets __runOriginal as well as returning false, so the original stays skipped for guests.
     /// </summary>
-    private static bool UnitSpawnerSpawnPrefix(UnitSpawner __instance, ref bool __runOriginal)
+    private static bool UnitSpawnerSpawnPrefix(UnitSpawner __instance, bool __runOriginal)
     {
         if (!BoltNetwork.IsClient || !BoltNetwork.IsRunning || __instance == null)
         {

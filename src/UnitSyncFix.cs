@@ -866,7 +866,7 @@ namespace Caldalin
         /// If the linked local unit is not linkable, the unit is moved back to
         /// WaitingToSpawnLocalCopy, so a fresh local copy is spawned instead of linking.
         /// </summary>
-        private static bool LinkToLocalUnitPrefix(NetworkUnit __instance, ref bool __runOriginal)
+        private static bool LinkToLocalUnitPrefix(NetworkUnit __instance, bool __runOriginal)
         {
             try
             {

@@ -500,7 +500,7 @@ namespace Caldalin
             __result = true;
         }
 
-        private static bool UnitSpawnerSpawnPrefix(Landfall.TABS.UnitSpawner __instance, ref bool __runOriginal)
+        private static bool UnitSpawnerSpawnPrefix(Landfall.TABS.UnitSpawner __instance, bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning || __instance == null) return true;
 
@@ -629,7 +629,7 @@ namespace Caldalin
             catch { }
         }
 
-        private static bool TransferPossessionPrefix(TransferPossession __instance, GameObject unitRoot, ref bool __runOriginal)
+        private static bool TransferPossessionPrefix(TransferPossession __instance, GameObject unitRoot, bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning || unitRoot == null || __instance == null) return true;
 
@@ -945,7 +945,7 @@ namespace Caldalin
             }
         }
 
-        private static bool OnNetworkUnitDetachedPrefix(NetworkUnitsManager __instance, NetworkUnit networkUnit, ref bool __runOriginal)
+        private static bool OnNetworkUnitDetachedPrefix(NetworkUnitsManager __instance, NetworkUnit networkUnit, bool __runOriginal)
         {
             if (!BoltNetwork.IsClient || networkUnit == null) return true;
             try
@@ -981,7 +981,7 @@ namespace Caldalin
             return false;
         }
 
-        private static bool RemoveUnitEventPrefix(NetworkUnitsManager __instance, RemoveUnitEvent removeEvent, ref bool __runOriginal)
+        private static bool RemoveUnitEventPrefix(NetworkUnitsManager __instance, RemoveUnitEvent removeEvent, bool __runOriginal)
         {
             if (!BoltNetwork.IsRunning || !BoltNetwork.IsClient || removeEvent == null || __instance == null)
                 return true;
