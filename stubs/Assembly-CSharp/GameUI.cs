@@ -74,6 +74,7 @@ namespace DM
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) => UnitBlueprints.FirstOrDefault(b => b.Entity.GUID == id);
         public UnitBlueprint GetLandfallUnitBlueprint(string name) =>
             UnitBlueprints.FirstOrDefault(b => b.Entity.GUID.m_modID == DatabaseID._LANDFALL_CONTENT && b.Entity.Name == name);
+        public UnitBlueprint GetUserUnitBlueprintByExactName(string name) => UnitBlueprints.FirstOrDefault(b => b.Entity.Name == name);
         public IEnumerable<Faction> GetAllFactions() => Factions;
         public IEnumerable<Faction> GetUserFactions() => Factions.Where(f => f.IsCustom);
         public Faction GetFaction(DatabaseID id) => Factions.FirstOrDefault(f => f.Entity.GUID == id);

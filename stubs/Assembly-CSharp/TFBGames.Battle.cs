@@ -352,6 +352,9 @@ namespace TFBGames
         public List<IDatabaseEntity> factionCache = new List<IDatabaseEntity>();
         public List<IDatabaseEntity> addFactionsFactionCache = new List<IDatabaseEntity>();
         public readonly List<BattleRadialButton> Buttons = new List<BattleRadialButton>();
+        public UnitBlueprint SelectedUnit;
+
+        public void SetSelectedUnit(UnitBlueprint unit) => SelectedUnit = unit;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BuildCaches()
