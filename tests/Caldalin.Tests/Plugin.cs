@@ -1,6 +1,5 @@
-using System.Collections.Generic;
+using System;
 using System.Linq;
-using Caldalin;
 using Photon.Bolt;
 using UnityEngine;
 using Xunit;
@@ -21,5 +20,48 @@ namespace Caldalin.Tests
             new GameObject("Caldalin").AddComponent<CaldalinInitializer>();
             EngineLoop.Frame();
         }
+
+        /// <summary>A fresh online session on this peer as the host, with clients 1..n connected.</summary>
+        internal static void Host(params uint[] clients)
+        {
+            Offline();
+            BoltLauncher.StartServer();
+            foreach (var id in clients) BoltStandIn.AddConnection(id);
+            EngineLoop.Frame();
+            BoltStandIn.Outbox.Clear();
+        }
+
+        /// <summary>A fresh online session on this peer as a client, connected to the host (connection 1).</summary>
+        internal static void Client()
+        {
+            Offline();
+            BoltLauncher.StartClient();
+            BoltStandIn.AddConnection(1);
+            EngineLoop.Frame();
+            BoltStandIn.Outbox.Clear();
+        }
+
+        internal static void Offline()
+        {
+            Start();
+            if (BoltNetwork.IsRunning) BoltNetwork.Shutdown();
+            BoltStandIn.Reset();
+            EngineLoop.Frame();
+        }
+
+        /// <summary>A mod packet (PlayerInfoEvent.BinaryData) arriving from connection N.</summary>
+        internal static void Receive(byte[] data, uint from, string playerName = null)
+        {
+            var ev = PlayerInfoEvent.Create(GlobalTargets.OnlyServer);
+            ev.BinaryData = data;
+            ev.PlayerName = playerName;
+            BoltStandIn.Deliver(ev, from);
+        }
+
+        /// <summary>The mod packets of one type sent so far (PlayerInfoEvents whose data starts with it).</summary>
+        internal static PlayerInfoEvent[] Sent(uint packetType) =>
+            BoltStandIn.Outbox.OfType<PlayerInfoEvent>()
+                .Where(e => e.BinaryData != null && e.BinaryData.Length >= 4 && BitConverter.ToUInt32(e.BinaryData, 0) == packetType)
+                .ToArray();
     }
 }
