@@ -201,7 +201,7 @@ public class SettingsHandler : UIComponent
         CurrentTab = tabID;
         IsActive = true;
         bool empty = GetSettingsForTab(tabID).Length == 0;
-        ShowCenterMessage(tabID == BugsTab && empty, tabID == BugsTab && empty ? "Not available in online games" : null);
+        ShowCenterMessage(tabID == BugsTab && empty, tabID == BugsTab && empty ? "Bugs are not available here" : null);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -146,7 +146,9 @@ namespace TFBGames
             if (IsServer) { callback?.Invoke(null, new NetworkException(NetworkErrorCode.SystemIsRunning)); return; }
             state = ServiceState.JoiningSession;
             joinCallback = callback;
-            if (!IsRunning) BoltLauncher.StartClient(SetupPlatform(properties.RegionCode ?? RegionCode));
+            string region = properties.RegionCode ?? RegionCode;
+            if (IsRunning && region != RegionCode) BoltLauncher.Shutdown();
+            if (!IsRunning) BoltLauncher.StartClient(SetupPlatform(region));
             UdpSession session = BoltNetwork.SessionList.Values.FirstOrDefault(s => s.HostName == properties.SessionId)
                 ?? new PhotonSession(properties.SessionId, new PhotonRoomProperties(), 0);
             BoltMatchmaking.JoinSession(session, null);

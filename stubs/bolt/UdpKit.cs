@@ -93,7 +93,15 @@ namespace UdpKit
             session.HostName = name;
             session.HostObject = tokenObject;
             if (session is UdpSessionImpl impl && tokenObject is IProtocolToken t) impl.SetToken(t);
-            platform.SetHostInfo(session, (ok, error) => { if (ok && sessionManager.CurrentSession == session) BoltStandIn.Raise("SessionCreatedOrUpdated", session); });
+            platform.SetHostInfo(session, (ok, error) =>
+            {
+                // Once per change: an update made inside the callback does not raise it again.
+                if (!ok || raising || sessionManager.CurrentSession != session) return;
+                raising = true;
+                try { BoltStandIn.Raise("SessionCreatedOrUpdated", session); } finally { raising = false; }
+            });
         }
+
+        static bool raising;
     }
 }

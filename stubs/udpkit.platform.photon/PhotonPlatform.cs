@@ -29,7 +29,7 @@ namespace UdpKit.Platform
         {
             if (config == null) { config = new PhotonPlatformConfig(); config.InitDefaults(); }
             PhotonConfig = config;
-            PhotonPoller.Instance = new PhotonPoller();
+            PhotonPoller.Instance ??= new PhotonPoller(); // one poller per process, so a listed room stays listed
         }
 
         public override UdpSession CreateSession(string hostName, IProtocolToken token, int connectionsMax) =>
