@@ -112,6 +112,12 @@ namespace Caldalin
 
             if (BoltNetwork.IsServer)
             {
+                // A locked room turns a new connection away with the locked notice.
+                if (RoomOpenPatches.IsManuallyClosed)
+                {
+                    SendRoomLockedAndDisconnect(connection);
+                    return;
+                }
                 // Returns false only when the connection was already disconnected here. A true
                 // result can still mean the handshake check is pending in a coroutine.
                 if (!VerifyAndAcceptConnection(connection))
@@ -119,10 +125,10 @@ namespace Caldalin
                     UnityEngine.Debug.LogWarning($"[Caldalin] 服务器端：连接 {connection.ConnectionId} 未通过暗号验证，已断开");
                     return;
                 }
-                // Marked authorized only after the check returns true. When a coroutine was
-                // started, this also stops that coroutine's timeout from disconnecting the
-                // connection.
-                RoomPasswordSystem.MarkConnectionAuthorized(connection.ConnectionId);
+                // Marked authorized here only when no handshake check is pending; a pending check
+                // waits for the handshake or disconnects the connection on its timeout.
+                if (!VerifyingConnections.Contains(connection.ConnectionId))
+                    RoomPasswordSystem.MarkConnectionAuthorized(connection.ConnectionId);
             }
 
             // Registration and sync run for every connection on clients, and on the server for

@@ -66,6 +66,8 @@ namespace Caldalin
                 ClientUphillSyncPatches.ApplyPatches();
                 UnitStateBroadcast.ApplyPatches();
                 WeaponCombatSyncPatches.ApplyPatches();
+                WeaponHoldFixPatches.ApplyPatches();
+                WeaponHoldPositionSync.ApplyPatches();
                 BattleRestartPatches.ApplyPatches();
                 PlacementHostUIPatches.ApplyPatches();
                 BattleRestartUnitSync.ApplyPatches();

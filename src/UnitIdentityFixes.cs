@@ -230,7 +230,7 @@ namespace Caldalin
             if (!TABSSceneManager.IsInGameScene()) return; // 大厅/加载/准备阶段交给游戏原生流程
 
             GameStateManager gsm = ServiceLocator.GetService<GameStateManager>();
-            if (gsm == null || gsm.GameState != GameState.Battle) return;
+            if (gsm == null || gsm.GameState != GameState.BattleState) return;
 
             BaseGameMode gm = ServiceLocator.GetService<GameModeService>()?.CurrentGameMode;
             // 无游戏模式或放置阶段（ForceRespawn 状态机）运行中不介入

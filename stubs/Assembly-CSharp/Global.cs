@@ -216,6 +216,7 @@ public class GlobalSettingsHandler
     public SettingsInstance[] GameplaySettings =
     {
         new SettingsInstance("GAMEPLAY_RESTRICT_UNITS", 0), new SettingsInstance("GAMEPLAY_OVERRIDE_PLACEMENT_LIMIT", 0),
+        new SettingsInstance("GAMEPLAY_HEALTHBAR_SIZE", 1),
     };
     public SettingsInstance[] BugsSettings = { new SettingsInstance("BUG_NO_GRAVITY", 0), new SettingsInstance("BUG_BIG_HEADS", 0) };
 
@@ -305,6 +306,7 @@ public class CameraAbilityPossess : MonoBehaviour
         currentUnit = unitAPI;
         var input = unitAPI.GetComponentInChildren<GeneralInput>();
         if (input != null) input.hasControl = true;
+        if (unitAPI.api != null) unitAPI.api.IsPossessed = true;
         UnitEntered?.Invoke();
     }
 
@@ -316,6 +318,7 @@ public class CameraAbilityPossess : MonoBehaviour
         currentUnit = null;
         var input = unit.GetComponentInChildren<GeneralInput>();
         if (input != null) input.hasControl = false;
+        if (unit.api != null) unit.api.IsPossessed = false;
         UnitExited?.Invoke();
     }
 }

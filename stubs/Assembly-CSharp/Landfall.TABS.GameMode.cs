@@ -149,6 +149,14 @@ namespace Landfall.TABS
     public interface ITimeService { void SetState(float timeScale, float duration, bool force); void UnPause(); void Unlock(); }
     public interface INetworkQuitController { bool DidQuit { get; } void QuitMultiplayerGame(bool leaveGame); }
     public interface ISaveLoaderService { Faction[] GetFactionBar(); bool HasUnlockedSecret(string key); }
+    // The player's save: the faction bar they keep and the secrets they have unlocked.
+    public class SaveLoaderService : ISaveLoaderService
+    {
+        public Faction[] FactionBar = new Faction[0];
+        public List<string> UnlockedSecrets = new List<string>();
+        public Faction[] GetFactionBar() => FactionBar;
+        public bool HasUnlockedSecret(string key) => UnlockedSecrets.Contains(key);
+    }
 
     public class NetworkQuitController : MonoBehaviour, INetworkQuitController
     {
@@ -442,6 +450,8 @@ namespace Landfall.TABS
         protected UnitPlacementBrush m_unitPlacementBrush;
         public UnitPlacementBrush UnitPlacementBrush => m_unitPlacementBrush;
         public void SetBrush(UnitPlacementBrush brush) { m_unitPlacementBrush = brush; }
+        // The team placement areas: Red holds the half x < 0, Blue the half x >= 0.
+        public Team GetTeamAreaAtPosition(Vector3 position, out Quaternion rotation) { rotation = Quaternion.identity; return position.x < 0f ? Team.Red : Team.Blue; }
         public virtual void RemoveUnit(Unit unit, bool forRemotePlayer) { if (unit != null) Remove(unit, unit.Team); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

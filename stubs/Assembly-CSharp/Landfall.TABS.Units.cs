@@ -175,8 +175,14 @@ namespace Landfall.TABS
         public void Attack(Vector3 position, Rigidbody targetRig, Vector3 forceDirection, ForceWeapon forceWeapon)
         {
             if (stopAttacksFor > 0f) return;
-            if (forceWeapon != ForceWeapon.RightWeapon && leftWeapon != null && !leftWeapon.IsOnCooldown()) leftWeapon.Attack(position, targetRig, forceDirection);
-            if (forceWeapon != ForceWeapon.LeftWeapon && rightWeapon != null && !rightWeapon.IsOnCooldown()) rightWeapon.Attack(position, targetRig, forceDirection);
+            bool attacked = false;
+            if (forceWeapon != ForceWeapon.RightWeapon && leftWeapon != null && !leftWeapon.IsOnCooldown()) { leftWeapon.Attack(position, targetRig, forceDirection); attacked = true; }
+            if (forceWeapon != ForceWeapon.LeftWeapon && rightWeapon != null && !rightWeapon.IsOnCooldown()) { rightWeapon.Attack(position, targetRig, forceDirection); attacked = true; }
+            // The unit's networked entity hears of the attack (its owner tells the remote copies).
+            Unit owner = unit != null ? unit : GetComponentInParent<Unit>();
+            if (!attacked || owner == null) return;
+            foreach (TFBGames.NetworkUnit n in FindObjectsOfType<TFBGames.NetworkUnit>())
+                if (n.Unit == owner) { n.OnAttackStarted(owner, position, targetRig, forceDirection, forceWeapon); break; }
         }
     }
 

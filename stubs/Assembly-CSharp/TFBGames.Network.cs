@@ -171,11 +171,11 @@ namespace TFBGames
             callback?.Invoke(null);
         }
 
-        public byte[] GetDataBufferFromSessionInfo(string sessionId, string regionCode) => Encoding.UTF8.GetBytes(sessionId + "\n" + regionCode);
+        public byte[] GetDataBufferFromSessionInfo(string sessionId, string regionCode) => Encoding.UTF8.GetBytes(sessionId + "|" + regionCode);
 
         public void GetSessionInfoFromDataBuffer(byte[] buffer, ref string sessionId, ref string regionCode)
         {
-            string[] parts = Encoding.UTF8.GetString(buffer ?? new byte[0]).Split('\n');
+            string[] parts = Encoding.UTF8.GetString(buffer ?? new byte[0]).Split('|');
             if (parts.Length != 2) return;
             sessionId = parts[0];
             regionCode = parts[1];

@@ -291,7 +291,9 @@ namespace TFBGames
             m_networkUnits = ServiceLocator.GetService<INetworkUnitsManager>();
             if (entity.IsOwner) { SetState(State.Done); return; }
             m_linkToUnitInstanceId = m_spawnToken != null ? m_spawnToken.LinkToUnitInstanceId : 0;
-            SetState(m_linkToUnitInstanceId != 0 ? State.LinkingToLocalUnit : State.WaitingToSpawnLocalCopy);
+            // A rider waits for its mount, which brings the rider along.
+            SetState(m_linkToUnitInstanceId != 0 ? State.LinkingToLocalUnit
+                : m_spawnToken != null && m_spawnToken.IsMounted ? State.WaitingForMount : State.WaitingToSpawnLocalCopy);
         }
 
         void Update()
@@ -435,7 +437,8 @@ namespace TFBGames
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEvent(UnitAttackEvent attackEvent)
         {
-            if (Unit == null || Unit.WeaponHandler == null) return;
+            // Only remote copies play it: the owner's unit has already attacked.
+            if (Unit == null || Unit.WeaponHandler == null || entity.IsOwner) return;
             Unit target = m_networkUnits.GetUnitBySmallNetworkId((ushort)attackEvent.TargetUnitSmallNetworkId);
             Rigidbody targetRig = target != null && target.data != null ? target.data.mainRig : null;
             Unit.WeaponHandler.Attack(attackEvent.Position, targetRig, attackEvent.ForceDirection, (WeaponHandler.ForceWeapon)attackEvent.ForceWeapon);
@@ -496,7 +499,6 @@ namespace TFBGames
         {
             if (unit == null) return;
             PossessedUnit = unit;
-            if (unit.api != null) unit.api.IsPossessed = true;
             GeneralInput input = unit.GetComponentInChildren<GeneralInput>();
             if (input != null) input.SetIsRemotelyControlled(!input.hasControl);
         }
@@ -506,7 +508,6 @@ namespace TFBGames
         {
             if (unit == null) return;
             PossessedUnit = null;
-            if (unit.api != null) unit.api.IsPossessed = false;
             GeneralInput input = unit.GetComponentInChildren<GeneralInput>();
             if (input != null) input.SetIsRemotelyControlled(false);
         }

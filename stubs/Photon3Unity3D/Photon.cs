@@ -52,7 +52,9 @@ namespace Photon.Realtime
     public class LoadBalancingClient
     {
         public Room CurrentRoom { get; set; }
-        public Dictionary<string, Room> RoomList { get; } = new Dictionary<string, Room>();
+        // The cloud's listed rooms, shared by every client in this process.
+        static readonly Dictionary<string, Room> cloudRooms = new Dictionary<string, Room>();
+        public Dictionary<string, Room> RoomList => cloudRooms;
 
         // Key (byte)255 is the room's MaxPlayers; every other key is a custom room property.
         public bool OpSetPropertiesOfRoom(Hashtable propertiesToSet)

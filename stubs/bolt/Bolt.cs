@@ -413,7 +413,7 @@ namespace Photon.Bolt.Matchmaking
             BoltNetwork._udpSocket.SetHostInfo(s.HostName, false, token, null);
         }
 
-        // Client: joins through the platform; success makes the session current and raises SessionConnected.
+        // Client: joins through the platform; success makes the session current, connects to its host (connection 1) if not yet connected and raises SessionConnected.
         public static void JoinSession(UdpSession session, IProtocolToken token = null)
         {
             if (!BoltNetwork.IsClient) throw new InvalidOperationException("only a running client can join a session");
@@ -422,6 +422,7 @@ namespace Photon.Bolt.Matchmaking
             {
                 if (!ok) { BoltStandIn.Raise("SessionConnectFailed", session, token, error); return; }
                 socket.sessionManager.CurrentSession = session;
+                if (BoltNetwork._connections.Count == 0) BoltStandIn.AddConnection(1);
                 BoltStandIn.Raise("SessionConnected", session, token);
             });
         }

@@ -73,6 +73,13 @@ namespace UdpKit.Platform.Photon
         public void Write(UdpPacket packet) { }
     }
 
+    public class PhotonSessionMetadata
+    {
+        readonly PhotonRoomProperties token;
+        internal PhotonSessionMetadata(PhotonRoomProperties token) { this.token = token; }
+        public bool HostRoomIsPublic { get => !(token["HostRoomIsPublic"] is bool b) || b; set => token["HostRoomIsPublic"] = value; }
+    }
+
     public class PhotonSession : UdpSessionImpl
     {
         public Hashtable Properties { get; } = new Hashtable();
@@ -80,6 +87,9 @@ namespace UdpKit.Platform.Photon
 
         // Republishes the room with this token.
         public void UpdateProperties(IProtocolToken token) => global::Photon.Bolt.Matchmaking.BoltMatchmaking.UpdateSession(token);
+
+        // The session's metadata, read and written through the room's "HostRoomIsPublic" property.
+        public PhotonSessionMetadata Metadata => new PhotonSessionMetadata(GetProtocolToken() as PhotonRoomProperties ?? new PhotonRoomProperties());
 
         internal static PhotonSession FromRoom(Room room)
         {
