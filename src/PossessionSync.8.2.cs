@@ -651,7 +651,8 @@ namespace Caldalin
         private static Camera ResolveMainCam()
         {
             // Prefers the game's own camera and falls back to Camera.main when that is missing.
-            var tabsCamera = Landfall.TABC.MainCam.instance?.cam;
+            var mainCam = Landfall.TABC.MainCam.instance;
+            var tabsCamera = mainCam != null ? mainCam.cam : null;
             return tabsCamera != null ? tabsCamera : Camera.main;
         }
     }

@@ -377,8 +377,12 @@ namespace Landfall.TABS
         public bool CheckConditions(ConditionalEventInstance eventToCheck, EventCondition.ConditionType conditionCall, bool justCheck, bool forceFail)
         {
             if (forceFail || eventToCheck == null) return false;
-            foreach (EventCondition c in eventToCheck.conditions) if (c == null || c.conditionType != conditionCall) return false;
-            if (!justCheck) TurnOnEvent(System.Array.IndexOf(events, eventToCheck));
+            // A cooldown condition holds once its counter reaches its value; the others hold on their own call.
+            foreach (EventCondition c in eventToCheck.conditions)
+                if (c == null || (c.conditionType == EventCondition.ConditionType.Cooldown ? c.counter < c.value : c.conditionType != conditionCall)) return false;
+            if (justCheck) return true;
+            foreach (EventCondition c in eventToCheck.conditions) if (c.conditionType == EventCondition.ConditionType.Cooldown) c.counter = 0f;
+            TurnOnEvent(System.Array.IndexOf(events, eventToCheck));
             return true;
         }
 

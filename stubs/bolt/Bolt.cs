@@ -63,7 +63,7 @@ namespace Photon.Bolt
         }
 
         public void SetCanReceiveEntities(bool canReceiveEntities) => CanReceiveEntities = canReceiveEntities;
-        public void Disconnect() { DisconnectReason = UdpConnectionDisconnectReason.Disconnected; BoltStandIn.RemoveConnection(ConnectionId); }
+        public void Disconnect() { DisconnectReason = UdpConnectionDisconnectReason.Disconnected; if (BoltNetwork._connections.Contains(this)) BoltStandIn.RemoveConnection(ConnectionId); }
         public override string ToString() => "[Connection " + ConnectionId + " " + RemoteEndPoint + "]";
     }
 

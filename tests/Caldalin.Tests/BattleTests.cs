@@ -162,7 +162,7 @@ namespace Caldalin.Tests
             var maps = DM.ContentDatabase.Instance().Maps;
             var map = new MapAsset { MapName = "VoteMap", m_MapType = MapAsset.MapType.Main, m_mapIndex = 41 };
             var settings = ServiceLocator.GetService<ProjectMarsGameSettingsAsset>();
-            var (cap, budget, style) = (settings.UnitCap, settings.GameBudget, settings.ProjectMarsTurnStyle);
+            var (cap, budget, style, nbcBudget) = (settings.UnitCap, settings.GameBudget, settings.ProjectMarsTurnStyle, Nbc.maxBudget);
             maps.Add(map);
             try
             {
@@ -196,6 +196,7 @@ namespace Caldalin.Tests
             {
                 maps.Remove(map);
                 (settings.UnitCap, settings.GameBudget, settings.ProjectMarsTurnStyle) = (cap, budget, style);
+                (Nbc.maxBudget, Nbc.blindMode) = (nbcBudget, false);
             }
         }
     
@@ -411,6 +412,15 @@ namespace Caldalin.Tests
             }
         }
     
+        /// <summary>The expanded faction picker is opened; its grid of the game's factions.</summary>
+        private static FactionGrid Expanded()
+        {
+            var ui = new GameObject("Expanded").AddComponent<ExpandedFactionUI>();
+            (ui.LandfallFactionsGrid, ui.Factions) = (ui.gameObject.AddComponent<FactionGrid>(), DM.ContentDatabase.Instance().GetAllFactions().ToArray());
+            ui.PopulateFactions();
+            return ui.LandfallFactionsGrid;
+        }
+
         [Fact]
         public void SavedCustomAndModFactionsAreOfferedOnlineButNotInCampaignBlindModeHidesOnlyOtherTeams()
         {
@@ -426,17 +436,16 @@ namespace Caldalin.Tests
                 Room(GameRoomMode.Sandbox, 1);
                 Mode();
                 var bar = new GameObject("Bar").AddComponent<PlacementFactionBar>();
-                bar.Spawn(new[] { game, custom, mod }, false);
-                Assert.Equal(new[] { saved, custom, mod }, bar.factionButtons.Select(b => b.Faction).Concat(bar.Factions));
+                bar.Spawn(new[] { game }, false);
+                Assert.Same(saved, bar.factionButtons.Single().Faction);
                 var radial = new GameObject("Radial").AddComponent<BattleRadialMenu>();
                 radial.BuildCaches();
                 Assert.Equal(new IDatabaseEntity[] { game, custom, mod }, radial.Buttons.Select(b => b.CurrentData));
+                Assert.Equal(new[] { game, custom, mod }, Expanded().Factions);
 
                 Room(GameRoomMode.Campaign, 1);
                 Mode();
-                bar = new GameObject("Bar").AddComponent<PlacementFactionBar>();
-                bar.Spawn(new[] { game, custom }, false);
-                Assert.Equal(new[] { game }, bar.factionButtons.Select(b => b.Faction).Concat(bar.Factions));
+                Assert.Equal(new[] { game }, Expanded().Factions);
             }
             finally
             {
@@ -446,6 +455,8 @@ namespace Caldalin.Tests
             }
 
             Plugin.Host(1);
+            TABSSceneManager.LoadMap(new MapAsset { MapName = "BlindMap" });
+            EngineLoop.Frame();
             Nbc.blindMode = true;
             try
             {

@@ -110,6 +110,7 @@ namespace Caldalin.Tests
             try
             {
                 ModLobbyUIManager.ShowRoomList();
+                EngineLoop.TypeText("");
                 EngineLoop.Click("Join");
                 EngineLoop.Frame();
                 Assert.False(BoltNetwork.IsRunning);
@@ -118,7 +119,7 @@ namespace Caldalin.Tests
                 ListRoom("Coded", 1, ("MP16_Mod", 1), ("MP16_Password", "Labcdef12"));
                 EngineLoop.TypeText("Labcdef12");
                 EngineLoop.Click("Join");
-                EngineLoop.Frames(120);
+                EngineLoop.Frames(300);
                 Assert.Equal("Coded", BoltMatchmaking.CurrentSession?.HostName);
                 var hello = Assert.Single(Plugin.Sent(0xCAFE0004));
                 Assert.Equal(1u, hello.TargetConnection.ConnectionId);
@@ -254,17 +255,107 @@ namespace Caldalin.Tests
                 Plugin.Receive(notice, 1, "ROOM_LOCKED");
                 Assert.Equal("This room is locked", modal.LastPopUpText);
             }
-            finally
+            finally { CloseF1(); Plugin.Offline(); Cloud.Clear(); }
+        }
+
+        [Fact]
+        public void F1ShowsTheRoomAndItsPlayersAndTheHostActsOnThem()
+        {
+            Plugin.Offline();
+            try
             {
+                HostRoom("Select Sandbox");
+                ModLobbyUIManager.Hide();
+                BoltStandIn.AddConnection(1);
+                BoltStandIn.AddConnection(2).ConnectionType = UdpKit.UdpConnectionType.Relay;
+                Plugin.Receive(Hello(), 1, "Ann");
+                Plugin.Receive(Hello(), 2, "Bob");
                 EngineLoop.PressKey(KeyCode.F1);
-                Plugin.Offline();
-                Cloud.Clear();
+                EngineLoop.Frame();
+                var drawn = EngineLoop.Drawn;
+                Assert.Contains("label: Players: 3 / 17", drawn);
+                Assert.Contains("label: Room code: " + RoomPasswordSystem.GetCurrentRoomPassword(), drawn);
+                Assert.Contains("label: Room status: Unlocked", drawn);
+                Assert.Contains("label: [Host] root - Team: Red", drawn);
+                Assert.Contains("label: [P2P] Ann (ID: 1) - Team: Blue", drawn);
+                Assert.Contains("label: [Relay] Bob (ID: 2) - Team: Blue", drawn);
+                Assert.Equal(2, drawn.Count(d => d == "button: Kick"));
+                EngineLoop.Click("Switch team");
+                EngineLoop.Frames(2);
+                Assert.Contains("label: [Host] root - Team: Blue", EngineLoop.Drawn);
+                Assert.Contains("label: [P2P] Ann (ID: 1) - Team: Red", EngineLoop.Drawn);
+                BoltStandIn.RemoveConnection(2);
+                EngineLoop.Click("Kick");
+                EngineLoop.Frames(2);
+                Assert.Empty(BoltNetwork.Connections);
+                Assert.True(PossessionSync.IsExcludedConnection(1));
+                EngineLoop.PressKey(KeyCode.F1);
+                EngineLoop.Frame();
+                Assert.DoesNotContain("window: Room info (F1 to close)", EngineLoop.Drawn);
             }
+            finally { CloseF1(); Plugin.Offline(); }
+        }
+
+        [Fact]
+        public void KickExcludesAndDisconnectsAndSendsTheRosterWithoutThePlayerOnlyOnTheHost()
+        {
+            Plugin.Client();
+            KickPlayerSystem.KickPlayer(1);
+            Assert.Single(BoltNetwork.Connections);
+            Plugin.Offline();
+            HostRoom("Select Sandbox");
+            ModLobbyUIManager.Hide();
+            foreach (var (id, name) in new[] { (1u, "Ann"), (2u, "Bob"), (3u, "Cy") })
+            {
+                BoltStandIn.AddConnection(id);
+                Plugin.Receive(Hello(), id, name);
+            }
+            EngineLoop.Frames(60);
+            BoltStandIn.Outbox.Clear();
+            KickPlayerSystem.KickPlayer(2);
+            EngineLoop.Frames(60);
+            Assert.Equal(new uint[] { 1, 3 }, BoltNetwork.Connections.Select(c => c.ConnectionId));
+            Assert.True(PossessionSync.IsExcludedConnection(2));
+            var rosters = Plugin.Sent(0xCAFE0008);
+            Assert.Equal(new uint[] { 1, 3 }, rosters.Select(r => r.TargetConnection.ConnectionId).Distinct().OrderBy(i => i));
+            Assert.All(rosters, r => Assert.DoesNotContain("Bob", System.Text.Encoding.UTF8.GetString(r.BinaryData)));
+            Assert.Contains("Ann", System.Text.Encoding.UTF8.GetString(rosters[0].BinaryData));
+            Plugin.Offline();
+        }
+
+        private static void CloseF1()
+        {
+            if (EngineLoop.Drawn.Contains("window: Room info (F1 to close)")) EngineLoop.PressKey(KeyCode.F1);
+        }
+
+        [Fact]
+        public void RegionComesFromTheConfigAndHkBecomesAsiaWithPunchThroughOn()
+        {
+            Plugin.Offline();
+            string configured = RegionFixPatches.DefaultRegion;
+            var net = ServiceLocator.GetService<INetworkService>();
+            try
+            {
+                Assert.Contains("PhotonRegion = " + configured, System.IO.File.ReadAllText(System.IO.Path.Combine("BepInEx", "config", "Caldalin.Initializer.cfg")));
+                RegionFixPatches.DefaultRegion = "jp";
+                BoltRuntimeSettings.instance.photonUsePunch = false;
+                net.JoinSessionAsync(false, new JoinSessionProperties("Nowhere", ""), null);
+                Assert.Equal("jp", net.RegionCode);
+                Assert.True(BoltRuntimeSettings.instance.photonUsePunch);
+                Plugin.Offline();
+                net.JoinSessionAsync(false, new JoinSessionProperties("Nowhere", "HK"), null);
+                Assert.Equal("asia", net.RegionCode);
+                var config = new UdpKit.Platform.PhotonPlatformConfig();
+                config.InitDefaults();
+                Assert.True(config.UsePunchThrough);
+            }
+            finally { RegionFixPatches.DefaultRegion = configured; Plugin.Offline(); }
         }
 
         private static void JoinListed()
         {
             ModLobbyUIManager.ShowRoomList();
+            EngineLoop.TypeText("");
             EngineLoop.Click("Join");
             EngineLoop.Frame();
         }

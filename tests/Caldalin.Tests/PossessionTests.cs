@@ -29,12 +29,13 @@ namespace Caldalin.Tests
             return cam;
         }
 
-        static Unit Spawn(Team team, Vector3 at = default)
+        static Unit Spawn(Team team, Vector3 at = default, Action<Unit> build = null)
         {
             var unit = new UnitBlueprint().Spawn(at, Quaternion.identity, team);
             Keep(unit.gameObject);
             unit.data.mainRig = unit.gameObject.AddComponent<Rigidbody>();
             unit.gameObject.AddComponent<GeneralInput>();
+            build?.Invoke(unit);
             ServiceLocator.GetService<NetworkUnitsManager>().OnSpawnedUnit(unit);
             return unit;
         }
@@ -119,13 +120,18 @@ namespace Caldalin.Tests
 
         static void Near(Vector3 expected, Vector3 actual, float within = 0.001f) => Assert.True((expected - actual).magnitude < within, expected + " != " + actual);
 
-        static GameObject MainCamera(Vector3 forward)
+        static GameObject mainCamera;
+
+        // The battle's camera (kept: the game keeps its camera while the battle runs).
+        static void MainCamera(Vector3 forward)
         {
-            var go = Keep(new GameObject("Main Camera"));
-            go.AddComponent<Camera>();
-            go.AddComponent<MainCam>();
-            go.transform.rotation = Quaternion.LookRotation(forward);
-            return go;
+            if (mainCamera == null)
+            {
+                mainCamera = new GameObject("Main Camera");
+                mainCamera.AddComponent<Camera>();
+                mainCamera.AddComponent<MainCam>();
+            }
+            mainCamera.transform.rotation = Quaternion.LookRotation(forward);
         }
 
         // A tank: a body that turns toward its movement and a turret rig named "Top".
@@ -150,6 +156,18 @@ namespace Caldalin.Tests
             cannon.gameObject.AddComponent<ConfigurableJoint>().connectedBody = seed.data.mainRig;
             seed.spawnedObjects = new[] { cannon.gameObject };
             return cannon;
+        }
+
+        // A player skill on a 3 s cooldown that is ready.
+        static ConditionalEvent Skill(Unit unit)
+        {
+            var ce = unit.gameObject.AddComponent<ConditionalEvent>();
+            ce.data = unit.data;
+            ce.controllableByPlayer = true;
+            ce.events = new[] { new ConditionalEventInstance {
+                conditions = new[] { new EventCondition { conditionType = EventCondition.ConditionType.Cooldown, value = 3f, counter = 5f } },
+                moves = new[] { unit.gameObject.AddComponent<Move>() } } };
+            return ce;
         }
 
         [Fact]
@@ -383,6 +401,53 @@ namespace Caldalin.Tests
             Assert.True(cannon.api.IsRemotelyControlled);
             for (int i = 0; i < 40; i++) Command(cannon, 128, Vector3.right, 0, 1, Vector3.zero);
             Near(Vector3.right, cannon.data.lookDirectionIntent, 0.01f);
+        }
+    
+        [Fact]
+        public void HostCastsAPossessedUnitsSkillOnlyWhenItsPossessorAsksAndSendsItWithItsCooldown()
+        {
+            Plugin.Host(1);
+            Battle();
+            ConditionalEvent ce = null;
+            var unit = Spawn(Team.Blue, default, u => ce = Skill(u));
+            var move = ce.events[0].moves[0];
+            Enter(unit.InstanceId, 1, 1);
+            EngineLoop.Frames(2);
+            Assert.Equal(0, move.timesDone);
+
+            BoltStandIn.Outbox.Clear();
+            Command(unit, 130, Vector3.right, 0, 1);
+            Assert.NotEqual(0, move.timesDone);
+            var turnOn = SentOf<UnitTurnOnConditionalEvent>().First(e => e.BinaryData != null);
+            Assert.Equal((0, 0), (turnOn.ConditionalEventId, turnOn.InstanceEventId));
+            Assert.Equal(1, turnOn.BinaryData[8]);
+            Assert.Equal(0f, BitConverter.ToSingle(turnOn.BinaryData, 12));
+        }
+
+        [Fact]
+        public void APossessingClientAsksTheHostForItsSkillAndReplaysTheHostsCastWithItsCooldown()
+        {
+            Plugin.Client();
+            Plugin.Receive(Packet(0xCAFE0003u, 3), 1, "ID_SYNC");
+            var cam = Battle();
+            var unit = Spawn(PlayerTeamMapping.GetLocalPlayerTeam());
+            var ce = Skill(unit);
+            var move = ce.events[0].moves[0];
+            var entity = Replicate(unit, 46).entity;
+            cam.EnterUnit(unit);
+            EnterFromHost(unit.RemoteInstanceId, 3);
+            BoltStandIn.Outbox.Clear();
+
+            ce.CheckConditionsUpdate(false);
+            Assert.Equal(0, move.timesDone);
+            var query = SentOf<UnitAttackEvent>().Single(e => e.ForceWeapon == 130);
+            Assert.Same(entity, query.TargetEntity);
+            Assert.Equal(Vector3.right, query.ForceDirection);
+
+            var cast = UnitTurnOnConditionalEvent.Create(entity);
+            BoltStandIn.Deliver(cast, 1);
+            Assert.NotEqual(0, move.timesDone);
+            Assert.True(ce.events[0].conditions[0].counter <= 0f);
         }
     }
 }

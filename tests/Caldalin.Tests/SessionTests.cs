@@ -156,6 +156,7 @@ namespace Caldalin.Tests
                 Assert.Equal(0, bug.currentValue);
                 bug.SaveSettings();
                 Assert.Equal(1, profile.Values[bug.m_settingsKey]);
+                EngineLoop.Frames(60);
 
                 BoltNetwork.Shutdown();
                 Assert.False(bug.DisableChanges);
