@@ -449,5 +449,47 @@ namespace Caldalin.Tests
             Assert.NotEqual(0, move.timesDone);
             Assert.True(ce.events[0].conditions[0].counter <= 0f);
         }
+    
+        [Fact]
+        public void HostsOwnPossessionGoesToEveryClientAsPossessorZero()
+        {
+            Plugin.Host(1, 2);
+            var cam = Battle();
+            var unit = Spawn(PlayerTeamMapping.GetLocalPlayerTeam());
+            cam.EnterUnit(unit);
+            var enter = SentOf<UnitEnterPossessionEvent>();
+            Assert.Equal(new uint[] { 1, 2 }, enter.Select(e => e.TargetConnection.ConnectionId).OrderBy(c => c));
+            Assert.All(enter, e => Assert.Equal(0u, BitConverter.ToUInt32(e.BinaryData, 0)));
+            cam.ExitUnit();
+            Assert.Equal(2, SentOf<UnitExitPossessionEvent>().Length);
+        }
+
+        [Fact]
+        public void AClientCannotPossessAUnitAnotherPlayerHolds()
+        {
+            Plugin.Client();
+            Plugin.Receive(Packet(0xCAFE0003u, 3), 1, "ID_SYNC");
+            var cam = Battle();
+            var unit = Spawn(PlayerTeamMapping.GetLocalPlayerTeam());
+            unit.RemoteInstanceId = 900;
+            EnterFromHost(900, 2);
+            BoltStandIn.Outbox.Clear();
+            cam.EnterUnit(unit);
+            Assert.Null(cam.currentUnit);
+            Assert.Empty(SentOf<UnitEnterPossessionEvent>());
+        }
+
+        [Fact]
+        public void ACutShortRosterIsIgnoredAndAMarkerIsNeverTakenForAName()
+        {
+            Plugin.Client();
+            Plugin.Receive(Roster((0, "Hal"), (2, "Bob")), 1, "PLAYER_ROSTER");
+            var cut = Roster((0, "Hal"), (2, "Eve"));
+            Plugin.Receive(cut.Take(cut.Length - 2).ToArray(), 1, "PLAYER_ROSTER");
+            Assert.Equal("Bob", PossessionSync.GetPlayerNameFromEvent(2));
+            Plugin.Receive(Roster((0, "Hal"), (2, "ID_SYNC")), 1, "PLAYER_ROSTER");
+            Assert.Null(PossessionSync.GetPlayerNameFromEvent(2));
+            Assert.Equal("Hal", PossessionSync.GetPlayerNameFromEvent(0));
+        }
     }
 }
