@@ -411,6 +411,8 @@ namespace TFBGames
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnEvent(UnitTurnOnConditionalEvent turnOnEvent)
         {
+            // Only remote copies play it: the owner has already turned the event on.
+            if (entity.IsOwner) return;
             if (m_conditionalEvents.TryGetValue(turnOnEvent.ConditionalEventId, out ConditionalEventInfo info)) info.ConditionalEvent.TurnOnEvent(turnOnEvent.InstanceEventId);
         }
 

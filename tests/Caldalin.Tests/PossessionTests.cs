@@ -80,14 +80,6 @@ namespace Caldalin.Tests
                 BitConverter.GetBytes(p.id).Concat(new byte[] { 1 }).Concat(BitConverter.GetBytes(p.name.Length))
                     .Concat(System.Text.Encoding.UTF8.GetBytes(p.name)))).ToArray();
 
-        static void EnterFromHost(int unitId, uint possessor)
-        {
-            var ev = UnitEnterPossessionEvent.Create(GlobalTargets.OnlyServer);
-            ev.UnitInstanceId = unitId;
-            ev.BinaryData = BitConverter.GetBytes(possessor);
-            BoltStandIn.Deliver(ev, 1);
-        }
-
         // On a client: the server's networked entity of a unit this client placed, linked the way the game links it.
         static NetworkUnit Replicate(Unit unit, ushort smallId)
         {
@@ -264,16 +256,13 @@ namespace Caldalin.Tests
                 Battle();
                 var unit = Spawn(Team.Blue);
                 unit.RemoteInstanceId = 800;
-                EnterFromHost(800, 2);
+                Enter(800, 1, 2);
                 EngineLoop.Frame();
                 var plate = UnityEngine.Object.FindObjectsOfType<PossessorNamePlate>().Single(p => p.name == "Caldalin_PossessorName_" + unit.InstanceId);
                 Assert.Equal("Bob", plate.GetComponentInChildren<UnityEngine.UI.Text>().text);
                 Assert.Equal(0.024f, plate.transform.localScale.x, 4);
 
-                var exit = UnitExitPossessionEvent.Create(GlobalTargets.OnlyServer);
-                exit.UnitInstanceId = 800;
-                exit.BinaryData = BitConverter.GetBytes(2u);
-                BoltStandIn.Deliver(exit, 1);
+                Exit(800, 1, 2);
                 EngineLoop.Frame();
                 Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<PossessorNamePlate>(), p => p.name == plate.name);
             }
@@ -359,7 +348,7 @@ namespace Caldalin.Tests
             var turret = Tank(PlayerTeamMapping.GetLocalPlayerTeam(), out var tank);
             Replicate(tank, 43);
             cam.EnterUnit(tank);
-            EnterFromHost(tank.RemoteInstanceId, 3);
+            Enter(tank.RemoteInstanceId, 1, 3);
             BoltStandIn.Outbox.Clear();
             EngineLoop.Frames(60);
             Near(new Vector3(-1, 0, 0), turret.transform.forward, 0.05f);
@@ -379,7 +368,7 @@ namespace Caldalin.Tests
             Replicate(seed, 44);
             var cannonEntity = Replicate(cannon, 45).entity;
             cam.EnterUnit(seed);
-            EnterFromHost(seed.RemoteInstanceId, 3);
+            Enter(seed.RemoteInstanceId, 1, 3);
             BoltStandIn.Outbox.Clear();
             EngineLoop.Frames(3);
             Assert.False(cannon.SyncTransforms);
@@ -435,7 +424,7 @@ namespace Caldalin.Tests
             var move = ce.events[0].moves[0];
             var entity = Replicate(unit, 46).entity;
             cam.EnterUnit(unit);
-            EnterFromHost(unit.RemoteInstanceId, 3);
+            Enter(unit.RemoteInstanceId, 1, 3);
             BoltStandIn.Outbox.Clear();
 
             ce.CheckConditionsUpdate(false);
@@ -472,7 +461,7 @@ namespace Caldalin.Tests
             var cam = Battle();
             var unit = Spawn(PlayerTeamMapping.GetLocalPlayerTeam());
             unit.RemoteInstanceId = 900;
-            EnterFromHost(900, 2);
+            Enter(900, 1, 2);
             BoltStandIn.Outbox.Clear();
             cam.EnterUnit(unit);
             Assert.Null(cam.currentUnit);
