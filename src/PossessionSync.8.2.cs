@@ -651,8 +651,7 @@ namespace Caldalin
         private static Camera ResolveMainCam()
         {
             // Prefers the game's own camera and falls back to Camera.main when that is missing.
-            var mainCam = Landfall.TABC.MainCam.instance;
-            var tabsCamera = mainCam != null ? mainCam.cam : null;
+            var tabsCamera = Landfall.TABC.MainCam.instance?.cam;
             return tabsCamera != null ? tabsCamera : Camera.main;
         }
     }

@@ -7,8 +7,8 @@ namespace Landfall.TABC
     public class MainCam : MonoBehaviour
     {
         public static MainCam instance;
-        public Camera cam => GetComponent<Camera>();
-        public void Awake() { instance = this; }
+        public Camera cam;
+        public void Awake() { instance = this; cam = GetComponent<Camera>(); }
     }
 }
 
