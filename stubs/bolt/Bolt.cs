@@ -53,7 +53,7 @@ namespace Photon.Bolt
         public UdpConnectionDisconnectReason DisconnectReason { get; internal set; }
         public UdpEndPoint RemoteEndPoint { get; }
         public bool CanReceiveEntities { get; private set; } = true;
-        internal BoltConnection(uint connectionId) { ConnectionId = connectionId; RemoteEndPoint = new UdpEndPoint(0x0A000000u | connectionId, 27000); }
+        internal BoltConnection(uint connectionId) { ConnectionId = connectionId; RemoteEndPoint = new UdpEndPoint(0x7F000000u | connectionId, 27000); }
 
         // True while the local scene is still being loaded.
         public bool IsLoadingMap
