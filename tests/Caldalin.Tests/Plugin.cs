@@ -17,6 +17,9 @@ namespace Caldalin.Tests
         {
             if (started) return;
             started = true;
+            // The two other plug-ins are installed and load first, as BepInEx orders soft dependencies.
+            new GameObject("FourTeams").AddComponent<Lilzalupa.FourTeams.Plugin>();
+            BepInEx.Bootstrap.Chainloader.PluginInfos["Mod_Name.MultiTeam"] = new BepInEx.PluginInfo();
             new GameObject("Caldalin").AddComponent<CaldalinInitializer>();
             EngineLoop.Frame();
         }

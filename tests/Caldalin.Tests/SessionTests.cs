@@ -4,6 +4,7 @@ using System.Text;
 using DM;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
+using Landfall.TABS.GameState;
 using Photon.Bolt;
 using Photon.Bolt.Matchmaking;
 using TFBGames;
@@ -200,11 +201,6 @@ namespace Caldalin.Tests
                 Assert.Equal(new[] { Team.Red, Team.Blue, Team.Blue }, new uint[] { 0, 1, 2 }.Select(PlayerTeamMapping.GetPlayerTeam));
                 Assert.Equal(Team.Red, Service.PlayerTeam);
                 ModLobbyUIManager.ShowLobby();
-                EngineLoop.Frame();
-                Assert.Contains("label: 4 teams needs the FourTeams mod", EngineLoop.Drawn);
-                TeamConfig.HostSetCount(4);
-                Assert.Equal(2, TeamConfig.Count);
-
                 EngineLoop.Click("B");
                 EngineLoop.Frame();
                 Assert.Equal(Team.Blue, PlayerTeamMapping.GetPlayerTeam(0));
@@ -219,6 +215,35 @@ namespace Caldalin.Tests
                 Assert.All(rosters.GroupBy(e => e.TargetConnection).Select(g => g.Last()), e => Assert.Equal(1, e.BinaryData[12]));
             }
             finally { ModLobbyUIManager.Hide(); }
+        }
+
+        [Fact]
+        public void UseFourTeamsReachesClientsAndTheFourTeamsSwitchFollowsTheRoomInPlacement()
+        {
+            var four = Lilzalupa.FourTeams.Plugin.Instance;
+            Room(GameRoomMode.Sandbox, 1);
+            try
+            {
+                ModLobbyUIManager.ShowLobby();
+                EngineLoop.Click("Use 4 teams");
+                EngineLoop.Frame();
+                Assert.Equal(4, TeamConfig.Count);
+                Assert.Equal(4, RoomToken[TeamConfig.RoomKey]);
+                Assert.Contains(Plugin.Sent(0xCAFE000A), e => e.TargetConnection.ConnectionId == 1 && e.BinaryData.SequenceEqual(Packet(0xCAFE000Au, 0, 4)));
+                four.ToggleMode();
+                Assert.False(four.FourEnabled);
+                int aliveTeams = Mod_Name.MultiTeamBattlePatches.AliveTeamsCacheVersion;
+                ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
+                EngineLoop.Frames(40);
+                Assert.True(four.FourEnabled);
+                Assert.True(Mod_Name.MultiTeamBattlePatches.AliveTeamsCacheVersion > aliveTeams);
+            }
+            finally
+            {
+                ModLobbyUIManager.Hide();
+                TeamConfig.Reset();
+                if (four.FourEnabled) { Plugin.Offline(); four.ToggleMode(); }
+            }
         }
 
         [Fact]
