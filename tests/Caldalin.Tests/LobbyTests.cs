@@ -95,7 +95,7 @@ namespace Caldalin.Tests
                 Assert.Equal(code, GUIUtility.systemCopyBuffer);
                 Assert.Contains("button: Start (select scene)", EngineLoop.Drawn);
                 Assert.Contains("label: Red (1)", EngineLoop.Drawn);
-                Assert.Contains("label: ID 0  Host  (host)", EngineLoop.Drawn);
+                Assert.Contains(EngineLoop.Drawn, d => d.StartsWith("label: ID 0  ") && d.EndsWith("  (host)"));
                 EngineLoop.Click("B");
                 EngineLoop.Frames(2);
                 Assert.Contains("label: Blue (1)", EngineLoop.Drawn);

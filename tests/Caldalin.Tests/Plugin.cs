@@ -1,10 +1,13 @@
 using System;
 using System.Linq;
+using System.Collections.Generic;
 using Photon.Bolt;
 using UnityEngine;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Caldalin.Tests.ByName", "Caldalin.Tests")]
 
 namespace Caldalin.Tests
 {
@@ -66,5 +69,12 @@ namespace Caldalin.Tests
             BoltStandIn.Outbox.OfType<PlayerInfoEvent>()
                 .Where(e => e.BinaryData != null && e.BinaryData.Length >= 4 && BitConverter.ToUInt32(e.BinaryData, 0) == packetType)
                 .ToArray();
+    }
+
+    /// <summary>The test classes run in one fixed order, since they share the plug-in's state.</summary>
+    public class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+            testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
     }
 }

@@ -233,6 +233,7 @@ namespace Caldalin.Tests
                 four.ToggleMode();
                 Assert.False(four.FourEnabled);
                 int aliveTeams = Mod_Name.MultiTeamBattlePatches.AliveTeamsCacheVersion;
+                TABSSceneManager.LoadMap(new MapAsset { MapName = "Map" });
                 ServiceLocator.GetService<GameStateManager>().EnterPlacementState();
                 EngineLoop.Frames(40);
                 Assert.True(four.FourEnabled);

@@ -163,7 +163,7 @@ namespace Caldalin.Tests
             Assert.Equal(4, feed.Count);
             Assert.Equal("label: <color=#FF3838>Player1</color> accidentally killed <color=#408CFF>Player2</color>", feed[0]);
             Assert.Equal("label: <color=#408CFF>Player2</color> died accidentally", feed[1]);
-            EngineLoop.Frames(600);
+            EngineLoop.Frames(601);
             Assert.Empty(Feed);
         }
 
