@@ -1,6 +1,6 @@
 // The start: does the game's part and no more. It starts the stand-in engine, loads the plug-in as
-// BepInEx does (a GameObject with each BepInPlugin class, so Awake runs) and runs frames, printing
-// the log. Lines on standard input drive a session:
+// BepInEx does (a GameObject with each BepInPlugin class, so Awake runs), opens the game's main menu
+// and runs frames, printing the log. Lines on standard input drive a session:
 //   host | join | connect N | disconnect N | key KEY | click TEXT | type TEXT | frames N | screen | quit
 using System;
 using System.Linq;
@@ -8,6 +8,7 @@ using System.Reflection;
 using BepInEx;
 using Photon.Bolt;
 using UnityEngine;
+using UnityEngine.UI;
 
 internal static class Program
 {
@@ -16,6 +17,7 @@ internal static class Program
         var plugin = Assembly.Load("Caldalin");
         foreach (var type in plugin.GetTypes().Where(t => t.GetCustomAttribute<BepInPlugin>() != null))
             new GameObject(type.Name).AddComponent(type);
+        new GameObject("MainMenu").AddComponent<MainMenuButtons>();
         EngineLoop.Frames(10);
 
         string line;
@@ -30,7 +32,13 @@ internal static class Program
                 case "connect": BoltStandIn.AddConnection(uint.Parse(arg)); break;
                 case "disconnect": BoltStandIn.RemoveConnection(uint.Parse(arg)); break;
                 case "key": EngineLoop.PressKey(Enum.Parse<KeyCode>(arg, true)); break;
-                case "click": EngineLoop.Click(arg); break;
+                case "click":
+                    EngineLoop.Click(arg);
+                    // The main menu's buttons are the game's own (uGUI), clicked by their label.
+                    foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>()
+                                 .Where(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == arg).ToArray())
+                        button.onClick.Invoke();
+                    break;
                 case "type": EngineLoop.TypeText(arg); break;
                 case "frames": EngineLoop.Frames(int.Parse(arg)); continue;
                 case "screen": foreach (var drawn in EngineLoop.Drawn) Console.WriteLine(drawn); continue;

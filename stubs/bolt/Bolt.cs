@@ -400,7 +400,7 @@ namespace Photon.Bolt.Matchmaking
         {
             if (!BoltNetwork.IsServer) throw new InvalidOperationException("only a running server can create a session");
             UdpSocket socket = BoltNetwork._udpSocket;
-            int max = (BoltCore._config ?? new BoltConfig()).serverConnectionLimit + 1;
+            int max = (BoltCore._config ?? new BoltConfig()).serverConnectionLimit;
             socket.sessionManager.CurrentSession = socket.platform.CreateSession(sessionID, token, max);
             socket.SetHostInfo(sessionID, false, token, null);
         }

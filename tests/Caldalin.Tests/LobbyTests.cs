@@ -205,12 +205,12 @@ namespace Caldalin.Tests
 
                 Plugin.Offline();
                 ServiceLocator.GetService<INetworkService>().CreateSessionAsync(new CreateSessionProperties(MapAsset.MapType.Main, 0, false, false), null);
-                for (uint id = 1; id <= 15; id++) BoltStandIn.AddConnection(id);
+                for (uint id = 1; id <= 14; id++) BoltStandIn.AddConnection(id);
                 room = PhotonPoller.Instance.LoadBalancerClient.CurrentRoom;
                 Assert.True(room.IsOpen);
-                BoltStandIn.AddConnection(16);
+                BoltStandIn.AddConnection(15);
                 Assert.False(room.IsOpen);
-                BoltStandIn.RemoveConnection(16);
+                BoltStandIn.RemoveConnection(15);
                 EngineLoop.Frames(130);
                 Assert.True(room.IsOpen);
                 Assert.True(room.IsVisible);
@@ -273,7 +273,7 @@ namespace Caldalin.Tests
                 EngineLoop.PressKey(KeyCode.F1);
                 EngineLoop.Frame();
                 var drawn = EngineLoop.Drawn;
-                Assert.Contains("label: Players: 3 / 17", drawn);
+                Assert.Contains("label: Players: 3 / 16", drawn);
                 Assert.Contains("label: Room code: " + RoomPasswordSystem.GetCurrentRoomPassword(), drawn);
                 Assert.Contains("label: Room status: Unlocked", drawn);
                 Assert.Contains("label: [Host] root - Team: Red", drawn);
