@@ -115,9 +115,9 @@ namespace Caldalin
         /// <summary>
         /// Tab handler. An online client never runs the original, so it cannot abandon the fight.
         /// On the host, a battle in progress asks for confirmation; otherwise the campaign may
-        /// continue after a win, else everyone returns to placement. Setting __runOriginal as well
-        /// as returning false also lets later prefixes see that the original is skipped. When
-        /// neither client nor server, the original runs.
+        /// continue after a win, else everyone returns to placement. Returning false also lets later
+        /// prefixes see that the original is skipped. When neither client nor server, the original
+        /// runs.
         /// </summary>
         private static bool RequestEndBattlePrefix(OnlineMultiplayerGameMode __instance, bool __runOriginal)
         {

@@ -23,7 +23,7 @@ namespace Caldalin
         }
 
         /// <summary>
-        /// Setting __runOriginal and returning false both stop the original EnterUnit.
+        /// Returning false stops the original EnterUnit.
         /// </summary>
         private static bool EnterUnitPrefix(Unit unitAPI, bool __runOriginal)
         {

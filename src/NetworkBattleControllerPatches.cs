@@ -841,7 +841,7 @@ namespace Caldalin
             // 如果已在 PlacementState，跳过重复调用
             if (__instance.GameState == GameState.PlacementState)
             {
-                // Setting __runOriginal and returning false each skip the original.
+                // Returning false skips the original.
                 __runOriginal = false;
                 return false;
             }

@@ -463,8 +463,7 @@ namespace Caldalin
                 {
                     if (mappedUnit.data == null || !mappedUnit.data.Dead)
                     {
-                        // __runOriginal is set as well as returning false, so the original is
-                        // skipped even if another prefix returns true.
+                        // Returning false skips the original even if another prefix returns true.
                         __runOriginal = false;
                         Debug.Log($"[Caldalin] ExitUnit: 拦截误退出，重新附身 mapped={mappedUnit.InstanceId} remote={mappedUnit.RemoteInstanceId}");
                         TryLocalEnterUnit(mappedUnit);

@@ -126,8 +126,8 @@ namespace Caldalin
         }
 
         /// <summary>
-        /// Host-side gate for remote delete requests. Returning false and clearing __runOriginal
-        /// stops the original handler. Any exception lets it run unchanged.
+        /// Host-side gate for remote delete requests. Returning false stops the original
+        /// handler. Any exception lets it run unchanged.
         /// </summary>
         private static bool OnRemoveUnitEventPrefix(NetworkUnitsManager __instance, RemoveUnitEvent removeEvent, bool __runOriginal)
         {

@@ -427,7 +427,7 @@ internal static class UnitSpawnerPatches
     }
 
     /// <summary>
-    /// Sets __runOriginal as well as returning false, so the original stays skipped for guests.
+    /// Returns false, so the original stays skipped for guests.
     /// </summary>
     private static bool UnitSpawnerSpawnPrefix(UnitSpawner __instance, bool __runOriginal)
     {

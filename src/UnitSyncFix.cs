@@ -893,7 +893,7 @@ namespace Caldalin
                 if (WaitingToSpawnLocalCopyState == null || NetworkUnitSetStateMethod == null)
                     return true;
 
-                // Both __runOriginal and the false return skip the original.
+                // The false return skips the original.
                 __runOriginal = false;
                 NetworkUnitSetStateMethod.Invoke(__instance, new object[] { WaitingToSpawnLocalCopyState });
                 return false;
