@@ -139,13 +139,13 @@ namespace Caldalin.Tests
         [Fact]
         public void AJoiningClientSwitchesModeAfterAMomentLocksItsBugSettingsAndGetsThemBackOnLeave()
         {
+            Plugin.Offline();
             var bug = ServiceLocator.GetService<GlobalSettingsHandler>().BugsSettings[0];
             var profile = ServiceLocator.GetService<SettingsProfileManager>().CurrentSettingsProfile;
             try
             {
                 profile.Values[bug.m_settingsKey] = 1;
                 bug.currentValue = 1;
-                Plugin.Offline();
                 Modes.SetGameMode<MainMenuGameMode>();
                 JoinedClient(1);
                 EngineLoop.Frames(20);
@@ -220,8 +220,8 @@ namespace Caldalin.Tests
         [Fact]
         public void UseFourTeamsReachesClientsAndTheFourTeamsSwitchFollowsTheRoomInPlacement()
         {
-            var four = Lilzalupa.FourTeams.Plugin.Instance;
             Room(GameRoomMode.Sandbox, 1);
+            var four = Lilzalupa.FourTeams.Plugin.Instance;
             try
             {
                 ModLobbyUIManager.ShowLobby();
