@@ -34,7 +34,7 @@ internal static class Program
                 case "key": EngineLoop.PressKey(Enum.Parse<KeyCode>(arg, true)); break;
                 case "click":
                     EngineLoop.Click(arg);
-                    // The main menu's buttons are the game's own (uGUI), clicked by their label.
+                    // The game's own buttons (uGUI: main menu, placement screen) are clicked by their label.
                     foreach (var button in UnityEngine.Object.FindObjectsOfType<Button>()
                                  .Where(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == arg).ToArray())
                         button.onClick.Invoke();

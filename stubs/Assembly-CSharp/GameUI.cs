@@ -59,7 +59,7 @@ namespace UIStateManager
 
 namespace DM
 {
-    // The game's content: unit blueprints, factions, maps and campaigns, filled by whoever builds the game world.
+    // The game's content: unit blueprints, factions, maps and campaigns.
     public class ContentDatabase
     {
         static readonly ContentDatabase instance = new ContentDatabase();
@@ -69,6 +69,26 @@ namespace DM
         public readonly List<TABSCampaignAsset> Campaigns = new List<TABSCampaignAsset>();
 
         public static ContentDatabase Instance() => instance;
+
+        // Blank placeholder content: the units the plug-in names (with their shop costs), one faction
+        // holding them, three maps for each of the map picker's tabs and one campaign of two levels.
+        ContentDatabase()
+        {
+            string[] units = { "UNIT_FARMER", "UNIT_SQUIRE", "UNIT_ARCHER", "UNIT_KNIGHT", "UNIT_JOUSTER", "UNIT_KING", "UNIT_TRIBAL_CLUB" };
+            int[] costs = { 10, 20, 30, 50, 80, 150, 100 };
+            for (int i = 0; i < units.Length; i++)
+                UnitBlueprints.Add(new UnitBlueprint { Cost = costs[i], Entity = { GUID = new DatabaseID(DatabaseID._LANDFALL_CONTENT, 1 + i), Name = units[i] } });
+            Factions.Add(new Faction { Units = UnitBlueprints.ToArray(), Entity = { GUID = new DatabaseID(DatabaseID._LANDFALL_CONTENT, 1), Name = "FACTION_PLACEHOLDER" } });
+            foreach (MapAsset.MapType type in new[] { MapAsset.MapType.Main, MapAsset.MapType.SimMap })
+                for (int i = 0; i < 3; i++)
+                    Maps.Add(new MapAsset { MapName = type + "_" + i, m_MapType = type, m_mapIndex = i, Entity = { GUID = new DatabaseID(DatabaseID._LANDFALL_CONTENT, Maps.Count + 1), Name = type + " map " + (i + 1) } });
+            TABSCampaignLevelAsset Level(int index) => new TABSCampaignLevelAsset
+            {
+                MapAsset = Maps[index], AllowedFactions = Factions.ToArray(), AllowedUnits = UnitBlueprints.ToArray(), m_budget = 500,
+                Entity = { GUID = new DatabaseID(DatabaseID._LANDFALL_CONTENT, 1 + index), Name = "Level " + (index + 1) },
+            };
+            Campaigns.Add(new TABSCampaignAsset { LevelsInCampaign = new[] { Level(0), Level(1) }, Entity = { GUID = new DatabaseID(DatabaseID._LANDFALL_CONTENT, 1), Name = "CAMPAIGN_PLACEHOLDER" } });
+        }
 
         public IEnumerable<UnitBlueprint> GetAllUnitBlueprints() => UnitBlueprints;
         public UnitBlueprint GetUnitBlueprint(DatabaseID id) => UnitBlueprints.FirstOrDefault(b => b.Entity.GUID == id);

@@ -75,8 +75,12 @@ public static class TABSSceneManager
     static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         if (mode == LoadSceneMode.Single) { inMainMenu = scene.name == MainMenuScene; inGameScene = false; }
-        if (scene.name == GameScene) inGameScene = true;
         if (mode == LoadSceneMode.Additive || inMainMenu) IsLoading = false;
+        if (scene.name != GameScene) return;
+        // The battle scene: the placement screen and the online battle controller.
+        inGameScene = true;
+        new GameObject("PlacementUI").AddComponent<PlacementUI>();
+        ServiceLocator.GetService<NetworkBattleController>();
     }
 }
 
@@ -130,10 +134,13 @@ public class MainMenuButtons : UIComponentMainMenu
         RebuildNavigation();
     }
 
-    Button AddButton(string objectName, string label)
+    Button AddButton(string objectName, string label) => AddButton(m_ButtonsContainer, objectName, label);
+
+    // A uGUI button under the parent, with its label as a LocalizeText.
+    public static Button AddButton(Transform parent, string objectName, string label)
     {
         var go = new GameObject(objectName);
-        go.transform.SetParent(m_ButtonsContainer, false);
+        go.transform.SetParent(parent, false);
         var text = new GameObject("Text").AddComponent<LocalizeText>();
         text.transform.SetParent(go.transform, false);
         text.LocaleID = label;

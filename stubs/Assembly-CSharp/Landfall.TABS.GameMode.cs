@@ -258,6 +258,8 @@ namespace Landfall.TABS
         public bool UIShown, OpposingTeamHidden;
         public Dictionary<Team, string> BudgetTexts = new Dictionary<Team, string>(), CountTexts = new Dictionary<Team, string>();
 
+        void Awake() { MainMenuButtons.AddButton(transform, "StartBattleButton", "Start battle").onClick.AddListener(StartBattle); }
+
         public void SetBudgetText(Team team, int budget) { BudgetTexts[team] = budget.ToString(); }
         public void SetCountText(Team team, int count, int? max) { CountTexts[team] = max.HasValue ? count + "/" + max.Value : count.ToString(); }
 

@@ -80,12 +80,16 @@ namespace TFBGames
         {
             m_projectMarsGameSettings = ServiceLocator.GetService<ProjectMarsGameSettingsAsset>();
             m_settingsProfileManager = ServiceLocator.GetService<SettingsProfileManager>();
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => { if (scene.name == TABSSceneManager.GameScene) m_phase = NetworkGamePhase.None; };
         }
 
-        // Once the battle scene is loaded, this side is ready for placement.
+        // After a map load, the first placement begins once every peer is in the battle scene
+        // (no connection is still loading the map).
         void Update()
         {
-            if (BoltNetwork.IsRunning && m_phase == NetworkGamePhase.None && TABSSceneManager.IsInGameScene()) SetReadyForPlacement();
+            if (!BoltNetwork.IsRunning || m_phase != NetworkGamePhase.None || !TABSSceneManager.IsInGameScene() || BoltNetwork.Connections.Any(c => c.IsLoadingMap)) return;
+            SetPhase(NetworkGamePhase.ReadyForPlacement);
+            OnBothPlayersInBattleScene();
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -95,6 +99,7 @@ namespace TFBGames
             ServiceLocator.GetService<NetworkPhaseCourier>().SendGamePhaseEvent(phase);
         }
 
+        // The automatic return to placement after a battle.
         [MethodImpl(MethodImplOptions.NoInlining)]
         void SetReadyForPlacement()
         {

@@ -18,13 +18,17 @@ namespace Caldalin.Tests
         private static GameStateManager Gsm => ServiceLocator.GetService<GameStateManager>();
         private static NetworkBattleController Nbc => ServiceLocator.GetService<NetworkBattleController>();
 
-        /// <summary>A new round: the game's StartPlacementEvent reaches everyone and placement starts.</summary>
-        private static void NewRound()
+        /// <summary>A new round in the online mode: a map loads and placement begins (on a client when the host's StartPlacementEvent arrives).</summary>
+        private static OnlineMultiplayerGameMode NewRound()
         {
             Gsm.EnterNoneState();
-            Assert.NotNull(Nbc);
-            StartPlacementEvent.Create(GlobalTargets.Everyone).Send();
+            TABSSceneManager.LoadMap(DM.ContentDatabase.Instance().GetMapAssetByTypeAndMapIndex(MapAsset.MapType.Main, 0));
+            var mode = Mode();
+            EngineLoop.Frame();
+            if (BoltNetwork.IsClient) BoltStandIn.Deliver(StartPlacementEvent.Create(GlobalTargets.Everyone), 1);
+            Assert.Equal(GameState.PlacementState, Gsm.GameState);
             BoltStandIn.Outbox.Clear();
+            return mode;
         }
 
         private static OnlineMultiplayerGameMode Mode()
@@ -126,8 +130,7 @@ namespace Caldalin.Tests
         public void HostTabAsksRestartAndYesSendsEveryoneToPlacementClientTabIsBlocked()
         {
             Plugin.Host(1);
-            var mode = Mode();
-            NewRound();
+            var mode = NewRound();
             Gsm.EnterBattleState();
             BoltStandIn.Outbox.Clear();
             var modal = ServiceLocator.GetService<ModalPanel>();
@@ -144,8 +147,7 @@ namespace Caldalin.Tests
             Assert.Same(layoutUnit.Reference, mode.Brush.PlacedUnits.Last().RuntimeReference);
 
             Plugin.Client();
-            mode = Mode();
-            NewRound();
+            mode = NewRound();
             Gsm.EnterBattleState();
             mode.RequestEndBattle();
             Assert.Equal(GameState.BattleState, Gsm.GameState);
@@ -206,26 +208,19 @@ namespace Caldalin.Tests
         [Fact]
         public void HostPicksCampaignPlaysLevelsInOrderWithTheirFactionsAndClientsFollow()
         {
-            var db = DM.ContentDatabase.Instance();
-            var (allowed, other) = (new UnitBlueprint(), new UnitBlueprint());
-            var faction = new Faction { Entity = { GUID = new DatabaseID(0, 9101) }, Units = new[] { allowed } };
+            var levels = DM.ContentDatabase.Instance().GetAllCampaigns().Single().LevelsInCampaign;
+            var faction = levels[0].AllowedFactions.Single();
+            var (allowed, other) = (faction.Units[0], new UnitBlueprint());
             var otherFaction = new Faction { Entity = { GUID = new DatabaseID(0, 9102) }, Units = new[] { other } };
-            var maps = new[] { 51, 52 }.Select(i => new MapAsset { MapName = "Level" + i, m_mapIndex = i }).ToArray();
-            var levels = maps.Select(m => new TABSCampaignLevelAsset { MapAsset = m, AllowedFactions = new[] { faction }, AllowedUnits = new[] { allowed } }).ToArray();
-            var campaign = new TABSCampaignAsset { Entity = { Name = "Campaign", GUID = new DatabaseID(0, 9100) }, LevelsInCampaign = levels };
-            db.Maps.AddRange(maps);
-            db.Factions.AddRange(new[] { faction, otherFaction });
-            db.Campaigns.Add(campaign);
             try
             {
-                Plugin.Host(1);
-                GameRoomModeState.Select(GameRoomMode.Campaign);
+                Room(GameRoomMode.Campaign, 1);
                 CampaignModeSystem.ShowCampaignPicker(CampaignModeSystem.HostStartCampaign);
                 EngineLoop.Frame();
                 EngineLoop.Click(ModL10n.T("select"));
                 EngineLoop.Frames(5);
-                Assert.Same(maps[0], TABSSceneManager.CurrentLoadedMap);
-                Assert.Equal(CampaignState(9100, 0), Plugin.Sent(0xCAFE000B).Last(e => e.PlayerName == "CAMP_STATE").BinaryData);
+                Assert.Same(levels[0].MapAsset, TABSSceneManager.CurrentLoadedMap);
+                Assert.Equal(CampaignState(1, 0), Plugin.Sent(0xCAFE000B).Last(e => e.PlayerName == "CAMP_STATE").BinaryData);
 
                 var bar = new GameObject("Bar").AddComponent<PlacementFactionBar>();
                 bar.Factions.AddRange(new[] { faction, otherFaction });
@@ -242,18 +237,15 @@ namespace Caldalin.Tests
                 mode.BeginEndingMatch(Team.Red);
                 mode.RequestEndBattle();
                 EngineLoop.Frames(5);
-                Assert.Same(maps[1], TABSSceneManager.CurrentLoadedMap);
-                Assert.Equal(CampaignState(9100, 1), Plugin.Sent(0xCAFE000B).Last(e => e.PlayerName == "CAMP_STATE").BinaryData);
+                Assert.Same(levels[1].MapAsset, TABSSceneManager.CurrentLoadedMap);
+                Assert.Equal(CampaignState(1, 1), Plugin.Sent(0xCAFE000B).Last(e => e.PlayerName == "CAMP_STATE").BinaryData);
 
                 Plugin.Client();
-                Plugin.Receive(CampaignState(9100, 0), 1, "CAMP_STATE");
+                Plugin.Receive(CampaignState(1, 0), 1, "CAMP_STATE");
                 Assert.Same(levels[0], CampaignPlayerDataHolder.GetCurrentLevel());
             }
             finally
             {
-                db.Maps.RemoveAll(maps.Contains);
-                db.Factions.RemoveAll(f => f == faction || f == otherFaction);
-                db.Campaigns.Remove(campaign);
                 GameRoomModeState.Select(GameRoomMode.Sandbox);
             }
         }
@@ -377,7 +369,6 @@ namespace Caldalin.Tests
             {
                 Plugin.Host(1, 2);
                 PlayerTeamMapping.SetPlayerTeam(2u, Team.Green);
-                Mode();
                 NewRound();
                 var place = PlaceUnitEvent.Create(GlobalTargets.OnlyServer);
                 (place.UnitId, place.UnitInstanceId) = (9201, 5);
@@ -395,7 +386,6 @@ namespace Caldalin.Tests
                 Assert.Equal(6, BoltStandIn.Outbox.OfType<FailedToSpawnUnitEvent>().Single().UnitInstanceId);
 
                 JoinedClient(GameRoomMode.Classic);
-                Mode();
                 NewRound();
                 Assert.True(PlaceByBrush(blueprint, Team.Blue));
                 var phantom = CurrentMode().Brush.PlacedUnits.Single();
@@ -425,10 +415,10 @@ namespace Caldalin.Tests
         public void SavedCustomAndModFactionsAreOfferedOnlineButNotInCampaignBlindModeHidesOnlyOtherTeams()
         {
             var db = DM.ContentDatabase.Instance();
-            var (game, saved) = (new Faction { Entity = { GUID = new DatabaseID(0, 9301) } }, new Faction { Entity = { GUID = new DatabaseID(0, 9302) } });
+            var (game, saved) = (db.GetAllFactions().Single(), new Faction { Entity = { GUID = new DatabaseID(0, 9302) } });
             var custom = new Faction { Entity = { GUID = new DatabaseID(-1, 9303) }, IsCustom = true };
             var mod = new Faction { Entity = { GUID = new DatabaseID(77, 9304) }, IsModFaction = true };
-            db.Factions.AddRange(new[] { game, custom, mod });
+            db.Factions.AddRange(new[] { custom, mod });
             var save = (SaveLoaderService)ServiceLocator.GetService<ISaveLoaderService>();
             save.FactionBar = new[] { saved };
             try
@@ -449,7 +439,7 @@ namespace Caldalin.Tests
             }
             finally
             {
-                db.Factions.RemoveAll(f => f == game || f == custom || f == mod);
+                db.Factions.RemoveAll(f => f == custom || f == mod);
                 save.FactionBar = new Faction[0];
                 GameRoomModeState.Select(GameRoomMode.Sandbox);
             }

@@ -10,6 +10,7 @@ using Photon.Bolt.Matchmaking;
 using TFBGames;
 using UdpKit.Platform.Photon;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Caldalin.Tests
@@ -20,7 +21,7 @@ namespace Caldalin.Tests
         internal static NetworkService Service => (NetworkService)ServiceLocator.GetService<INetworkService>();
         static PhotonRoomProperties RoomToken => (PhotonRoomProperties)BoltMatchmaking.CurrentSession.GetProtocolToken();
 
-        // The game's maps: 14 main (procedural) maps, so two pages of 12, and one simulation map.
+        // 14 procedural maps beside the game's own, so two pages of 12.
         static void Maps()
         {
             var db = ContentDatabase.Instance();
@@ -30,7 +31,6 @@ namespace Caldalin.Tests
                     db.Maps.Add(new MapAsset { MapName = name, m_MapType = type, m_mapIndex = i, Entity = new DatabaseEntity { Name = name } });
             }
             for (int i = 0; i < 14; i++) Add(MapAsset.MapType.Procedural, i, "Proc" + i);
-            Add(MapAsset.MapType.SimMap, 0, "Sim0");
         }
 
         // The host creates a room through the game's network service, in the given mode; clients 1..n join it.
@@ -65,7 +65,7 @@ namespace Caldalin.Tests
         static uint[] Targets(Photon.Bolt.Event[] events) => events.Select(e => e.TargetConnection.ConnectionId).OrderBy(c => c).ToArray();
 
         [Fact]
-        public void HostPicksAMapAndEveryConnectionAndALateJoinerGetTheMapStart()
+        public void HostPicksAMapEveryConnectionAndALateJoinerGetTheMapStartAndTheHostStartsTheBattle()
         {
             Maps();
             Room(GameRoomMode.Sandbox, 1, 2);
@@ -98,6 +98,12 @@ namespace Caldalin.Tests
             var sent = Plugin.Sent(0xCAFE0005);
             Assert.Equal(new uint[] { 1, 2 }, Targets(sent));
             Assert.All(sent, e => Assert.Equal(MapStart(2, 12, "Proc12"), e.BinaryData.Take(20)));
+            var states = ServiceLocator.GetService<GameStateManager>();
+            EngineLoop.Frame();
+            Assert.Equal(GameState.PlacementState, states.GameState);
+            UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == "Start battle").onClick.Invoke();
+            Assert.Single(BoltStandIn.Outbox.OfType<StartBattleEvent>());
+            Assert.Equal(GameState.BattleState, states.GameState);
 
             BoltStandIn.Outbox.Clear();
             BoltStandIn.AddConnection(3);
@@ -116,9 +122,9 @@ namespace Caldalin.Tests
             Assert.Equal(GameModeState.OnlineMultiplayer, CampaignPlayerDataHolder.CurrentGameModeState);
             Assert.Equal("Proc5", TABSSceneManager.CurrentLoadedMap.MapName);
 
-            Plugin.Receive(MapStart(2, 9, "Sim0"), 1, "MAP_START");
+            Plugin.Receive(MapStart(2, 9, "SimMap_0"), 1, "MAP_START");
             EngineLoop.Frames(5);
-            Assert.Equal("Sim0", TABSSceneManager.CurrentLoadedMap.MapName);
+            Assert.Equal("SimMap_0", TABSSceneManager.CurrentLoadedMap.MapName);
         }
 
         [Fact]
