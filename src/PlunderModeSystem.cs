@@ -19,11 +19,11 @@ namespace Caldalin
     ///
     /// The host owns the state: gold and carried supplies per player, and the Red/Blue scores.
     ///  - Once a second, a player whose unit stands in the enemy team's area picks up one supply;
-    ///    a player without a living unit loses what it carried.
-    ///  - Clients send requests (summon, respawn, delivery) as 0xCAFE000E; the host applies them
-    ///    and sends the whole state as 0xCAFE000E to every connection, late joiners included.
-    ///  - A delivery (the player's unit is back in its own team's area) adds the carried supplies
-    ///    to the team score and GoldPerSupply gold per supply to the player.
+    ///    a player without a living unit loses what it carried; a player whose unit is back in its
+    ///    own team's area delivers: the carried supplies go to the team score and GoldPerSupply
+    ///    gold per supply to the player.
+    ///  - Clients send requests (summon, respawn) as 0xCAFE000E; the host applies them and sends
+    ///    the whole state as 0xCAFE000E to every connection, late joiners included.
     ///  - When the battle ends, the team with more supplies has "Most supplies", else "Draw".
     /// Every packet carries a sequence number, since ChatSystem drops repeated identical packets.
     /// </summary>
@@ -33,7 +33,6 @@ namespace Caldalin
         internal const byte KindState = 0;
         internal const byte KindSummon = 1;
         internal const byte KindRespawn = 2;
-        internal const byte KindDeliver = 3;
         internal const byte RoundNone = 0;
         internal const byte RoundActive = 1;
         internal const byte RoundOver = 2;
@@ -154,16 +153,6 @@ namespace Caldalin
             {
                 HostTick();
             }
-
-            // 本地玩家回到己方区域时请求交付物资
-            if (Round == RoundActive && TryGetLocal(out PlayerState me) && me.Carried > 0)
-            {
-                Unit unit = PossessionSync.GetLocalMappedPossessedUnit();
-                if (IsAlive(unit) && TryGetTeamArea(GetPosition(unit), out Team area) && area == PlayerTeamMapping.GetLocalPlayerTeam())
-                {
-                    SendRequest(KindDeliver, 0);
-                }
-            }
         }
 
         internal static void RequestRespawn()
@@ -264,7 +253,7 @@ namespace Caldalin
         }
 
         /// <summary>
-        /// Host, once a second: pickups, lost supplies, and the state for new connections.
+        /// Host, once a second: pickups, deliveries, lost supplies, and the state for new connections.
         /// </summary>
         private static void HostTick()
         {
@@ -286,10 +275,29 @@ namespace Caldalin
                         changed |= state.Carried > 0;
                         state.Carried = 0;
                     }
-                    else if (TryGetTeamArea(GetPosition(unit), out Team area) && area == Enemy(pair.Value))
+                    else if (TryGetTeamArea(GetPosition(unit), out Team area))
                     {
-                        state.Carried++;
-                        changed = true;
+                        if (area == Enemy(pair.Value))
+                        {
+                            state.Carried++;
+                            changed = true;
+                        }
+                        else if (state.Carried > 0)
+                        {
+                            // 回到己方区域：交付物资
+                            if (pair.Value == Team.Red)
+                            {
+                                RedScore += state.Carried;
+                            }
+                            else
+                            {
+                                BlueScore += state.Carried;
+                            }
+                            state.Gold += state.Carried * GoldPerSupply;
+                            Debug.Log($"[Caldalin] PlunderModeSystem: 玩家 {pair.Key} 交付物资 {state.Carried}");
+                            state.Carried = 0;
+                            changed = true;
+                        }
                     }
                 }
 
@@ -327,26 +335,7 @@ namespace Caldalin
 
             PlayerState state = GetOrAddPlayer(sender);
             Unit current = PossessionSync.GetUnitPossessedBy(sender);
-            if (kind == KindDeliver)
-            {
-                if (state.Carried <= 0)
-                {
-                    return;
-                }
-
-                if (team == Team.Red)
-                {
-                    RedScore += state.Carried;
-                }
-                else
-                {
-                    BlueScore += state.Carried;
-                }
-                state.Gold += state.Carried * GoldPerSupply;
-                Debug.Log($"[Caldalin] PlunderModeSystem: 玩家 {sender} 交付物资 {state.Carried}");
-                state.Carried = 0;
-            }
-            else if (kind == KindRespawn)
+            if (kind == KindRespawn)
             {
                 // 重生：仅在没有存活单位时，进入本队一个无人操控的存活单位
                 if (IsAlive(current))

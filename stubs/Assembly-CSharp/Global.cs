@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using GamepadUI.StateManager.Core;
 using Landfall.TABS;
 using Landfall.TABS.AI.Systems;
+using Landfall.TABS.GameMode;
 using TFBGames;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -77,8 +78,10 @@ public static class TABSSceneManager
         if (mode == LoadSceneMode.Single) { inMainMenu = scene.name == MainMenuScene; inGameScene = false; }
         if (mode == LoadSceneMode.Additive || inMainMenu) IsLoading = false;
         if (scene.name != GameScene) return;
-        // The battle scene: the placement screen and the online battle controller.
+        // The battle scene starts in no state: the online game mode enters it; the placement screen and the online battle controller.
         inGameScene = true;
+        ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>().EnterNoneState();
+        (ServiceLocator.GetService<GameModeService>().CurrentGameMode as OnlineMultiplayerGameMode)?.OnEnterNewScene();
         new GameObject("PlacementUI").AddComponent<PlacementUI>();
         ServiceLocator.GetService<NetworkBattleController>();
     }

@@ -45,7 +45,10 @@ namespace Landfall.TABS.GameMode
 
     public class OnlineMultiplayerGameMode : BaseGameMode
     {
-        public OnlineMultiplayerGameMode()
+        public OnlineMultiplayerGameMode() { NewBrush(); }
+
+        // The placement brush of the current scene.
+        void NewBrush()
         {
             Brush = new GameObject("UnitPlacementBrush").AddComponent<UnitPlacementBrush>();
             var behaviour = new Landfall.TABS.UnitPlacement.BrushBehaviourOnlineMultiplayer();
@@ -68,7 +71,7 @@ namespace Landfall.TABS.GameMode
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetTimeToPaused(bool paused) { TimePaused = paused; }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnEnterNewScene() { TeamLayouts = new TeamLayouts(); ResetMatchVariables(); }
+        public void OnEnterNewScene() { NewBrush(); TeamLayouts = new TeamLayouts(); ResetMatchVariables(); }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowBlindPlacementUnits() { BlindUnitsShown = true; }
     }
@@ -543,6 +546,8 @@ namespace Landfall.TABS.UnitPlacement
             if (runtimeReference != null) unit.RuntimeReference = runtimeReference;
             PlacedUnits.Add(unit);
             if (addToLayout && mode != null) mode.TeamLayouts.AddUnitToLayout(unit, campaignUnit);
+            // Online, a unit the host spawns gets its networked unit, whoever placed it.
+            if (Photon.Bolt.BoltNetwork.IsServer) ServiceLocator.GetService<TFBGames.NetworkUnitsManager>().OnSpawnedUnit(unit);
             return unit;
         }
 

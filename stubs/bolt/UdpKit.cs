@@ -19,22 +19,24 @@ namespace UdpKit
         public override string ToString() => $"{Address >> 24}.{(Address >> 16) & 255}.{(Address >> 8) & 255}.{Address & 255}:{Port}";
     }
 
-    // A bit stream read in the order it was written (bit counts are accepted and ignored).
+    // A bit stream read in the order it was written: each value keeps only the bits asked for
+    // (32 for an int, 16 for a short, 1 for a bool), lowest bit first.
     public class UdpPacket
     {
-        readonly List<object> _data = new List<object>();
+        readonly List<bool> _bits = new List<bool>();
         int _read;
-        T Next<T>() => (T)_data[_read++];
-        public void WriteBool(bool value) => _data.Add(value);
-        public void WriteInt(int value) => _data.Add(value);
-        public void WriteInt(int value, int bits) => _data.Add(value);
-        public void WriteShort(short value) => _data.Add(value);
-        public void WriteUShort(ushort value) => _data.Add(value);
-        public bool ReadBool() => Next<bool>();
-        public int ReadInt() => Next<int>();
-        public int ReadInt(int bits) => Next<int>();
-        public short ReadShort() => Next<short>();
-        public ushort ReadUShort() => Next<ushort>();
+        void Write(uint value, int bits) { for (int i = 0; i < bits; i++) _bits.Add((value >> i & 1) != 0); }
+        uint Read(int bits) { uint value = 0; for (int i = 0; i < bits; i++) if (_bits[_read++]) value |= 1u << i; return value; }
+        public void WriteBool(bool value) => Write(value ? 1u : 0u, 1);
+        public void WriteInt(int value) => WriteInt(value, 32);
+        public void WriteInt(int value, int bits) => Write((uint)value, bits);
+        public void WriteShort(short value) => Write((ushort)value, 16);
+        public void WriteUShort(ushort value) => Write(value, 16);
+        public bool ReadBool() => Read(1) != 0;
+        public int ReadInt() => ReadInt(32);
+        public int ReadInt(int bits) => (int)Read(bits);
+        public short ReadShort() => (short)Read(16);
+        public ushort ReadUShort() => (ushort)Read(16);
     }
 
     public abstract class UdpSession

@@ -3,10 +3,13 @@ using System.Linq;
 using DM;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
-using Landfall.TABS.GameState;
+using Landfall.TABS.UnitPlacement;
 using Photon.Bolt;
+using Photon.Bolt.Matchmaking;
 using TFBGames;
+using UdpKit.Platform.Photon;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Caldalin.Tests
@@ -14,27 +17,50 @@ namespace Caldalin.Tests
     public class PlunderTests
     {
         const uint Marker = 0xCAFE000E;
+        static CameraAbilityPossess cam;
 
-        /// <summary>Host in Plunder, in battle, clients 3 and 4; player 3 on Blue possesses a Blue unit in its own area; the round has started.</summary>
-        static void HostRound()
+        static void Click(string label)
         {
-            const uint cid = 3;
-            Plugin.Host(cid, 4);
-            GameRoomModeState.Select(GameRoomMode.Plunder);
-            PlayerTeamMapping.UpsertPlayerTeam(cid, Team.Blue);
-            var db = ContentDatabase.Instance();
-            for (int i = 0; i < PlunderModeSystem.Shop.Length; i++)
-                if (db.GetLandfallUnitBlueprint(PlunderModeSystem.Shop[i].Blueprint) == null)
-                    db.UnitBlueprints.Add(new UnitBlueprint { Entity = { Name = PlunderModeSystem.Shop[i].Blueprint, GUID = new DatabaseID(0, 9700 + i) } });
-            var modes = ServiceLocator.GetService<GameModeService>();
-            if (modes.CurrentGameMode?.Brush == null) modes.SetGameMode<OnlineMultiplayerGameMode>();
-            modes.CurrentGameMode.MatchOver = false;
-            ServiceLocator.GetService<GameStateManager>().EnterBattleState();
-            var unit = new UnitBlueprint().Spawn(new Vector3(5, 0, 0), Quaternion.identity, Team.Blue);
-            ServiceLocator.GetService<NetworkUnitsManager>().OnSpawnedUnit(unit);
-            PossessionSync.TransferPossessionAfterTransform(null, unit, cid);
+            EngineLoop.Click(label);
+            EngineLoop.Frames(2);
+        }
+
+        /// <summary>
+        /// The host makes a Collect &amp; Plunder room in the lobby; players 3 and 4 join; the host starts a map,
+        /// places one unit per team and starts the battle; the host (Red) and player 3 (Blue) possess them.
+        /// </summary>
+        static (Unit red, Unit blue) Round()
+        {
+            Plugin.Offline();
+            ModLobbyUIManager.ShowRoomList();
             EngineLoop.Frame();
+            Click("Create Room");
+            Click("Select Collect & Plunder");
+            BoltStandIn.AddConnection(3);
+            BoltStandIn.AddConnection(4);
+            Click("Start (select scene)");
+            Click("Select");
+            cam = new GameObject("Camera").AddComponent<CameraAbilityPossess>();
+            new GameObject("Possession").AddComponent<PossessedNetworkUnitController>();
+            EngineLoop.Frame();
+            var brush = (BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour;
+            var knight = ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_KNIGHT");
+            var red = brush.Place(knight, Team.Red, new Vector3(-5, 0, 0), Quaternion.identity, false);
+            var blue = brush.Place(knight, Team.Blue, new Vector3(5, 0, 0), Quaternion.identity, false);
+            UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == "Start battle").onClick.Invoke();
+            cam.EnterUnit(red);
+            Enter(blue, 3);
+            EngineLoop.Frames(2);
             BoltStandIn.Outbox.Clear();
+            return (red, blue);
+        }
+
+        static void Enter(Unit unit, uint player)
+        {
+            var ev = UnitEnterPossessionEvent.Create(GlobalTargets.OnlyServer);
+            ev.UnitInstanceId = unit.InstanceId;
+            ev.BinaryData = BitConverter.GetBytes(player);
+            BoltStandIn.Deliver(ev, player);
         }
 
         static byte[] Request(uint seq, byte kind, byte index, uint cid) =>
@@ -48,35 +74,90 @@ namespace Caldalin.Tests
             throw new Exception("no entry for " + cid);
         }
 
+        static void Done()
+        {
+            ModLobbyUIManager.Hide();
+            TABSSceneManager.LoadMainMenu();
+            Plugin.Offline();
+            GameRoomModeState.Select(GameRoomMode.Sandbox);
+        }
+
         [Fact]
-        public void HostChargesAClientsSummonAndBroadcastsTheState()
+        public void HostsOwnSummonPutsTheHostIntoTheNewUnit()
         {
             try
             {
-                HostRound();
+                var (red, _) = Round();
+                Click("Confirm summon");
+                Assert.NotSame(red, cam.currentUnit);
+                Assert.Equal(("UNIT_FARMER", Team.Red), (cam.currentUnit.unitBlueprint.Entity.Name, cam.currentUnit.Team));
+                Assert.Equal(PlunderModeSystem.StartGold - 10, PlunderModeSystem.Players[0].Gold);
+            }
+            finally { Done(); }
+        }
+
+        [Fact]
+        public void HostChargesAClientsSummonAndBroadcastsTheStateButRefusesOneThePlayerCannotPay()
+        {
+            try
+            {
+                Round();
+                Plugin.Receive(Request(702, 1, 5, 3), 3);
+                Assert.Empty(Plugin.Sent(Marker));
                 Plugin.Receive(Request(701, 1, 0, 3), 3);
                 var sent = Plugin.Sent(Marker);
                 Assert.Equal(new uint[] { 3, 4 }, sent.Select(e => e.TargetConnection.ConnectionId).OrderBy(c => c));
                 Assert.Equal(sent[0].BinaryData, sent[1].BinaryData);
                 var (gold, carried, enter) = Entry(sent[0].BinaryData, 3);
                 Assert.Equal((10, 0), (gold, carried));
-                var summoned = UnityEngine.Object.FindObjectsOfType<Unit>().Single(u => u.InstanceId == enter);
+                var summoned = ServiceLocator.GetService<NetworkUnitsManager>().GetUnitByInstanceId(enter);
                 Assert.Equal(("UNIT_FARMER", Team.Blue), (summoned.unitBlueprint.Entity.Name, summoned.Team));
             }
-            finally { GameRoomModeState.Select(GameRoomMode.Sandbox); }
+            finally { Done(); }
         }
 
         [Fact]
-        public void HostRefusesASummonThePlayerCannotPay()
+        public void RoundPicksUpDeliversInTheOwnAreaOnlyLosesOnDeathRespawnsAndEndsWithTheResult()
         {
             try
             {
-                HostRound();
-                Plugin.Receive(Request(702, 1, 5, 3), 3);
-                Assert.Empty(Plugin.Sent(Marker));
-                Assert.Equal(PlunderModeSystem.StartGold, PlunderModeSystem.Players[3].Gold);
+                var (red, blue) = Round();
+                var player = PlunderModeSystem.Players[3];
+                blue.transform.position = new Vector3(-5, 0, 0);
+                EngineLoop.Frames(2 * 60);
+                Assert.Equal(2, player.Carried);
+                Plugin.Receive(Request(703, 3, 0, 3), 3);
+                Assert.Equal((0, PlunderModeSystem.StartGold), (PlunderModeSystem.BlueScore, player.Gold));
+
+                blue.transform.position = new Vector3(5, 0, 0);
+                EngineLoop.Frames(60);
+                Assert.Equal((2, 0, PlunderModeSystem.StartGold + 20), (PlunderModeSystem.BlueScore, player.Carried, player.Gold));
+
+                blue.transform.position = new Vector3(-5, 0, 0);
+                EngineLoop.Frames(60);
+                Assert.Equal(1, player.Carried);
+                blue.data.Dead = true;
+                EngineLoop.Frames(60);
+                Assert.Equal(0, player.Carried);
+
+                var spare = ((BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour)
+                    .Place(ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_SQUIRE"), Team.Blue, new Vector3(6, 0, 0), Quaternion.identity, false);
+                Plugin.Receive(Request(704, 2, 0, 3), 3);
+                Assert.Equal(spare.InstanceId, player.EnterUnitId);
+                red.data.Dead = true;
+                EngineLoop.Frame();
+                Assert.Contains("label: Press F to respawn", EngineLoop.Drawn);
+                var free = ((BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour)
+                    .Place(ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_SQUIRE"), Team.Red, new Vector3(-6, 0, 0), Quaternion.identity, false);
+                EngineLoop.PressKey(KeyCode.F);
+                EngineLoop.Frames(2);
+                Assert.Same(free, cam.currentUnit);
+
+                ServiceLocator.GetService<GameModeService>().CurrentGameMode.MatchOver = true;
+                EngineLoop.Frames(2);
+                Assert.Contains("label: <color=#ff4d4d>Red 0</color>    <color=#4d8cff>Most supplies</color>    <color=#4d8cff>Blue 2</color>", EngineLoop.Drawn);
             }
-            finally { GameRoomModeState.Select(GameRoomMode.Sandbox); }
+            finally { Done(); }
         }
 
         static byte[] State(uint seq, byte round, int red, int blue, uint cid, int gold, int carried) =>
@@ -90,7 +171,10 @@ namespace Caldalin.Tests
             try
             {
                 Plugin.Client();
-                GameRoomModeState.Select(GameRoomMode.Plunder);
+                var token = new PhotonRoomProperties();
+                token.AddRoomProperty(GameRoomModeState.ROOM_MODE_KEY, (int)GameRoomMode.Plunder, true);
+                BoltMatchmaking.JoinSession(new PhotonSession("room", token, 16));
+                EngineLoop.Frame();
                 uint me = PossessionSync.GetMyServerConnectionId();
                 Plugin.Receive(State(7001, 1, 4, 1, me, 35, 2), 1);
                 Plugin.Receive(State(7000, 1, 9, 9, me, 0, 0), 1);
@@ -100,8 +184,11 @@ namespace Caldalin.Tests
                 Plugin.Receive(State(7002, 2, 4, 1, me, 35, 0), 1);
                 EngineLoop.Frame();
                 Assert.Contains("label: <color=#ff4d4d>Red 4</color>    <color=#ff4d4d>Most supplies</color>    <color=#4d8cff>Blue 1</color>", EngineLoop.Drawn);
+                Plugin.Receive(State(7003, 2, 3, 3, me, 35, 0), 1);
+                EngineLoop.Frame();
+                Assert.Contains("label: <color=#ff4d4d>Red 3</color>    Draw    <color=#4d8cff>Blue 3</color>", EngineLoop.Drawn);
             }
-            finally { GameRoomModeState.Select(GameRoomMode.Sandbox); }
+            finally { Done(); }
         }
     }
 }

@@ -70,16 +70,16 @@ namespace Caldalin.Tests
             Assert.Equal(-30720, own.InstanceId);
             Object.Destroy(manager.gameObject);
 
-            // the team is written in the mod's layout and read back
+            // the team is written in the mod's layout, 16 bits wide, and read back
             var packet = new UdpPacket();
-            new UnitSpawnToken { UnitId = 9001, Team = 9, InstanceId = -5, SmallNetworkId = 70 }.Write(packet);
+            new UnitSpawnToken { UnitId = 9001, Team = 300, InstanceId = -5, SmallNetworkId = 70 }.Write(packet);
             Assert.False(packet.ReadBool()); Assert.False(packet.ReadBool());
-            Assert.Equal(9001, packet.ReadInt()); Assert.Equal(0, packet.ReadInt()); Assert.Equal(9, packet.ReadInt(16));
+            Assert.Equal(9001, packet.ReadInt()); Assert.Equal(0, packet.ReadInt()); Assert.Equal(300, packet.ReadInt(16));
             var back = new UnitSpawnToken();
             packet = new UdpPacket();
-            new UnitSpawnToken { UnitId = 9001, Team = 9, InstanceId = -5, SmallNetworkId = 70, MountUnitSmallNetworkId = 3 }.Write(packet);
+            new UnitSpawnToken { UnitId = 9001, Team = 300, MountSitId = 9, SpawnSource = 1, InstanceId = -5, SmallNetworkId = 70, MountUnitSmallNetworkId = 3 }.Write(packet);
             back.Read(packet);
-            Assert.Equal((9, (short)-5, (ushort)70, (ushort)3), (back.Team, back.InstanceId, back.SmallNetworkId, back.MountUnitSmallNetworkId));
+            Assert.Equal((300, 9, 1, (short)-5, (ushort)70, (ushort)3), (back.Team, back.MountSitId, back.SpawnSource, back.InstanceId, back.SmallNetworkId, back.MountUnitSmallNetworkId));
 
             // a lost copy of a host unit is spawned again; one the player removed is not
             InBattle();
@@ -100,6 +100,34 @@ namespace Caldalin.Tests
         static Channel.EntityChannel ChannelOf(uint connectionId) =>
             (Channel.EntityChannel)typeof(BoltConnection).GetField("_entityChannel", BindingFlags.NonPublic | BindingFlags.Instance)
                 .GetValue(BoltNetwork.Connections.First(c => c.ConnectionId == connectionId));
+
+        [Fact]
+        public void Ownership_AClientRemovesItsOwnPlacedUnitButNotAnotherPlayers()
+        {
+            SessionTests.Room(GameRoomMode.Sandbox, 1, 2);
+            TABSSceneManager.LoadMap(DM.ContentDatabase.Instance().GetMapAssetByTypeAndMapIndex(MapAsset.MapType.Main, 0));
+            EngineLoop.Frame();
+            Unit Placed(uint from)
+            {
+                var place = PlaceUnitEvent.Create(GlobalTargets.OnlyServer);
+                (place.UnitId, place.UnitInstanceId, place.Position) = (1, 40 + (int)from, new Vector3(from, 0, 0));
+                BoltStandIn.Deliver(place, from);
+                return ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.PlacedUnits.Last();
+            }
+            void Remove(Unit unit, uint from)
+            {
+                var remove = RemoveUnitEvent.Create(GlobalTargets.OnlyServer);
+                remove.UnitSmallNetworkId = unit.SmallNetworkId;
+                BoltStandIn.Deliver(remove, from);
+                EngineLoop.Frame();
+            }
+            var (first, second) = (Placed(1), Placed(2));
+            Remove(first, 2);
+            Assert.True(first);
+            Remove(first, 1);
+            Assert.False(first);
+            Assert.True(second);
+        }
 
         [Fact]
         public void EntitySync_BlueprintResolved_RiderLinked_CacheLookup_SceneAlignedAndUnitsRepushed()
