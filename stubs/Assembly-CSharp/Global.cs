@@ -78,7 +78,8 @@ public static class TABSSceneManager
         if (mode == LoadSceneMode.Single) { inMainMenu = scene.name == MainMenuScene; inGameScene = false; }
         if (mode == LoadSceneMode.Additive || inMainMenu) IsLoading = false;
         if (scene.name != GameScene) return;
-        // The battle scene starts in no state: the online game mode enters it; the placement screen and the online battle controller.
+        // The battle scene: the game starts it in no state and the online game mode enters it; it holds
+        // the placement screen and the online battle controller.
         inGameScene = true;
         ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>().EnterNoneState();
         (ServiceLocator.GetService<GameModeService>().CurrentGameMode as OnlineMultiplayerGameMode)?.OnEnterNewScene();
