@@ -55,6 +55,10 @@ namespace Caldalin.Tests
             EngineLoop.Frame();
         }
 
+        /// <summary>Clicks one of the game's own (uGUI) buttons by its label.</summary>
+        internal static void Press(string label) =>
+            UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == label).onClick.Invoke();
+
         /// <summary>A mod packet (PlayerInfoEvent.BinaryData) arriving from connection N.</summary>
         internal static void Receive(byte[] data, uint from, string playerName = null)
         {

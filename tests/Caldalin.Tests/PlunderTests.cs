@@ -9,7 +9,6 @@ using Photon.Bolt.Matchmaking;
 using TFBGames;
 using UdpKit.Platform.Photon;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Caldalin.Tests
@@ -43,17 +42,19 @@ namespace Caldalin.Tests
             cam = new GameObject("Camera").AddComponent<CameraAbilityPossess>();
             new GameObject("Possession").AddComponent<PossessedNetworkUnitController>();
             EngineLoop.Frame();
-            var brush = (BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour;
-            var knight = ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_KNIGHT");
-            var red = brush.Place(knight, Team.Red, new Vector3(-5, 0, 0), Quaternion.identity, false);
-            var blue = brush.Place(knight, Team.Blue, new Vector3(5, 0, 0), Quaternion.identity, false);
-            UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == "Start battle").onClick.Invoke();
+            var (red, blue) = (Place(Team.Red, -5), Place(Team.Blue, 5));
+            Plugin.Press("Start battle");
             cam.EnterUnit(red);
             Enter(blue, 3);
             EngineLoop.Frames(2);
             BoltStandIn.Outbox.Clear();
             return (red, blue);
         }
+
+        /// <summary>The host places a unit through the game's online brush.</summary>
+        static Unit Place(Team team, float x) =>
+            ((BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour)
+                .Place(ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_KNIGHT"), team, new Vector3(x, 0, 0), Quaternion.identity, false);
 
         static void Enter(Unit unit, uint player)
         {
@@ -140,15 +141,13 @@ namespace Caldalin.Tests
                 EngineLoop.Frames(60);
                 Assert.Equal(0, player.Carried);
 
-                var spare = ((BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour)
-                    .Place(ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_SQUIRE"), Team.Blue, new Vector3(6, 0, 0), Quaternion.identity, false);
+                var spare = Place(Team.Blue, 6);
                 Plugin.Receive(Request(704, 2, 0, 3), 3);
                 Assert.Equal(spare.InstanceId, player.EnterUnitId);
                 red.data.Dead = true;
                 EngineLoop.Frame();
                 Assert.Contains("label: Press F to respawn", EngineLoop.Drawn);
-                var free = ((BrushBehaviourOnlineMultiplayer)ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.BrushBehaviour)
-                    .Place(ContentDatabase.Instance().GetLandfallUnitBlueprint("UNIT_SQUIRE"), Team.Red, new Vector3(-6, 0, 0), Quaternion.identity, false);
+                var free = Place(Team.Red, -6);
                 EngineLoop.PressKey(KeyCode.F);
                 EngineLoop.Frames(2);
                 Assert.Same(free, cam.currentUnit);

@@ -10,7 +10,6 @@ using Photon.Bolt.Matchmaking;
 using TFBGames;
 using UdpKit.Platform.Photon;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Caldalin.Tests
@@ -101,7 +100,7 @@ namespace Caldalin.Tests
             var states = ServiceLocator.GetService<GameStateManager>();
             EngineLoop.Frame();
             Assert.Equal(GameState.PlacementState, states.GameState);
-            UnityEngine.Object.FindObjectsOfType<Button>().Single(b => b.GetComponentInChildren<LocalizeText>()?.LocaleID == "Start battle").onClick.Invoke();
+            Plugin.Press("Start battle");
             Assert.Single(BoltStandIn.Outbox.OfType<StartBattleEvent>());
             Assert.Equal(GameState.BattleState, states.GameState);
 
