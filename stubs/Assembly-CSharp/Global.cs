@@ -79,12 +79,19 @@ public static class TABSSceneManager
         if (mode == LoadSceneMode.Additive || inMainMenu) IsLoading = false;
         if (scene.name != GameScene) return;
         // The battle scene: the game starts it in no state and the online game mode enters it; it holds
-        // the placement screen and the online battle controller.
+        // the placement screen, the online battle controller, the player's camera (found by the camera
+        // manager) and, online, the possession controller.
         inGameScene = true;
         ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>().EnterNoneState();
         (ServiceLocator.GetService<GameModeService>().CurrentGameMode as OnlineMultiplayerGameMode)?.OnEnterNewScene();
         new GameObject("PlacementUI").AddComponent<PlacementUI>();
         ServiceLocator.GetService<NetworkBattleController>();
+        var camera = new GameObject("Main Camera");
+        camera.AddComponent<Camera>();
+        camera.AddComponent<MainCam>();
+        camera.AddComponent<CameraAbilityPossess>();
+        if (Photon.Bolt.BoltNetwork.IsRunning) new GameObject("PossessedNetworkUnitController").AddComponent<PossessedNetworkUnitController>();
+        ServiceLocator.GetService<PlayerCamerasManager>().AddCamera();
     }
 }
 

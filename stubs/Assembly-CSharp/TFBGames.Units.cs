@@ -532,6 +532,11 @@ namespace TFBGames
             if (m_playerCameras.CamerasCount > 0) OnFoundPlayerCameras();
         }
 
+        void OnDestroy()
+        {
+            if (m_playerCameras != null) m_playerCameras.FoundPlayerCameras -= OnFoundPlayerCameras;
+        }
+
         public void OnFoundPlayerCameras()
         {
             CameraAbilityPossess camera = Object.FindObjectOfType<CameraAbilityPossess>();

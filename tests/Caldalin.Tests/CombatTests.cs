@@ -54,14 +54,13 @@ namespace Caldalin.Tests
             Assert.Equal((int)WeaponHandler.ForceWeapon.RightWeapon, sent.ForceWeapon);
 
             // possession is refused for an enemy unit, allowed for one of the player's team
-            var camera = new GameObject("camera").AddComponent<CameraAbilityPossess>();
+            var camera = Object.FindObjectOfType<CameraAbilityPossess>();
             Team own = PlayerTeamMapping.GetLocalPlayerTeam();
             camera.EnterUnit(Blueprint(9010).Spawn(Vector3.zero, Quaternion.identity, own == Team.Red ? Team.Blue : Team.Red));
             Assert.Null(camera.currentUnit);
             Unit friend = Blueprint(9010).Spawn(Vector3.zero, Quaternion.identity, own);
             camera.EnterUnit(friend);
             Assert.Same(friend, camera.currentUnit);
-            Object.Destroy(camera.gameObject);
 
             // the host's broadcast plays the attack, and its cooldown snapshot (124) is applied
             BoltStandIn.Deliver(Attack(other, 0), 1);

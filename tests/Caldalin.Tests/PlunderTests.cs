@@ -39,9 +39,7 @@ namespace Caldalin.Tests
             BoltStandIn.AddConnection(4);
             Click("Start (select scene)");
             Click("Select");
-            cam = new GameObject("Camera").AddComponent<CameraAbilityPossess>();
-            new GameObject("Possession").AddComponent<PossessedNetworkUnitController>();
-            EngineLoop.Frame();
+            cam = UnityEngine.Object.FindObjectOfType<CameraAbilityPossess>();
             var (red, blue) = (Place(Team.Red, -5), Place(Team.Blue, 5));
             Plugin.Press("Start battle");
             cam.EnterUnit(red);

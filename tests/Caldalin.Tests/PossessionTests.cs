@@ -11,28 +11,17 @@ namespace Caldalin.Tests
 {
     public class PossessionTests
     {
-        static readonly List<GameObject> made = new List<GameObject>();
-
-        static GameObject Keep(GameObject go) { made.Add(go); return go; }
-
-        // The game's battle scene part: the possession camera and the controller that sends possession.
+        // A battle: a map loads; its scene holds the possession camera and the controller that sends possession.
         static CameraAbilityPossess Battle()
         {
-            foreach (var go in made) UnityEngine.Object.Destroy(go);
-            made.Clear();
+            TABSSceneManager.LoadMap(new MapAsset { MapName = "Map" });
             EngineLoop.Frame();
-            var cam = Keep(new GameObject("Camera")).AddComponent<CameraAbilityPossess>();
-            Keep(new GameObject("Possession")).AddComponent<PossessedNetworkUnitController>();
-            var cameras = ServiceLocator.GetService<PlayerCamerasManager>();
-            if (cameras.CamerasCount == 0) cameras.AddCamera();
-            EngineLoop.Frame();
-            return cam;
+            return UnityEngine.Object.FindObjectOfType<CameraAbilityPossess>();
         }
 
         static Unit Spawn(Team team, Vector3 at = default, Action<Unit> build = null)
         {
             var unit = new UnitBlueprint().Spawn(at, Quaternion.identity, team);
-            Keep(unit.gameObject);
             unit.data.mainRig = unit.gameObject.AddComponent<Rigidbody>();
             unit.gameObject.AddComponent<GeneralInput>();
             build?.Invoke(unit);
@@ -61,7 +50,7 @@ namespace Caldalin.Tests
         // A remote player's possession entity, whose state carries the pose of the unit it possesses.
         static PossessedUnitState Pnu(uint connection)
         {
-            var go = Keep(new GameObject("PNU " + connection));
+            var go = new GameObject("PNU " + connection);
             var entity = go.AddComponent<BoltEntity>();
             entity.IsOwner = false;
             entity.Source = BoltNetwork.Connections.First(c => c.ConnectionId == connection);
@@ -83,7 +72,7 @@ namespace Caldalin.Tests
         // On a client: the server's networked entity of a unit this client placed, linked the way the game links it.
         static NetworkUnit Replicate(Unit unit, ushort smallId)
         {
-            var go = Keep(new GameObject("NetworkUnit " + smallId));
+            var go = new GameObject("NetworkUnit " + smallId);
             var entity = go.AddComponent<BoltEntity>();
             entity.IsOwner = false;
             entity.NetworkId = new NetworkId(1000u + smallId);
@@ -112,19 +101,8 @@ namespace Caldalin.Tests
 
         static void Near(Vector3 expected, Vector3 actual, float within = 0.001f) => Assert.True((expected - actual).magnitude < within, expected + " != " + actual);
 
-        static GameObject mainCamera;
-
-        // The battle's camera (kept: the game keeps its camera while the battle runs).
-        static void MainCamera(Vector3 forward)
-        {
-            if (mainCamera == null)
-            {
-                mainCamera = new GameObject("Main Camera");
-                mainCamera.AddComponent<Camera>();
-                mainCamera.AddComponent<MainCam>();
-            }
-            mainCamera.transform.rotation = Quaternion.LookRotation(forward);
-        }
+        // Turns the battle's camera.
+        static void MainCamera(Vector3 forward) => MainCam.instance.transform.rotation = Quaternion.LookRotation(forward);
 
         // A tank: a body that turns toward its movement and a turret rig named "Top".
         static Rigidbody Tank(Team team, out Unit tank)

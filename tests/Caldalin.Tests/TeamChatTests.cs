@@ -123,7 +123,7 @@ namespace Caldalin.Tests
             Plugin.Host(1, 2, 3);
             try
             {
-                Make<PossessedNetworkUnitController>();
+                TABSSceneManager.LoadMap(new MapAsset { MapName = "Map" });
                 EngineLoop.Frame();
                 Unit a = Possessed(1), b = Possessed(2), c = Possessed(3);
                 var states = ServiceLocator.GetService<GameStateManager>();

@@ -316,10 +316,10 @@ namespace Caldalin.Tests
         {
             Plugin.Host(2);
             Room();
+            InBattle();
+            EngineLoop.Frame();
             Unit unit = HostUnit(9008);
             unit.data.mainRig = unit.gameObject.AddComponent<Rigidbody>();
-            var controller = new GameObject("possession").AddComponent<PossessedNetworkUnitController>();
-            EngineLoop.Frame();
             var enter = UnitEnterPossessionEvent.Create(GlobalTargets.OnlyServer);
             enter.UnitInstanceId = unit.InstanceId;
             BoltStandIn.Deliver(enter, 2);
@@ -327,7 +327,6 @@ namespace Caldalin.Tests
             EngineLoop.Frames(10);
             byte[] packet = BoltStandIn.Outbox.OfType<UnitDiedEvent>().Last(e => e.UnitSmallNetworkId == 0xFFFD).BinaryData;
             Assert.Equal(new byte[] { 0xFD, 0xFF, 1, (byte)unit.SmallNetworkId, (byte)(unit.SmallNetworkId >> 8), 1 }, packet);
-            Object.Destroy(controller.gameObject);
 
             Plugin.Client();
             Room();
