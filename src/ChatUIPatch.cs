@@ -151,7 +151,13 @@ namespace Caldalin
             // 按 Y 键显示/隐藏聊天历史
             if (Input.GetKeyDown(KeyCode.Y) && !showChat)
             {
-                showChatHistory = !showChatHistory;
+                // A faded-out history is brought back instead of being toggled off.
+                showChatHistory = !showChatHistory || historyAlpha <= 0.01f;
+                if (showChatHistory)
+                {
+                    historyAlpha = 1f;
+                    lastActivityUnscaled = Time.unscaledTime;
+                }
             }
             
             // 按 ESC 关闭聊天窗口

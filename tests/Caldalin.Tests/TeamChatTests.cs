@@ -93,6 +93,12 @@ namespace Caldalin.Tests
             EngineLoop.PressKey(KeyCode.Y);
             EngineLoop.Frame();
             Assert.Contains("label: [Bob]: hi all", EngineLoop.Drawn);
+            // after fading out from idling, Y brings the history back
+            EngineLoop.Frames(6 * 60);
+            Assert.DoesNotContain("label: [Bob]: hi all", EngineLoop.Drawn);
+            EngineLoop.PressKey(KeyCode.Y);
+            EngineLoop.Frame();
+            Assert.Contains("label: [Bob]: hi all", EngineLoop.Drawn);
         }
 
         [Fact]
