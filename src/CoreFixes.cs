@@ -137,8 +137,8 @@ namespace Caldalin
             // is set here.
             if (alive == 1 && survivors.HasValue)
                 __instance.GameMode.DecideWinner(survivors.Value, __instance.GetWinDescription());
-            // On the host the original is always skipped, even when no winner was declared.
-            return false;
+            // On the host the original is skipped unless no team survives; then it decides the result.
+            return alive == 0;
         }
     }
 }
