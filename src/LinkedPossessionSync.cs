@@ -777,7 +777,11 @@ namespace Caldalin
                 // A dead or missing seed ends the whole host cluster instead of rebuilding it.
                 if (seed == null || seed.data == null || seed.data.Dead)
                 {
-                    EndHost(seed ?? tracked[0]);
+                    for (int i = 0; i < tracked.Count; i++)
+                        ReleaseHostUnit(tracked[i], tracked[i] != null && tracked[i].InstanceId == seedId, false);
+                    HostClusters.Remove(seedId);
+                    HostUnits.Remove(seedId);
+                    HostFamily.Remove(seedId);
                     continue;
                 }
 
