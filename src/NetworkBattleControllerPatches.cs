@@ -280,11 +280,11 @@ namespace Caldalin
             var clearOnEnterPlacementMethod = AccessTools.Method(typeof(GameStateManager), "EnterPlacementState");
             if (clearOnEnterPlacementMethod != null)
             {
-                // This postfix runs on every EnterPlacementState call, including repeats that
-                // EnterPlacementStatePrefix skips. While Bolt is running, each such call empties
-                // the ready dictionary.
+                // This postfix runs on every EnterPlacementState call, but only clears the ready
+                // dictionary when the original actually ran, not on repeats that
+                // EnterPlacementStatePrefix skips.
                 harmony.Patch(original: clearOnEnterPlacementMethod,
-                    postfix: new HarmonyMethod(typeof(NetworkBattleControllerPatches), nameof(ClearAllReadyStates)));
+                    postfix: new HarmonyMethod(typeof(NetworkBattleControllerPatches), nameof(ClearReadyStatesOnEnterPlacementPostfix)));
             }
 
             UnityEngine.Debug.Log("[Caldalin] NetworkBattleController 补丁应用完成");
@@ -326,6 +326,17 @@ namespace Caldalin
             return false; // 跳过原版方法，防止原版对Extra team的额外操作
         }
         
+        /// <summary>
+        /// 进入布置阶段后清除 ready 状态（仅当原方法实际执行时）
+        /// </summary>
+        private static void ClearReadyStatesOnEnterPlacementPostfix(bool __runOriginal)
+        {
+            if (__runOriginal)
+            {
+                ClearAllReadyStates();
+            }
+        }
+
         /// <summary>
         /// 清除所有队伍 ready 状态（战斗开始和进入布置阶段后调用）
         /// </summary>

@@ -64,6 +64,8 @@ namespace Caldalin.Tests
             var ready = PlayerReadyEvent.Create(GlobalTargets.OnlyServer);
             ready.IsReady = true;
             BoltStandIn.Deliver(ready, 1);
+            Gsm.EnterPlacementState();
+            Assert.True(ServiceLocator.GetService<NetworkBattleController>().IsPlayerReady(PlayerTeamMapping.GetPlayerTeam(1u)));
             BoltStandIn.RemoveConnection(2);
             EngineLoop.Frames(10);
             Assert.Empty(BoltStandIn.Outbox.OfType<StartBattleEvent>());
