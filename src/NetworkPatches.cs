@@ -544,7 +544,8 @@ namespace Caldalin
         /// <summary>
         /// Reduces per-client phases to one server phase. Only clients that have reported and are
         /// not in Results count. If none count, the current phase is kept only while nothing has
-        /// been reported at all, otherwise the result is None. If all counting clients agree, that
+        /// been reported at all, otherwise the result is Results if any client reports it, else
+        /// None. If all counting clients agree, that
         /// phase wins. For example, with {X, X} the result is X. With {X, Y} and current X, X is
         /// kept because a client still reports it. With {X, Y} and current Z, the smaller enum
         /// value of X and Y is taken.
@@ -557,7 +558,8 @@ namespace Caldalin
             if (active.Count == 0)
             {
                 // 仅有旧逻辑 OnlyServer 上报时（无 GamePhaseEvent）保持现状
-                return clientPhases.Count == 0 ? current : NetworkGamePhase.None;
+                if (clientPhases.Count == 0) return current;
+                return clientPhases.Values.Contains(NetworkGamePhase.Results) ? NetworkGamePhase.Results : NetworkGamePhase.None;
             }
 
             var first = active[0];

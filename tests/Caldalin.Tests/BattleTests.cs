@@ -119,6 +119,8 @@ namespace Caldalin.Tests
                 Assert.Equal(NetworkGamePhase.BattleStarting, courier.RemotePhase);
                 BoltStandIn.RemoveConnection(12);
                 Assert.Equal(NetworkGamePhase.Fight, courier.RemotePhase);
+                Phase(11, NetworkGamePhase.Results);
+                Assert.Equal(NetworkGamePhase.Results, courier.RemotePhase);
             }
             finally
             {
