@@ -20,6 +20,7 @@ namespace Caldalin
     internal static class NetworkQuitControllerPatches
     {
         private static Harmony? _harmony;
+        private static BoltConnection? _leavingConnection;
 
         public static void ApplyPatches()
         {
@@ -125,6 +126,7 @@ namespace Caldalin
             BoltConnection connection,
             bool __runOriginal)
         {
+            _leavingConnection = connection;
             // 忽略主机自身超时断开（连接类型未知）
             if (connection != null && 
                 connection.DisconnectReason == UdpConnectionDisconnectReason.Timeout &&
@@ -164,7 +166,8 @@ namespace Caldalin
         }
 
         /// <summary>
-        /// Unlike DisconnectedPrefix, every non-null connection is counted here. While any remain,
+        /// Like DisconnectedPrefix, the connection last seen disconnecting is not counted, since it
+        /// can still be listed while it disconnects. While any other connection remains,
         /// units are destroyed and the network stays up. With none left, the original shutdown
         /// runs.
         /// </summary>
@@ -179,7 +182,7 @@ namespace Caldalin
                     int connectionCount = 0;
                     foreach (var conn in connections)
                     {
-                        if (conn != null)
+                        if (conn != null && conn != _leavingConnection)
                             connectionCount++;
                     }
                     
@@ -232,9 +235,11 @@ namespace Caldalin
                 }
 
                 var networkService = ServiceLocator.GetService<INetworkService>();
-                // Any remaining connection keeps the host running. The original runs only when the
-                // count is 0 or the service is missing.
-                if (networkService != null && networkService.GetConnectionsCount() > 0)
+                // Any remaining connection, other than one still listed while it disconnects,
+                // keeps the host running. The original runs only when the count is 0 or the
+                // service is missing.
+                int leaving = BoltNetwork.Connections.Contains(_leavingConnection) ? 1 : 0;
+                if (networkService != null && networkService.GetConnectionsCount() > leaving)
                 {
                     Debug.Log($"[Caldalin] HandlePlayerQuitPrefix: 主机处理玩家退出，但还有 {networkService.GetConnectionsCount()} 个客户端连接，不关闭网络");
                     __runOriginal = false;

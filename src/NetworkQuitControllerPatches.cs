@@ -14,6 +14,7 @@ namespace Caldalin
     internal static class NetworkQuitControllerPatches
     {
         private static Harmony _harmony;
+        private static BoltConnection _leavingConnection;
         
         public static void ApplyPatches()
         {
@@ -118,6 +119,7 @@ namespace Caldalin
         /// </summary>
         private static bool DisconnectedPrefix(NetworkQuitController __instance, BoltConnection connection, ref bool __runOriginal)
         {
+            _leavingConnection = connection;
             // 主机上处理断开逻辑
             if (connection != null && connection.DisconnectReason == UdpConnectionDisconnectReason.Timeout 
                 && connection.ConnectionType == UdpConnectionType.Unknown && BoltNetwork.IsServer)
@@ -171,12 +173,12 @@ namespace Caldalin
                 var connections = BoltNetwork.Connections;
                 if (connections != null)
                 {
-                    // Unlike DisconnectedPrefix, no connection is excluded here, so a connection
-                    // still listed while it disconnects is counted too.
+                    // Like DisconnectedPrefix, the connection last seen disconnecting is excluded,
+                    // so a connection still listed while it disconnects is not counted.
                     int connCount = 0;
                     foreach (var conn in connections)
                     {
-                        if (conn != null) connCount++;
+                        if (conn != null && conn != _leavingConnection) connCount++;
                     }
                     
                     // 如果还有客户端连接，说明是某个客户端断开，不是对方退出

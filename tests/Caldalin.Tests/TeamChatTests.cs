@@ -290,6 +290,16 @@ namespace Caldalin.Tests
                 Leave(2);
                 Assert.False(BoltNetwork.IsRunning);
                 Assert.True(TABSSceneManager.IsInMainMenuScene());
+
+                // the last client is still listed while the quit handler runs
+                UnityEngine.Object.Destroy(quit.gameObject);
+                Room(GameRoomMode.Sandbox, 3);
+                quit = (NetworkQuitController)ServiceLocator.GetService<INetworkQuitController>();
+                TABSSceneManager.LoadMap(new MapAsset { MapName = "Map" });
+                quit.Disconnected(BoltNetwork.Connections.Single());
+                EngineLoop.Frames(30);
+                Assert.False(BoltNetwork.IsRunning);
+                Assert.True(TABSSceneManager.IsInMainMenuScene());
             }
             finally { UnityEngine.Object.Destroy(quit.gameObject); }
         }
