@@ -210,20 +210,12 @@ namespace Caldalin
                         
                         // 获取本地玩家的 connectionId 来判断是否需要更新本地队伍
                         uint localConnectionId = PossessionSync.GetMyServerConnectionId();
-                        // When the server-side id is not known yet, the first connection's id is
-                        // used instead to decide whether this packet is for the local player.
-                        if (localConnectionId == 0 && BoltNetwork.Connections != null)
-                        {
-                            // 备选方案：尝试从 BoltNetwork.Connections 获取
-                            var firstConn = System.Linq.Enumerable.FirstOrDefault(BoltNetwork.Connections);
-                            if (firstConn != null)
-                            {
-                                localConnectionId = firstConn.ConnectionId;
-                            }
-                        }
+                        // Id 0 is the host's, so an unknown id (0) matches nothing here; the
+                        // client's own link ids are numbered apart from the server's and are not
+                        // tried. The direct 1-byte packet covers the local player until then.
                         
                         // 如果是本地玩家，更新本地队伍显示
-                        if (connectionId == localConnectionId)
+                        if (localConnectionId != 0 && connectionId == localConnectionId)
                         {
                             PlayerTeamMapping.SetLocalTeam(newTeam);
                             PlacementHostUIPatches.RefreshForLocalTeam();
