@@ -84,7 +84,7 @@ namespace Caldalin
                         if (raisedBy != null)
                             UnityEngine.Debug.Log($"[Caldalin] PossessionSync OnEnter: RaisedBy 为 null，FromSelf=true，使用客户端自己的连接 ConnectionId={raisedBy.ConnectionId}");
                     }
-                    else if (BoltNetwork.IsServer)
+                    else if (BoltNetwork.IsServer && !enterEvent.FromSelf)
                     {
                         // 主机端：尝试通过 PNU 查找
                         foreach (var conn in BoltNetwork.Connections)
