@@ -661,11 +661,11 @@ namespace Caldalin
 					GeneralInput input = unit.GetComponentInChildren<GeneralInput>();
 					if ((UnityEngine.Object)input != (UnityEngine.Object)null && !preserveMountLook && !tank)
 					{
-						float snapSpeed = snapshotDelta.magnitude;
-						// Either the smoothed speed or the raw snapshot step being tiny counts as
-						// stopped, so a stationary unit does not keep walking on leftover smoothed
-						// velocity.
-						if (horizonSpeed < 0.05f || snapSpeed < 0.05f)
+						float snapSpeed = snapshotDelta.magnitude / dt;
+						// Only when both the smoothed speed and the raw snapshot speed are tiny does
+						// the unit count as stopped; leftover smoothed velocity decays on frames
+						// without a new snapshot.
+						if (horizonSpeed < 0.05f && snapSpeed < 0.05f)
 						{
 							input.inputDirection = Vector3.zero;
 							// Vertical velocity is kept so gravity and falling still act while
