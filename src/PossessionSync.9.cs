@@ -344,9 +344,9 @@ namespace Caldalin
             if (instanceId == 0) return false;
             try
             {
-                // The event goes to GlobalTargets.AllClients instead of through the original
+                // The event goes to GlobalTargets.OnlyServer instead of through the original
                 // sender.
-                UnitIdsEvent.Post(GlobalTargets.AllClients, ReliabilityModes.ReliableOrdered, remoteInstanceId, instanceId);
+                UnitIdsEvent.Post(GlobalTargets.OnlyServer, ReliabilityModes.ReliableOrdered, remoteInstanceId, instanceId);
             }
             catch (Exception ex)
             {

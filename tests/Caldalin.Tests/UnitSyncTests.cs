@@ -88,6 +88,8 @@ namespace Caldalin.Tests
             EngineLoop.Frame();
             Unit first = lost.Unit;
             Assert.NotNull(first);
+            // the copy's ids go to the host, which maps them
+            Assert.Contains(BoltStandIn.Outbox.OfType<UnitIdsEvent>(), e => e.UnitRemoteInstanceId == first.InstanceId && e.Targets == GlobalTargets.OnlyServer);
             new GameObject("brush").AddComponent<Landfall.TABS.UnitPlacement.UnitPlacementBrush>().RemoveUnitInternal(removed.Unit, Team.Blue);
             Object.Destroy(removed.Unit.gameObject);
             Object.Destroy(first.gameObject);
