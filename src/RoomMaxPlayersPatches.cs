@@ -1100,11 +1100,10 @@ namespace Caldalin
                                 // 继续向前查找常量或加载指令
                                 for (int k = j - 1; k >= 0 && k >= j - 10; k--)
                                 {
-                                    // Only the ldc.i4 opcode is matched, and the (int) cast on its
-                                    // operand relies on that opcode carrying an int.
-                                    if (codes[k].opcode == OpCodes.Ldc_I4)
+                                    // Every ldc.i4 form is matched, including the short constant
+                                    // opcodes such as ldc.i4.2 and ldc.i4.s.
+                                    if (TryGetLdcI4Value(codes[k], out int currentValue))
                                     {
-                                        int currentValue = (int)codes[k].operand;
                                         // Only constants below 16 are replaced; one already at 16
                                         // or more stays as compiled.
                                         if (currentValue < MAX_PLAYERS)
@@ -1122,10 +1121,9 @@ namespace Caldalin
                                             codes[k].opcode == OpCodes.Ldloc_2 ||
                                             codes[k].opcode == OpCodes.Ldloc_3)
                                     {
-                                        // 如果是从局部变量加载，替换局部变量加载指令为常量
-                                        codes.RemoveAt(k);
-                                        int insertIndex = j - 1;
-                                        codes.Insert(insertIndex, new CodeInstruction(OpCodes.Ldc_I4, MAX_PLAYERS));
+                                        // 丢弃 conv.u1 之后的值，并压入常量
+                                        int insertIndex = j + 1;
+                                        codes.InsertRange(insertIndex, new[] { new CodeInstruction(OpCodes.Pop), new CodeInstruction(OpCodes.Ldc_I4, MAX_PLAYERS) });
                                         Debug.Log($"[Caldalin] ✓ Transpiler: 已替换局部变量加载为常量 {MAX_PLAYERS}");
                                         modified = true;
                                         break;
@@ -1182,6 +1180,21 @@ namespace Caldalin
             }
             
             return codes;
+        }
+        
+        private static bool TryGetLdcI4Value(CodeInstruction code, out int value)
+        {
+            var op = code.opcode;
+            if (op == OpCodes.Ldc_I4 || op == OpCodes.Ldc_I4_S)
+            {
+                value = Convert.ToInt32(code.operand);
+                return true;
+            }
+            var shortForms = new[] { OpCodes.Ldc_I4_M1, OpCodes.Ldc_I4_0, OpCodes.Ldc_I4_1, OpCodes.Ldc_I4_2,
+                OpCodes.Ldc_I4_3, OpCodes.Ldc_I4_4, OpCodes.Ldc_I4_5, OpCodes.Ldc_I4_6, OpCodes.Ldc_I4_7, OpCodes.Ldc_I4_8 };
+            int idx = Array.IndexOf(shortForms, op);
+            value = idx - 1;
+            return idx >= 0;
         }
         
         /// <summary>
