@@ -694,6 +694,21 @@ namespace Caldalin
                 {
                     ModLobbyUIManager.ShowLobby();
                 }
+                else
+                {
+                    try
+                    {
+                        GameModeSwitchPatches.EnsureOnlineGameModeState();
+                        ServiceLocator.GetService<GameModeService>()?.SetGameMode<OnlineMultiplayerGameMode>();
+                        GameModeSwitchPatches.LoadMapByTypeAndIndex(mapType, mapIndex);
+                    }
+                    catch (Exception ex)
+                    {
+                        Debug.LogError($"[Caldalin] 加载地图时出错: {ex.Message}\n{ex.StackTrace}");
+                    }
+                }
+
+                MainThreadDispatch.StartCoroutine(DelayedEnsureRoomOpen());
             }
             else
             {
