@@ -1073,6 +1073,9 @@ namespace Caldalin
                 SetRoomStarted(loadMapAfterCreate);
                 if (!loadMapAfterCreate)
                     ModLobbyUIManager.ShowLobby();
+                else
+                    GameModeSwitchPatches.LoadMapByTypeAndIndex(mapType, mapIndex);
+                MainThreadDispatch.StartCoroutine(DelayedEnsureRoomOpen());
             }
             else
             {
