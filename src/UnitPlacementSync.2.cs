@@ -89,9 +89,12 @@ namespace Caldalin
 
         private static readonly List<RecentBattleSpawn> recentBattleSpawns = new List<RecentBattleSpawn>(8);
 
+        /// <summary>宿主正在按客机 SpawnUnitEvent 生成单位时为 true，此类生成不计入宿主侧战斗生成记录。</summary>
+        private static bool suppressBattleSpawnRecord;
+
         private static void RecordHostBattleSpawn(Unit unit)
         {
-            if (unit == null || unit.unitBlueprint == null) return;
+            if (unit == null || unit.unitBlueprint == null || suppressBattleSpawnRecord) return;
             var gsm = ServiceLocator.GetService<GameStateManager>();
             if (gsm == null || gsm.GameState != GameState.BattleState) return;
             DatabaseID guid = unit.unitBlueprint.Entity.GUID;
@@ -346,6 +349,7 @@ namespace Caldalin
                 isCampaignUnit: placeEvent.IsCampaignUnit,
                 forcePlacementStateShared: GameRoomModeState.IsClassic,
                 hiddenSpawnUnitInstanceId: hiddenId);
+            lastPlacementConnectionId = 0;
 
             Debug.Log($"[Caldalin] PlaceUnitInternal 调用完成 (UnitInstanceId={placeEvent.UnitInstanceId}, Team={playerTeam}, ConnectionId={connection.ConnectionId})");
             return false;
@@ -401,15 +405,25 @@ namespace Caldalin
                 return true;
             }
 
-            unitBlueprint.Spawn(
-                spawnEvent.Position,
-                spawnEvent.Rotation,
-                playerTeam,
-                out Unit spawnedUnit,
-                spawnShield: 1f,
-                maxUnitsSpawn: false,
-                spawnSquadLeader: false,
-                hiddenSpawnUnitInstanceId: spawnEvent.UnitInstanceId);
+            Unit spawnedUnit;
+            suppressBattleSpawnRecord = true;
+            try
+            {
+                unitBlueprint.Spawn(
+                    spawnEvent.Position,
+                    spawnEvent.Rotation,
+                    playerTeam,
+                    out spawnedUnit,
+                    spawnShield: 1f,
+                    maxUnitsSpawn: false,
+                    spawnSquadLeader: false,
+                    hiddenSpawnUnitInstanceId: spawnEvent.UnitInstanceId);
+            }
+            finally
+            {
+                suppressBattleSpawnRecord = false;
+                lastPlacementConnectionId = 0;
+            }
 
             // P2P/云端单机：远程 Spawn 的单位常无 IUnit.RuntimeReference，主机 PlaceRuntimeReference.SetRuntimeSetup 会 NRE，
             // 导致出生物化单位无法受攻击（伤害在 Unit.ShouldBeDead 中读取 IUnit.RuntimeReference）。
