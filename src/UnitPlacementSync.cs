@@ -42,6 +42,8 @@ namespace Caldalin
         /// </summary>
         private const float DuplicateBattleSpawnDistSqr = 36f; // 6m 内接受
         private static uint lastPlacementConnectionId = 0;
+        /// <summary>True while the host spawns for a client's SpawnUnitEvent; such spawns are not recorded as host battle spawns.</summary>
+        private static bool suppressBattleSpawnRecord;
         private static bool hasPendingLayoutOwner = false;
         private static uint pendingLayoutOwner = 0u;
 
@@ -118,7 +120,7 @@ namespace Caldalin
 
         private static void RecordHostBattleSpawn(Landfall.TABS.Unit unit)
         {
-            if (unit == null || UnitBlueprintField == null) return;
+            if (unit == null || UnitBlueprintField == null || suppressBattleSpawnRecord) return;
             try
             {
                 GameStateManager gsm = ServiceLocator.GetService<GameStateManager>();
@@ -601,6 +603,7 @@ namespace Caldalin
                         }
                     );
                     
+                    lastPlacementConnectionId = 0;
                     Debug.Log($"[Caldalin] PlaceUnitInternal 调用完成 (UnitInstanceId={placeEvent.UnitInstanceId}, Team={positionTeam}, ConnectionId={connection.ConnectionId})");
                     
                     // 跳过原方法
@@ -774,7 +777,10 @@ namespace Caldalin
                     };
 
                     // 调用 Spawn 方法
-                    spawnMethod.Invoke(unitBlueprint, parameters);
+                    suppressBattleSpawnRecord = true;
+                    try { spawnMethod.Invoke(unitBlueprint, parameters); }
+                    finally { suppressBattleSpawnRecord = false; }
+                    lastPlacementConnectionId = 0;
                     
                     // 从 out 参数获取 unit
                     Landfall.TABS.Unit unit = null;
@@ -880,8 +886,8 @@ namespace Caldalin
                     Debug.Log($"[Caldalin] OnSpawnedUnitOnServerPostfix: NetworkUnit 实体已创建 (UnitInstanceId={unit.InstanceId}, Team={unit.Team}, NetworkId={networkUnit.entity.NetworkId.PackedValue})");
                     int connCount = BoltNetwork.Connections != null ? System.Linq.Enumerable.Count(BoltNetwork.Connections) : 0;
                     Debug.Log($"[Caldalin] OnSpawnedUnitOnServerPostfix: 当前连接数={connCount}, UnitInstanceId={unit.InstanceId}, Team={unit.Team}");
-                    // The owner is whichever connection last raised a place or spawn event on this
-                    // host. It stays 0 until a client has done so.
+                    // The owner is the connection whose place or spawn event is being handled on
+                    // this host. It is 0 when no client event is being handled.
                     if (lastPlacementConnectionId != 0)
                     {
                         UnitOwnershipSystem.RecordUnitOwner(unit, lastPlacementConnectionId);

@@ -61,6 +61,14 @@ namespace Landfall.TABS
             unit.transform.rotation = rotation;
             return unit;
         }
+
+        // The networked spawn: a unit spawned for a client's placed unit (hiddenSpawnUnitInstanceId) is handed to the server's network units.
+        public void Spawn(Vector3 position, Quaternion rotation, Team team, out Unit unit, float spawnShield, bool maxUnitsSpawn, bool spawnSquadLeader, int hiddenSpawnUnitInstanceId)
+        {
+            unit = Spawn(position, rotation, team);
+            unit.RemoteInstanceId = hiddenSpawnUnitInstanceId;
+            if (Photon.Bolt.BoltNetwork.IsServer) global::ServiceLocator.GetService<TFBGames.NetworkUnitsManager>().OnSpawnedUnit(unit);
+        }
     }
 
     public class Faction : IDatabaseEntity

@@ -381,7 +381,7 @@ namespace Caldalin.Tests
 
                 Gsm.EnterBattleState();
                 units.OnSpawnedUnit(blueprint.Spawn(new Vector3(20, 0, 0), Quaternion.identity, Team.Red));
-                foreach (var (id, x) in new[] { (6, 24f), (7, 27f) })
+                foreach (var (id, x) in new[] { (6, 24f), (7, 27f), (8, 28f) })
                 {
                     var spawn = SpawnUnitEvent.Create(GlobalTargets.OnlyServer);
                     (spawn.UnitId, spawn.UnitInstanceId, spawn.Position) = (9201, id, new Vector3(x, 0, 0));

@@ -129,6 +129,11 @@ namespace Caldalin.Tests
             Remove(first, 1);
             Assert.False(first);
             Assert.True(second);
+            // a unit the host places afterwards is the host's, not the last placing client's
+            var own = ServiceLocator.GetService<GameModeService>().CurrentGameMode.Brush.PlaceUnitInternal(
+                new UnitBlueprint(), Team.Blue, new Vector3(9, 0, 0), Quaternion.identity, true, null, true, false, false, 0);
+            Remove(own, 2);
+            Assert.True(own);
         }
 
         [Fact]
