@@ -24,6 +24,8 @@ namespace Caldalin
 
         /// <summary>主机+客机：Transfer 生成的新单位（待接管后转变）。</summary>
         private static readonly HashSet<int> _pendingTransferNewUnitIds = new HashSet<int>();
+        /// <summary>主机：Transfer 进行中的旧单位（Unity id），与上面的集合共用同一把锁。</summary>
+        private static readonly HashSet<int> _pendingTransferOldUnityIds = new HashSet<int>();
         /// <summary>主机+客机：待销毁的转变旧单位（Unity id）。新单位生成后会触发销毁链，周期内一律跳过。</summary>
         private static readonly HashSet<int> _pendingTransformOldUnityIds = new HashSet<int>();
         /// <summary>待销毁旧单位的 InstanceId。</summary>
@@ -564,9 +566,10 @@ namespace Caldalin
 
             EnsureReverseTransformBlueprint(oldUnit, __result);
 
-            // Only player-controlled old forms are marked; an AI unit's old form goes through the
-            // game's normal destruction.
-            if (oldUnit.IsRemotelyControlled || PossessionSync.GetPossessorConnectionId(oldUnit) != uint.MaxValue)
+            // Only player-controlled old forms with a TransferPossession are marked; an AI unit's
+            // old form goes through the game's normal destruction.
+            if (__instance.GetComponent<TransferPossession>() != null
+                && (oldUnit.IsRemotelyControlled || PossessionSync.GetPossessorConnectionId(oldUnit) != uint.MaxValue))
             {
                 MarkPendingTransformOld(oldUnit);
             }
@@ -620,10 +623,7 @@ namespace Caldalin
                 // TransferPossession the host removes the old unit itself.
                 if (clonedKill && __instance.GetComponent<TransferPossession>() == null)
                 {
-                    if (oldUnit.IsRemotelyControlled || ResolveTransformCid(oldUnit) != uint.MaxValue)
-                    {
-                        HostDestroyOldTransformUnit(oldUnit, oldUnit.InstanceId, oldUnit.SmallNetworkId);
-                    }
+                    HostDestroyOldTransformUnit(oldUnit, oldUnit.InstanceId, oldUnit.SmallNetworkId);
                 }
             }
             catch { }
@@ -658,10 +658,10 @@ namespace Caldalin
             bool hasTransferPending;
             lock (_pendingTransferNewUnitIds)
             {
-                // Another transfer is already in flight for a different new unit; this is treated
-                // like a dying old unit and the freshly spawned form is discarded instead of taken
-                // over.
-                hasTransferPending = _pendingTransferNewUnitIds.Count > 0
+                // Another transfer from this same old unit is already in flight for a different new
+                // unit; this is treated like a dying old unit and the freshly spawned form is
+                // discarded instead of taken over.
+                hasTransferPending = _pendingTransferOldUnityIds.Contains(oldUnit.GetInstanceID())
                     && !_pendingTransferNewUnitIds.Contains(newUnit.GetInstanceID());
             }
             bool oldDeadOrDying =
@@ -705,6 +705,7 @@ namespace Caldalin
             lock (_pendingTransferNewUnitIds)
             {
                 _pendingTransferNewUnitIds.Add(newUnit.GetInstanceID());
+                _pendingTransferOldUnityIds.Add(oldUnit.GetInstanceID());
             }
             // The old unit is marked before its destroy chain can fire, so DestroyRoot,
             // DestroyUnit and UnitSpawner calls for it are skipped until the coroutine clears the
@@ -731,6 +732,7 @@ namespace Caldalin
             int oldId = oldUnit != null ? oldUnit.InstanceId : 0;
             int oldSmall = oldUnit != null ? oldUnit.SmallNetworkId : 0;
             int oldUnityId = oldUnit != null ? oldUnit.GetInstanceID() : 0;
+            int newUnityId = newUnit != null ? newUnit.GetInstanceID() : 0;
             try
             {
                 // Waits at most 90 frames for the new form to get both a nonzero InstanceId and a
@@ -785,12 +787,10 @@ namespace Caldalin
                 // disappears, so the pending sets and snapshots never outlive one transform.
                 ClearTransformCid(oldId);
                 ClearPendingTransformOld(oldUnityId, oldId);
-                if (newUnit != null)
+                lock (_pendingTransferNewUnitIds)
                 {
-                    lock (_pendingTransferNewUnitIds)
-                    {
-                        _pendingTransferNewUnitIds.Remove(newUnit.GetInstanceID());
-                    }
+                    _pendingTransferNewUnitIds.Remove(newUnityId);
+                    _pendingTransferOldUnityIds.Remove(oldUnityId);
                 }
             }
         }

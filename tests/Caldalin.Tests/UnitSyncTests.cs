@@ -218,6 +218,12 @@ namespace Caldalin.Tests
             Plugin.Host(1);
             Room();
             Assert.NotNull(spawner.Spawn());
+            // a possessed unit's summons are no transform: it can summon again
+            Unit summoner = HostUnit(9003);
+            summoner.api.SetIsRemotelyControlled(true);
+            spawner.transform.SetParent(summoner.transform, false);
+            Assert.NotNull(spawner.Spawn());
+            Assert.NotNull(spawner.Spawn());
             spawnObject.SpawnUpwards();
             EngineLoop.Frame();
             Assert.Single(spawnObject.spawned);
@@ -242,6 +248,21 @@ namespace Caldalin.Tests
             Assert.Equal(2u, PossessionSync.GetPossessorConnectionId(newForm));
             Assert.Contains(BoltStandIn.Outbox.OfType<UnitEnterPossessionEvent>(), e => e.TargetConnection?.ConnectionId == 2 && e.UnitInstanceId == newForm.InstanceId);
             Assert.True(oldForm == null);
+
+            // two units transforming at once each keep their new form
+            Unit[] olds = { HostUnit(9004), HostUnit(9004) }, news = new Unit[2];
+            for (int i = 0; i < 2; i++)
+            {
+                olds[i].api.SetIsRemotelyControlled(true);
+                transfer = new GameObject("transfer").AddComponent<TransferPossession>();
+                transfer.transform.SetParent(olds[i].transform, false);
+                news[i] = Blueprint(9005).Spawn(Vector3.zero, Quaternion.identity, Team.Red);
+                transfer.Transfer(news[i].gameObject);
+            }
+            foreach (Unit form in news) ServiceLocator.GetService<NetworkUnitsManager>().OnSpawnedUnit(form);
+            EngineLoop.Frames(3);
+            Assert.All(news, form => Assert.True(form != null));
+            Assert.All(olds, form => Assert.True(form == null));
 
             // a client never transforms on its own
             Plugin.Client();
