@@ -381,7 +381,7 @@ namespace Caldalin
 
             try
             {
-                UnitAttackEvent evnt = UnitAttackEvent.Create(entity, EntityTargets.OnlyController);
+                UnitAttackEvent evnt = UnitAttackEvent.Create(entity, EntityTargets.Everyone);
                 if (evnt != null)
                 {
                     evnt.TargetUnitSmallNetworkId = targetId;

@@ -147,6 +147,7 @@ namespace Caldalin.Tests
             EngineLoop.Frames(2);
             UnitAttackEvent batch = Assert.Single(BoltStandIn.Outbox.OfType<UnitAttackEvent>(), e => e.ForceWeapon == 127);
             Assert.Equal((target.SmallNetworkId, new Vector3(0, 4, 1)), ((ushort)batch.TargetUnitSmallNetworkId, batch.ForceDirection));
+            Assert.Equal(EntityTargets.Everyone, batch.EntityTargets);
             UnitAttackEvent pose = BoltStandIn.Outbox.OfType<UnitAttackEvent>().First(e => e.ForceWeapon == 126);
             Assert.Equal(new Vector3(0.5f, 1f, 0f), pose.Position);
             Assert.Equal(49, pose.BinaryData.Length);
