@@ -81,7 +81,7 @@ namespace Caldalin
                 {
                     _rosterQueued = true;
                     GameModeSwitchPatches.CoroutineRunner runner = GameModeSwitchPatches.GetCoroutineRunner();
-                    if ((UnityEngine.Object)runner != (UnityEngine.Object)null)
+                    if (runner != null)
                     {
                         runner.StartCoroutine(FlushQueuedRoster());
                     }
@@ -438,7 +438,7 @@ namespace Caldalin
         internal static void UnbindPossessorPnu(Unit unit)
         {
             PossessedNetworkUnit pnu = FindPossessorPnu(unit);
-            if ((UnityEngine.Object)pnu == (UnityEngine.Object)null)
+            if (pnu == null)
             {
                 return;
             }
@@ -454,7 +454,7 @@ namespace Caldalin
         internal static void RebindPossessorPnu(Unit unit)
         {
             PossessedNetworkUnit pnu = FindPossessorPnu(unit);
-            if ((UnityEngine.Object)pnu != (UnityEngine.Object)null)
+            if (pnu != null)
             {
                 BindRemotePossessorPnu(pnu, unit);
             }
@@ -462,7 +462,7 @@ namespace Caldalin
 
         private static PossessedNetworkUnit FindPossessorPnu(Unit unit)
         {
-            if ((UnityEngine.Object)unit == (UnityEngine.Object)null || !BoltNetwork.IsRunning)
+            if (unit == null || !BoltNetwork.IsRunning)
             {
                 return null;
             }
@@ -764,7 +764,7 @@ namespace Caldalin
             else
             {
                 Unit syncTarget = GetTransformSyncUnit(unit);
-                if ((UnityEngine.Object)syncTarget != (UnityEngine.Object)null)
+                if (syncTarget != null)
                     PossessionSync.PossessedUnitTransformSync.AddReceiver(syncTarget, conn);
             }
         }

@@ -90,7 +90,7 @@ namespace Caldalin
 					{
 						INetworkUnitsManager service = ServiceLocator.GetService<INetworkUnitsManager>();
 						Unit unit = service?.GetUnitByInstanceId(unitInstanceId);
-						if ((UnityEngine.Object)unit?.data?.mainRig != (UnityEngine.Object)null)
+						if (unit?.data?.mainRig != null)
 						{
 							unit.data.mainRig.isKinematic = origKinematic;
 							unit.data.mainRig.interpolation = origInterp;
@@ -108,7 +108,7 @@ namespace Caldalin
 				{
 					try
 					{
-						if ((UnityEngine.Object)weaponRb != (UnityEngine.Object)null)
+						if (weaponRb != null)
 						{
 							weaponRb.interpolation = weaponInterp;
 						}
@@ -150,7 +150,7 @@ namespace Caldalin
 				{
 					// The id may be a local or a remote instance id, so both lookups are tried.
 					Unit unit = um.GetUnitByInstanceId(ClientDodgeSnap[j]) ?? um.GetUnitByRemoteInstanceId(ClientDodgeSnap[j]);
-					if (!((UnityEngine.Object)unit?.data?.mainRig == (UnityEngine.Object)null) && PossessionSync.IsUnitPossessedByLocalPlayer(unit))
+					if (unit?.data?.mainRig != null && PossessionSync.IsUnitPossessedByLocalPlayer(unit))
 					{
 						unit.data.mainRig.isKinematic = false;
 					}
@@ -194,7 +194,7 @@ namespace Caldalin
 				{
 					KeyValuePair<int, BoltConnection> pair = ReceiverSnap[i];
 					Unit unit = service.GetUnitByInstanceId(pair.Key);
-					if ((UnityEngine.Object)unit == (UnityEngine.Object)null || (UnityEngine.Object)unit.data == (UnityEngine.Object)null)
+					if (unit == null || unit.data == null)
 					{
 						// A unit that no longer resolves is dropped so its saved physics settings
 						// and history do not linger.
@@ -234,12 +234,12 @@ namespace Caldalin
 						RestoreHostKinematicIfNeeded(unit);
 					}
 					PossessedNetworkUnit possessedNetworkUnit = PossessionSync.FindPossessedNetworkUnitByConnection(pair.Value);
-					if ((UnityEngine.Object)possessedNetworkUnit == (UnityEngine.Object)null)
+					if (possessedNetworkUnit == null)
 					{
 						continue;
 					}
 					BoltEntity entity = possessedNetworkUnit.GetComponent<BoltEntity>();
-					if ((UnityEngine.Object)entity == (UnityEngine.Object)null || !entity.StateIs<IPossessedUnitState>())
+					if (entity == null || !entity.StateIs<IPossessedUnitState>())
 					{
 						continue;
 					}
@@ -248,7 +248,7 @@ namespace Caldalin
 					{
 						Vector3 targetPos;
 						Quaternion targetRot;
-						if ((UnityEngine.Object)state.MainTransform.Transform != (UnityEngine.Object)null)
+						if (state.MainTransform.Transform != null)
 						{
 							targetPos = state.MainTransform.Transform.position;
 							targetRot = state.MainTransform.Transform.rotation;
@@ -292,7 +292,7 @@ namespace Caldalin
 				{
 					int obsId = HostSnap[i];
 					Unit unit = um.GetUnitByInstanceId(obsId);
-					if ((UnityEngine.Object)unit == (UnityEngine.Object)null || (UnityEngine.Object)unit.data?.mainRig == (UnityEngine.Object)null)
+					if (unit == null || unit.data?.mainRig == null)
 					{
 						RemoveHostPossessionObserver(obsId);
 						continue;
@@ -313,7 +313,7 @@ namespace Caldalin
 						// unit's own logic cannot fight the player-driven motion.
 						unit.api?.SetActive(false, false);
 						GeneralInput input = GetCachedHostInput(unit);
-						if ((UnityEngine.Object)input != (UnityEngine.Object)null)
+						if (input != null)
 						{
 							input.hasControl = false;
 						}
@@ -335,12 +335,12 @@ namespace Caldalin
 				int id = unit.InstanceId;
 				// A cached component that Unity has destroyed compares equal to null, so it is
 				// looked up again.
-				if (HostInputCache.TryGetValue(id, out GeneralInput cached) && (UnityEngine.Object)cached != (UnityEngine.Object)null)
+				if (HostInputCache.TryGetValue(id, out GeneralInput cached) && cached != null)
 				{
 					return cached;
 				}
 				GeneralInput fresh = unit.GetComponentInChildren<GeneralInput>();
-				if ((UnityEngine.Object)fresh != (UnityEngine.Object)null)
+				if (fresh != null)
 				{
 					HostInputCache[id] = fresh;
 				}
@@ -351,12 +351,12 @@ namespace Caldalin
 			private static AnimationHandler GetCachedHostAnim(Unit unit)
 			{
 				int id = unit.InstanceId;
-				if (HostAnimCache.TryGetValue(id, out AnimationHandler cached) && (UnityEngine.Object)cached != (UnityEngine.Object)null)
+				if (HostAnimCache.TryGetValue(id, out AnimationHandler cached) && cached != null)
 				{
 					return cached;
 				}
 				AnimationHandler fresh = unit.GetComponentInChildren<AnimationHandler>();
-				if ((UnityEngine.Object)fresh != (UnityEngine.Object)null)
+				if (fresh != null)
 				{
 					HostAnimCache[id] = fresh;
 				}
@@ -382,7 +382,7 @@ namespace Caldalin
 						LastUpdateTimes[instanceId] = t;
 						SmoothedVelocities[instanceId] = Vector3.zero;
 						GeneralInput fresh = GetCachedHostInput(unit);
-						if ((UnityEngine.Object)fresh != (UnityEngine.Object)null)
+						if (fresh != null)
 						{
 							fresh.inputDirection = Vector3.zero;
 						}
@@ -410,19 +410,19 @@ namespace Caldalin
 				GeneralInput input = GetCachedHostInput(unit);
 				AnimationHandler anim = GetCachedHostAnim(unit);
 				bool stop = speed < 0.05f;
-				if ((UnityEngine.Object)input != (UnityEngine.Object)null)
+				if (input != null)
 				{
 					if (stop)
 					{
 						input.inputDirection = Vector3.zero;
-						if ((UnityEngine.Object)anim != (UnityEngine.Object)null)
+						if (anim != null)
 						{
 							anim.currentState = Landfall.TABS.AnimationState.Idle;
 						}
 					}
 					else
 					{
-						Vector3 local = (((UnityEngine.Object)unit.data.characterForwardObject != (UnityEngine.Object)null) ? unit.data.characterForwardObject.InverseTransformDirection(horizonVel.normalized) : horizonVel.normalized);
+						Vector3 local = ((unit.data.characterForwardObject != null) ? unit.data.characterForwardObject.InverseTransformDirection(horizonVel.normalized) : horizonVel.normalized);
 						// Input strength scales linearly up to 10 m/s and saturates there; e.g. 4
 						// m/s gives 0.4 of full stick.
 						float gain = Mathf.Clamp01(speed / 10f);
@@ -441,7 +441,7 @@ namespace Caldalin
 
 			private static void ApplyObservedLook(Unit unit)
 			{
-				if ((UnityEngine.Object)unit?.data == (UnityEngine.Object)null || PossessionSync.IsUnitPossessedByLocalPlayer(unit) || LinkedPossessionSync.ShouldPreserveVehicleLook(unit))
+				if (unit?.data == null || PossessionSync.IsUnitPossessedByLocalPlayer(unit) || LinkedPossessionSync.ShouldPreserveVehicleLook(unit))
 				{
 					return;
 				}
@@ -463,13 +463,13 @@ namespace Caldalin
 				}
 				else
 				{
-					Vector3 unitPos = ((!((UnityEngine.Object)unit.data.mainRig != (UnityEngine.Object)null)) ? unit.transform.position : unit.data.mainRig.position);
+					Vector3 unitPos = (unit.data.mainRig == null ? unit.transform.position : unit.data.mainRig.position);
 					Rigidbody targetRb = unit.data.targetMainRig;
-					if ((UnityEngine.Object)targetRb == (UnityEngine.Object)null && (UnityEngine.Object)unit.data.targetData != (UnityEngine.Object)null)
+					if (targetRb == null && unit.data.targetData != null)
 					{
 						targetRb = unit.data.targetData.mainRig;
 					}
-					if ((UnityEngine.Object)targetRb != (UnityEngine.Object)null)
+					if (targetRb != null)
 					{
 						dir = targetRb.position - unitPos;
 					}
@@ -490,7 +490,7 @@ namespace Caldalin
 						dir = smoothed;
 					}
 				}
-				if (dir.sqrMagnitude < 0.0001f && (UnityEngine.Object)unit.data.mainRig != (UnityEngine.Object)null)
+				if (dir.sqrMagnitude < 0.0001f && unit.data.mainRig != null)
 				{
 					dir = unit.data.mainRig.transform.forward;
 				}
@@ -509,7 +509,7 @@ namespace Caldalin
 				}
 				dir.Normalize();
 				unit.data.lookDirectionIntent = dir;
-				if ((UnityEngine.Object)unit.data.input != (UnityEngine.Object)null && (UnityEngine.Object)unit.data.input.Direction != (UnityEngine.Object)null)
+				if (unit.data.input != null && unit.data.input.Direction != null)
 				{
 					// The aim transform is rotated too so shots leave along the new facing.
 					unit.data.input.Direction.rotation = Quaternion.LookRotation(dir);
@@ -530,7 +530,7 @@ namespace Caldalin
 
 			private static void ApplyTransformToUnit(Unit unit, Vector3 targetPos, Quaternion targetRot, Unit possessorUnit = null)
 			{
-				if ((UnityEngine.Object)unit?.data?.mainRig == (UnityEngine.Object)null || unit.data.Dead)
+				if (unit?.data?.mainRig == null || unit.data.Dead)
 				{
 					return;
 				}
@@ -624,7 +624,7 @@ namespace Caldalin
 						// and a 0.016 s frame, about 18% of the remaining gap is closed this
 						// frame. Delta time is capped at 0.1 s so a hitch cannot jump the full
 						// distance.
-						float interpolationAmount = 1f - Mathf.Exp((0f - Mathf.Clamp(Time.deltaTime, 0f, 0.1f)) / smoothTime);
+						float interpolationAmount = 1f - Mathf.Exp(-Mathf.Clamp(Time.deltaTime, 0f, 0.1f) / smoothTime);
 						Vector3 smoothedPos = Vector3.Lerp(currentPos, targetPos, interpolationAmount);
 						Quaternion smoothedRot = Quaternion.Slerp(mainRig.rotation, targetRot, interpolationAmount);
 						mainRig.MovePosition(smoothedPos);
@@ -635,7 +635,7 @@ namespace Caldalin
 						mainRig.MovePosition(targetPos);
 						mainRig.MoveRotation(targetRot);
 					}
-					if ((UnityEngine.Object)unit.data.characterForwardObject != (UnityEngine.Object)null && !preserveMountLook && !tank)
+					if (unit.data.characterForwardObject != null && !preserveMountLook && !tank)
 					{
 						if (preserveVehicleLook)
 						{
@@ -654,12 +654,12 @@ namespace Caldalin
 							unit.data.characterForwardObject.rotation = mainRig.rotation;
 						}
 					}
-					if ((UnityEngine.Object)possessorUnit != (UnityEngine.Object)null && (UnityEngine.Object)possessorUnit.data != (UnityEngine.Object)null)
+					if (possessorUnit != null && possessorUnit.data != null)
 					{
 						SyncBodyParts(unit, possessorUnit);
 					}
 					GeneralInput input = unit.GetComponentInChildren<GeneralInput>();
-					if ((UnityEngine.Object)input != (UnityEngine.Object)null && !preserveMountLook && !tank)
+					if (input != null && !preserveMountLook && !tank)
 					{
 						float snapSpeed = snapshotDelta.magnitude / dt;
 						// Only when both the smoothed speed and the raw snapshot speed are tiny does
@@ -671,7 +671,7 @@ namespace Caldalin
 							// Vertical velocity is kept so gravity and falling still act while
 							// horizontal drift is cancelled.
 							mainRig.velocity = new Vector3(0f, mainRig.velocity.y, 0f);
-							if ((UnityEngine.Object)unit.api != (UnityEngine.Object)null)
+							if (unit.api != null)
 							{
 								unit.api.SetMovementSpeed(0f, true);
 							}
@@ -682,10 +682,10 @@ namespace Caldalin
 						}
 						else
 						{
-							Vector3 localDir = (((UnityEngine.Object)unit.data.characterForwardObject != (UnityEngine.Object)null) ? unit.data.characterForwardObject.InverseTransformDirection(horizonVel.normalized) : horizonVel.normalized);
+							Vector3 localDir = ((unit.data.characterForwardObject != null) ? unit.data.characterForwardObject.InverseTransformDirection(horizonVel.normalized) : horizonVel.normalized);
 							float inputGain = Mathf.Clamp01(horizonSpeed / 10f);
 							input.inputDirection = new Vector3(localDir.x * inputGain, 0f, localDir.z * inputGain);
-							if ((UnityEngine.Object)unit.api != (UnityEngine.Object)null)
+							if (unit.api != null)
 							{
 								unit.api.SetMovementSpeed(horizonSpeed, true);
 							}
@@ -718,7 +718,7 @@ namespace Caldalin
 			/// <summary>同步关联身体部位（头、身体、手臂、腿）</summary>
 			private static void SyncBodyParts(Unit localUnit, Unit possessorUnit)
 			{
-				if ((UnityEngine.Object)localUnit?.data == (UnityEngine.Object)null || (UnityEngine.Object)possessorUnit?.data == (UnityEngine.Object)null)
+				if (localUnit?.data == null || possessorUnit?.data == null)
 				{
 					return;
 				}
@@ -728,10 +728,10 @@ namespace Caldalin
 					{
 						Transform localPart = GetBodyPartTransform(localUnit.data, partName);
 						Transform possessorPart = GetBodyPartTransform(possessorUnit.data, partName);
-						if ((UnityEngine.Object)localPart != (UnityEngine.Object)null && (UnityEngine.Object)possessorPart != (UnityEngine.Object)null)
+						if (localPart != null && possessorPart != null)
 						{
 							Rigidbody partRb = localPart.GetComponent<Rigidbody>();
-							if ((UnityEngine.Object)partRb != (UnityEngine.Object)null)
+							if (partRb != null)
 							{
 								// Parts with a rigidbody are moved through physics; parts without
 								// one are set directly.
@@ -755,7 +755,7 @@ namespace Caldalin
 			/// <summary>获取身体部位 Transform</summary>
 			private static Transform GetBodyPartTransform(DataHandler data, string partName)
 			{
-				if ((UnityEngine.Object)data == (UnityEngine.Object)null)
+				if (data == null)
 				{
 					return null;
 				}
@@ -792,7 +792,7 @@ namespace Caldalin
 				// Update hooks are attached only when the runner exists, otherwise nothing is
 				// registered.
 				PossessionOverheadRunner possessionOverheadRunner = RunnerHolder.Ensure();
-				if ((UnityEngine.Object)possessionOverheadRunner != (UnityEngine.Object)null)
+				if (possessionOverheadRunner != null)
 				{
 					possessionOverheadRunner.OnUpdate += PossessedUnitTransformSync.Update;
 					possessionOverheadRunner.OnUpdate += LinkedPossessionSync.Update;
