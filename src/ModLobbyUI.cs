@@ -348,15 +348,15 @@ namespace Caldalin
                     continue;
                 }
                 GUILayout.BeginVertical("box");
-                string text = (room.Started ? ModL10n.T("scene_started") : ModL10n.T("scene_not_started"));
-                string text2 = (room.Locked ? ModL10n.T("locked") : ModL10n.T("unlocked"));
+                string statusText = (room.Started ? ModL10n.T("scene_started") : ModL10n.T("scene_not_started"));
+                string lockText = (room.Locked ? ModL10n.T("locked") : ModL10n.T("unlocked"));
                 GUILayout.Label(ModL10n.F("room_fmt", ShortId(room.Id)), label);
                 if (!string.IsNullOrEmpty(room.Host))
                 {
                     GUILayout.Label(ModL10n.F("host_fmt", room.Host), label);
                 }
                 GUILayout.Label(ModL10n.F("mode_fmt", room.ModeName), label);
-                GUILayout.Label(ModL10n.F("players_fmt", room.Current, room.Max, text, text2), label);
+                GUILayout.Label(ModL10n.F("players_fmt", room.Current, room.Max, statusText, lockText), label);
                 GUILayout.BeginHorizontal();
                 if (room.Locked)
                 {
@@ -533,16 +533,16 @@ namespace Caldalin
         {
             // The host is always connection id 0. A client asks for its own id so its line can get
             // the self suffix.
-            uint num = ((!BoltNetwork.IsServer) ? PossessionSync.GetMyServerConnectionId() : 0u);
-            bool flag = GameRoomModeState.Current == GameRoomMode.Campaign;
+            uint myId = !BoltNetwork.IsServer ? PossessionSync.GetMyServerConnectionId() : 0u;
+            bool isCampaign = GameRoomModeState.Current == GameRoomMode.Campaign;
             // Campaign rooms show one column. new Team[1] holds default(Team), the enum's zero
             // value, and every player is listed under it.
-            Landfall.TABS.Team[] activeTeams = (flag ? new Landfall.TABS.Team[1] : TeamConfig.ActiveTeams);
-            Dictionary<Landfall.TABS.Team, List<uint>> dictionary = new Dictionary<Landfall.TABS.Team, List<uint>>();
+            Landfall.TABS.Team[] activeTeams = (isCampaign ? new Landfall.TABS.Team[1] : TeamConfig.ActiveTeams);
+            Dictionary<Landfall.TABS.Team, List<uint>> teamPlayers = new Dictionary<Landfall.TABS.Team, List<uint>>();
             Landfall.TABS.Team[] array = activeTeams;
             foreach (Landfall.TABS.Team key in array)
             {
-                dictionary[key] = new List<uint>();
+                teamPlayers[key] = new List<uint>();
             }
             foreach (uint knownPlayerConnectionId in PossessionSync.GetKnownPlayerConnectionIds())
             {
@@ -550,21 +550,21 @@ namespace Caldalin
                 // A player whose mapped team is not active, for example after switching from four
                 // teams to two, is listed under the first active team. Only the display changes;
                 // the mapping stays as it was.
-                if (!dictionary.ContainsKey(playerTeam))
+                if (!teamPlayers.ContainsKey(playerTeam))
                 {
                     playerTeam = activeTeams[0];
                 }
-                dictionary[playerTeam].Add(knownPlayerConnectionId);
+                teamPlayers[playerTeam].Add(knownPlayerConnectionId);
             }
             // Only the host outside campaign mode can reassign teams.
-            bool canEdit = BoltNetwork.IsServer && !flag;
+            bool canEdit = BoltNetwork.IsServer && !isCampaign;
             // Teams are laid out two per row: two teams give one row, four give a 2×2 grid.
             for (int j = 0; j < activeTeams.Length; j += 2)
             {
                 GUILayout.BeginHorizontal();
                 for (int k = j; k < Math.Min(j + 2, activeTeams.Length); k++)
                 {
-                    DrawTeamColumn(activeTeams[k], dictionary[activeTeams[k]], label, num, canEdit);
+                    DrawTeamColumn(activeTeams[k], teamPlayers[activeTeams[k]], label, myId, canEdit);
                 }
                 GUILayout.EndHorizontal();
             }
@@ -897,33 +897,33 @@ namespace Caldalin
 
         private RoomRow FromPhotonSession(UdpKit.UdpSession udp)
         {
-            int num = udp.ConnectionsCurrent;
+            int currentPlayers = udp.ConnectionsCurrent;
             // A non-positive ConnectionsMax is shown as 16.
-            int num2 = ((udp.ConnectionsMax > 0) ? udp.ConnectionsMax : 16);
+            int maxPlayers = ((udp.ConnectionsMax > 0) ? udp.ConnectionsMax : 16);
             object properties = GetPhotonProperties(udp);
-            string text = ReadDictString(properties, "MP16_Password");
-            string text2 = ReadDictString(properties, "MP16_Started");
-            string text3 = ReadDictString(properties, "MP16_Mod");
-            string text4 = ReadDictString(properties, "MP16_Locked");
-            string text5 = ReadDictString(properties, "MP16_Mode");
+            string password = ReadDictString(properties, "MP16_Password");
+            string startedValue = ReadDictString(properties, "MP16_Started");
+            string modValue = ReadDictString(properties, "MP16_Mod");
+            string lockedValue = ReadDictString(properties, "MP16_Locked");
+            string modeValue = ReadDictString(properties, "MP16_Mode");
             // A room counts as a mod room if MP16_Mod is "1" or it carries a non-empty password.
-            bool flag = text3 == "1" || !string.IsNullOrEmpty(text);
+            bool isModRoom = modValue == "1" || !string.IsNullOrEmpty(password);
             // Both "1" and "True" (any case) are accepted, which covers values written with
             // bool.ToString().
-            bool flag2 = text2 == "1" || string.Equals(text2, "True", StringComparison.OrdinalIgnoreCase);
-            bool flag3 = text4 == "1" || string.Equals(text4, "True", StringComparison.OrdinalIgnoreCase);
-            string text6 = ReadDictString(properties, MultiplayerSessionMetadata.HostPlayerDisplayNameKey) ?? "";
-            string displayName = GameRoomModeState.GetDisplayName(GameRoomModeState.ParseMode(text5));
+            bool started = startedValue == "1" || string.Equals(startedValue, "True", StringComparison.OrdinalIgnoreCase);
+            bool locked = lockedValue == "1" || string.Equals(lockedValue, "True", StringComparison.OrdinalIgnoreCase);
+            string hostName = ReadDictString(properties, MultiplayerSessionMetadata.HostPlayerDisplayNameKey) ?? "";
+            string displayName = GameRoomModeState.GetDisplayName(GameRoomModeState.ParseMode(modeValue));
             return new RoomRow
             {
                 Id = udp.HostName,
-                Host = text6,
-                Current = num,
-                Max = num2,
-                Started = flag2,
-                Locked = flag3,
-                IsMod = flag,
-                Password = (text ?? ""),
+                Host = hostName,
+                Current = currentPlayers,
+                Max = maxPlayers,
+                Started = started,
+                Locked = locked,
+                IsMod = isModRoom,
+                Password = (password ?? ""),
                 ModeName = displayName
             };
         }
