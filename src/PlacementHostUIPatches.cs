@@ -185,69 +185,69 @@ namespace Caldalin
             }
             try
             {
-                MoneyUI moneyUI = RedMoney(ui);
-                MoneyUI moneyUI2 = BlueMoney(ui);
-                GameObject gameObject = ClearRedObject(ui);
-                GameObject gameObject2 = ClearBlueObject(ui);
+                MoneyUI redMoneyUI = RedMoney(ui);
+                MoneyUI blueMoneyUI = BlueMoney(ui);
+                GameObject clearRedButton = ClearRedObject(ui);
+                GameObject clearBlueButton = ClearBlueObject(ui);
                 if (GameRoomModeState.IsSandbox)
                 {
                     if (BoltNetwork.IsServer)
                     {
-                        if (moneyUI != null)
+                        if (redMoneyUI != null)
                         {
-                            moneyUI.Show();
+                            redMoneyUI.Show();
                         }
-                        if (moneyUI2 != null)
+                        if (blueMoneyUI != null)
                         {
-                            moneyUI2.Show();
+                            blueMoneyUI.Show();
                         }
-                        if (gameObject != null)
+                        if (clearRedButton != null)
                         {
-                            gameObject.SetActive(value: true);
+                            clearRedButton.SetActive(value: true);
                         }
-                        if (gameObject2 != null)
+                        if (clearBlueButton != null)
                         {
-                            gameObject2.SetActive(value: true);
+                            clearBlueButton.SetActive(value: true);
                         }
                         RefreshSandboxTeamStats(ui);
                     }
                 }
                 else if (PlayerTeamMapping.GetLocalPlayerTeam() == Team.Red)
                 {
-                    if (moneyUI != null)
+                    if (redMoneyUI != null)
                     {
-                        moneyUI.Show();
+                        redMoneyUI.Show();
                     }
-                    if (moneyUI2 != null)
+                    if (blueMoneyUI != null)
                     {
-                        moneyUI2.Hide();
+                        blueMoneyUI.Hide();
                     }
-                    if (gameObject != null)
+                    if (clearRedButton != null)
                     {
-                        gameObject.SetActive(value: true);
+                        clearRedButton.SetActive(value: true);
                     }
-                    if (gameObject2 != null)
+                    if (clearBlueButton != null)
                     {
-                        gameObject2.SetActive(value: false);
+                        clearBlueButton.SetActive(value: false);
                     }
                 }
                 else
                 {
-                    if (moneyUI2 != null)
+                    if (blueMoneyUI != null)
                     {
-                        moneyUI2.Show();
+                        blueMoneyUI.Show();
                     }
-                    if (moneyUI != null)
+                    if (redMoneyUI != null)
                     {
-                        moneyUI.Hide();
+                        redMoneyUI.Hide();
                     }
-                    if (gameObject2 != null)
+                    if (clearBlueButton != null)
                     {
-                        gameObject2.SetActive(value: true);
+                        clearBlueButton.SetActive(value: true);
                     }
-                    if (gameObject != null)
+                    if (clearRedButton != null)
                     {
-                        gameObject.SetActive(value: false);
+                        clearRedButton.SetActive(value: false);
                     }
                 }
             }
@@ -386,32 +386,32 @@ namespace Caldalin
             {
                 campaignPlayerLayoutCost = 0;
             }
-            int num = budget.GetMaxBudget(Team.Red);
+            int maxBudget = budget.GetMaxBudget(Team.Red);
             // With no positive maximum the wallet is left as it is.
-            if (num <= 0)
+            if (maxBudget <= 0)
             {
                 return;
             }
-            int num2 = budget.GetBudget(Team.Red);
+            int redRemaining = budget.GetBudget(Team.Red);
             // The target wallet is the maximum minus what the player's own units cost, floored at
             // 0. Example: max 3000, layout cost 1200 gives 1800; a wallet of 2000 spends 200.
-            int num3 = Math.Max(0, num - campaignPlayerLayoutCost);
-            if (num2 != num3)
+            int targetRemaining = Math.Max(0, maxBudget - campaignPlayerLayoutCost);
+            if (redRemaining != targetRemaining)
             {
-                if (num2 > num3)
+                if (redRemaining > targetRemaining)
                 {
-                    budget.SpendAmount(Team.Red, num2 - num3);
+                    budget.SpendAmount(Team.Red, redRemaining - targetRemaining);
                 }
                 else
                 {
-                    budget.ReturnAmount(Team.Red, num3 - num2);
+                    budget.ReturnAmount(Team.Red, targetRemaining - redRemaining);
                 }
             }
         }
 
         private static int GetCampaignPlayerLayoutCost(BaseGameMode gm, Team team)
         {
-            int num = 0;
+            int totalCost = 0;
             List<TABSLayoutUnit> teamLayout = gm?.TeamLayouts?.GetTeamLayout(team);
             if (teamLayout == null)
             {
@@ -419,14 +419,14 @@ namespace Caldalin
             }
             for (int i = 0; i < teamLayout.Count; i++)
             {
-                TABSLayoutUnit tABSLayoutUnit = teamLayout[i];
+                TABSLayoutUnit layoutUnit = teamLayout[i];
                 // Units flagged CampaignUnit are not charged to the player's wallet.
-                if (tABSLayoutUnit != null && !tABSLayoutUnit.CampaignUnit)
+                if (layoutUnit != null && !layoutUnit.CampaignUnit)
                 {
-                    num += GetBlueprintCost(tABSLayoutUnit.m_unitBlueprint);
+                    totalCost += GetBlueprintCost(layoutUnit.m_unitBlueprint);
                 }
             }
-            return num;
+            return totalCost;
         }
 
         /// <summary>
@@ -540,16 +540,16 @@ namespace Caldalin
             {
                 return;
             }
-            int budget2 = budget.GetBudget(team);
-            if (budget2 != cost)
+            int current = budget.GetBudget(team);
+            if (current != cost)
             {
-                if (cost > budget2)
+                if (cost > current)
                 {
-                    budget.SpendAmount(team, cost - budget2);
+                    budget.SpendAmount(team, cost - current);
                 }
                 else
                 {
-                    budget.ReturnAmount(team, budget2 - cost);
+                    budget.ReturnAmount(team, current - cost);
                 }
             }
         }
@@ -715,9 +715,9 @@ namespace Caldalin
             if (!(ui == null) && _hasBudgetSync)
             {
                 // int.MinValue is the wire value for "no cap" and maps back to a null cap.
-                int? num = ((_syncMaxUnits == int.MinValue) ? ((int?)null) : new int?(_syncMaxUnits));
-                ui.SetCountText(Team.Red, _syncRedCount, num);
-                ui.SetCountText(Team.Blue, _syncBlueCount, num);
+                int? maxUnits = _syncMaxUnits == int.MinValue ? null : _syncMaxUnits;
+                ui.SetCountText(Team.Red, _syncRedCount, maxUnits);
+                ui.SetCountText(Team.Blue, _syncBlueCount, maxUnits);
             }
         }
 
@@ -793,24 +793,24 @@ namespace Caldalin
                 {
                     return null;
                 }
-                int num = (GameRoomModeState.IsCampaign ? GetCampaignLevelBudget() : GetClassicMaxBudget());
+                int maxBudget = (GameRoomModeState.IsCampaign ? GetCampaignLevelBudget() : GetClassicMaxBudget());
                 // Without a level or configured budget, the larger of the two teams' current
                 // maxima is sent.
-                if (num == int.MinValue)
+                if (maxBudget == int.MinValue)
                 {
-                    num = Math.Max(battleBudget.GetMaxBudget(Team.Red), battleBudget.GetMaxBudget(Team.Blue));
+                    maxBudget = Math.Max(battleBudget.GetMaxBudget(Team.Red), battleBudget.GetMaxBudget(Team.Blue));
                 }
                 // Campaign keeps a zero budget as sent; other modes replace a non-positive value
                 // with the teams' larger maximum.
-                if (num <= 0 && !GameRoomModeState.IsCampaign)
+                if (maxBudget <= 0 && !GameRoomModeState.IsCampaign)
                 {
-                    num = Math.Max(battleBudget.GetMaxBudget(Team.Red), battleBudget.GetMaxBudget(Team.Blue));
+                    maxBudget = Math.Max(battleBudget.GetMaxBudget(Team.Red), battleBudget.GetMaxBudget(Team.Blue));
                 }
-                int num2 = battleBudget.GetBudget(Team.Red);
-                int num3 = battleBudget.GetBudget(Team.Blue);
-                int layoutCount = GetLayoutCount(Team.Red);
-                int layoutCount2 = GetLayoutCount(Team.Blue);
-                int? num4 = GetBroadcastMaxUnits();
+                int redRemaining = battleBudget.GetBudget(Team.Red);
+                int blueRemaining = battleBudget.GetBudget(Team.Blue);
+                int redLayoutCount = GetLayoutCount(Team.Red);
+                int blueLayoutCount = GetLayoutCount(Team.Blue);
+                int? maxUnits = GetBroadcastMaxUnits();
                 // Payload layout, with ints in BitConverter's native byte order: 0 marker, 4 max
                 // budget, 8 Red remaining, 12 Blue remaining, 16 Red unit count, 20 Blue unit
                 // count, 24 unit cap (int.MinValue for none), 28 left zero. With four teams, bytes
@@ -825,13 +825,13 @@ namespace Caldalin
                     BitConverter.GetBytes(battleBudget.GetBudget((Team)4)).CopyTo(array, 44);
                 }
                 BitConverter.GetBytes(BUDGET_MARKER).CopyTo(array, 0);
-                BitConverter.GetBytes(num).CopyTo(array, 4);
-                BitConverter.GetBytes(num2).CopyTo(array, 8);
-                BitConverter.GetBytes(num3).CopyTo(array, 12);
-                BitConverter.GetBytes(layoutCount).CopyTo(array, 16);
-                BitConverter.GetBytes(layoutCount2).CopyTo(array, 20);
+                BitConverter.GetBytes(maxBudget).CopyTo(array, 4);
+                BitConverter.GetBytes(redRemaining).CopyTo(array, 8);
+                BitConverter.GetBytes(blueRemaining).CopyTo(array, 12);
+                BitConverter.GetBytes(redLayoutCount).CopyTo(array, 16);
+                BitConverter.GetBytes(blueLayoutCount).CopyTo(array, 20);
                 // A null cap is sent as int.MinValue.
-                BitConverter.GetBytes(num4.GetValueOrDefault(int.MinValue)).CopyTo(array, 24);
+                BitConverter.GetBytes(maxUnits.GetValueOrDefault(int.MinValue)).CopyTo(array, 24);
                 return array;
             }
             catch (Exception ex)
@@ -874,12 +874,12 @@ namespace Caldalin
             {
                 return;
             }
-            int num = BitConverter.ToInt32(data, 4);
-            int num2 = BitConverter.ToInt32(data, 8);
-            int num3 = BitConverter.ToInt32(data, 12);
-            _syncMaxBudget = num;
-            _syncRedRemain = num2;
-            _syncBlueRemain = num3;
+            int maxBudget = BitConverter.ToInt32(data, 4);
+            int redRemaining = BitConverter.ToInt32(data, 8);
+            int blueRemaining = BitConverter.ToInt32(data, 12);
+            _syncMaxBudget = maxBudget;
+            _syncRedRemain = redRemaining;
+            _syncBlueRemain = blueRemaining;
             // Counts and cap are optional. Under 24 bytes the previous counts stay; under 32 bytes
             // the cap falls back to int.MinValue, meaning no cap.
             if (data.Length >= 24)
@@ -891,19 +891,19 @@ namespace Caldalin
             // Once this is set, OnUnitCountChangedPostfix and ApplyCampaignBudget show the host's
             // counts instead of the local layout's.
             _hasBudgetSync = true;
-            ApplyTeamRemaining(Team.Red, num, num2);
-            ApplyTeamRemaining(Team.Blue, num, num3);
+            ApplyTeamRemaining(Team.Red, maxBudget, redRemaining);
+            ApplyTeamRemaining(Team.Blue, maxBudget, blueRemaining);
             // Every 8 bytes from offset 32 is a (team id, remaining) pair. A 48-byte packet yields
             // teams 3 and 4; a 32-byte packet yields none.
             for (int i = 32; i + 8 <= data.Length; i += 8)
             {
-                ApplyTeamRemaining((Team)BitConverter.ToInt32(data, i), num, BitConverter.ToInt32(data, i + 4));
+                ApplyTeamRemaining((Team)BitConverter.ToInt32(data, i), maxBudget, BitConverter.ToInt32(data, i + 4));
             }
             PlacementUI placementUI = UnityEngine.Object.FindObjectOfType<PlacementUI>();
             if (placementUI != null)
             {
-                placementUI.SetBudgetText(Team.Red, num2);
-                placementUI.SetBudgetText(Team.Blue, num3);
+                placementUI.SetBudgetText(Team.Red, redRemaining);
+                placementUI.SetBudgetText(Team.Blue, blueRemaining);
                 if (data.Length >= 24)
                 {
                     ApplySyncedCountsToUI(placementUI);
@@ -930,27 +930,27 @@ namespace Caldalin
                 {
                     remain = max;
                 }
-                int num = battleBudget.GetMaxBudget(team);
-                int num2 = battleBudget.GetBudget(team);
+                int currentMax = battleBudget.GetMaxBudget(team);
+                int currentRemaining = battleBudget.GetBudget(team);
                 // SetBudget refills the wallet to the new maximum, so the current amount is taken
                 // as max before the difference is worked out.
-                if (num != max)
+                if (currentMax != max)
                 {
                     battleBudget.SetBudget(team, max);
-                    num2 = max;
+                    currentRemaining = max;
                 }
-                if (num2 != remain)
+                if (currentRemaining != remain)
                 {
                     // Positive means the local wallet holds too much. Example: max 4000, local
                     // 4000, remain 2500 spends 1500; local 2000 with remain 2500 returns 500.
-                    int num3 = num2 - remain;
-                    if (num3 > 0)
+                    int excess = currentRemaining - remain;
+                    if (excess > 0)
                     {
-                        battleBudget.SpendAmount(team, num3);
+                        battleBudget.SpendAmount(team, excess);
                     }
                     else
                     {
-                        battleBudget.ReturnAmount(team, -num3);
+                        battleBudget.ReturnAmount(team, -excess);
                     }
                 }
             }
@@ -973,7 +973,7 @@ namespace Caldalin
                     return networkBattleController.maxBudget;
                 }
                 ProjectMarsGameSettingsAsset projectMarsGameSettingsAsset = ServiceLocator.GetService<ProjectMarsGameSettingsAsset>();
-                if ((UnityEngine.Object)projectMarsGameSettingsAsset != (UnityEngine.Object)null && projectMarsGameSettingsAsset.GameBudget.current > 0f)
+                if (projectMarsGameSettingsAsset != null && projectMarsGameSettingsAsset.GameBudget.current > 0f)
                 {
                     return (int)projectMarsGameSettingsAsset.GameBudget.current;
                 }
