@@ -17,7 +17,7 @@ namespace Caldalin
 {
     internal static class PlacementHostUIPatches
     {
-        internal const uint BUDGET_MARKER = 3405643787u;
+        internal const uint BUDGET_MARKER = 0xCAFE000Bu;
 
         internal const string BUDGET_EVENT_NAME = "BUDGET_SYNC";
 

@@ -542,7 +542,7 @@ namespace Caldalin
                 UnitAttackEvent e = UnitAttackEvent.Create(nu.entity);
                 if (e != null)
                 {
-                    e.ForceWeapon = 128;
+                    e.ForceWeapon = LinkedPossessionSync.LinkedTransformForceWeapon;
                     e.Position = Vector3.zero;
                     e.ForceDirection = look;
                     e.Send();
