@@ -846,7 +846,7 @@ namespace Caldalin
                     }
                     // Only sessions whose runtime type is named PhotonSession are read, because
                     // the properties lookup below expects that type.
-                    if (!(udp == null) && !(udp.GetType().Name != "PhotonSession"))
+                    if (udp != null && udp.GetType().Name == "PhotonSession")
                     {
                         RoomRow item2 = FromPhotonSession(udp);
                         if (item2.IsMod)

@@ -435,7 +435,7 @@ namespace Caldalin
         /// </summary>
         private static void OnUnitCountChangedPostfix(PlacementUI __instance, Team team)
         {
-            if (!(__instance == null) && !BoltNetwork.IsServer && _hasBudgetSync && (GameRoomModeState.IsClassic || GameRoomModeState.IsCampaign))
+            if (__instance != null && !BoltNetwork.IsServer && _hasBudgetSync && (GameRoomModeState.IsClassic || GameRoomModeState.IsCampaign))
             {
                 ApplySyncedCountsToUI(__instance);
             }
@@ -702,7 +702,7 @@ namespace Caldalin
 
         private static void ApplyLocalCountToUI(PlacementUI ui)
         {
-            if (!(ui == null))
+            if (ui != null)
             {
                 int? cap = GetBroadcastMaxUnits();
                 ui.SetCountText(Team.Red, GetLayoutCount(Team.Red), cap);
@@ -712,7 +712,7 @@ namespace Caldalin
 
         private static void ApplySyncedCountsToUI(PlacementUI ui)
         {
-            if (!(ui == null) && _hasBudgetSync)
+            if (ui != null && _hasBudgetSync)
             {
                 // int.MinValue is the wire value for "no cap" and maps back to a null cap.
                 int? maxUnits = _syncMaxUnits == int.MinValue ? null : _syncMaxUnits;

@@ -633,7 +633,7 @@ namespace Caldalin
             for (int i = 0; i < 90; i++) {
                 if (newUnit == null) yield break;
                 if (newUnit.InstanceId != 0) break;
-                yield return (object)null;
+                yield return null;
             }
             if (newUnit == null || newUnit.InstanceId == 0) {
                 Debug.LogWarning("[Caldalin] TransferPossessionAfterTransform: 新单位 InstanceId 仍为 0");
